@@ -1,0 +1,23 @@
+namespace RalteVio.Model.Openings
+{
+    /// <summary>
+    /// Shared coordinates are the zero default; project base point must be chosen explicitly.
+    /// </summary>
+    public enum OpeningCoordinateMode
+    {
+        SharedCoordinates = 0,
+        ProjectBasePoint
+    }
+
+    public enum OpeningDimensionMode
+    {
+        NearestEdge = 0,
+        BothEdges
+    }
+
+    public enum OpeningViewScope
+    {
+        ActiveView = 0,
+        SelectedViews
+    }
+}
