@@ -1,0 +1,49 @@
+// Stand-in for the Revit API (Autodesk.Revit.ApplicationServices): the session that documents are
+// opened in. No file formats: a document opened from a file keeps its path and no model.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application
+    {
+        public Application(string versionNumber) { VersionNumber = versionNumber; }
+
+        public string VersionNumber { get; }
+
+        public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
+
+        // The UI events live here so that UIControlledApplication and UIApplication share them, as
+        // they share one session in Revit.
+        internal EventHandler<IdlingEventArgs> IdlingHandlers;
+        internal EventHandler<DialogBoxShowingEventArgs> DialogBoxShowingHandlers;
+
+        internal void RaiseFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
+
+        public Document OpenDocumentFile(ModelPath modelPath, OpenOptions options)
+        {
+            var path = ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath);
+            if (modelPath is ServerPath)
+                throw new Exceptions.ArgumentException("Revit Server недоступен: " + path);
+            if (!File.Exists(path))
+                throw new FileNotFoundException(path, path);
+            return new Document(this, path);
+        }
+    }
+
+    public class ControlledApplication
+    {
+        internal ControlledApplication(Application application) { Application = application; }
+
+        internal Application Application { get; }
+
+        public string VersionNumber => Application.VersionNumber;
+
+        public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing
+        {
+            add => Application.FailuresProcessing += value;
+            remove => Application.FailuresProcessing -= value;
+        }
+    }
+}

@@ -1,0 +1,297 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB): elements held in memory by their document,
+// collectors that filter what the document holds, transactions that only track their state.
+// No model engine and no regeneration.
+using System.Collections;
+using Autodesk.Revit.ApplicationServices;
+
+namespace Autodesk.Revit.DB
+{
+    public sealed class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    {
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+
+        public ElementId(long value) { Value = value; }
+        public ElementId(BuiltInCategory category) : this((long)category) { }
+
+        public long Value { get; }
+        public int IntegerValue => (int)Value;
+
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+        public override int GetHashCode() => Value.GetHashCode();
+        public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
+        public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+    }
+
+    public class Element
+    {
+        private string _name = "";
+
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public virtual string Name { get => _name; set => _name = value ?? ""; }
+        public Category Category { get; set; }
+        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public ParameterSet Parameters { get; } = new ParameterSet();
+
+        /// <summary>Stand-in: the external file an element refers to, as the test or host sets it.</summary>
+        public ExternalFileReference ExternalFileReference { get; set; }
+
+        public ExternalFileReference GetExternalFileReference() => ExternalFileReference;
+    }
+
+    public class ElementType : Element { }
+
+    public class Family : Element { }
+
+    public class Parameter
+    {
+        public bool IsReadOnly { get; set; }
+        public bool HasValue => Value != null;
+        public string Value { get; set; }
+        public string AsString() => Value;
+        public string AsValueString() => Value;
+    }
+
+    public class ParameterSet : IEnumerable
+    {
+        private readonly List<Parameter> _items = new List<Parameter>();
+        public void Insert(Parameter parameter) => _items.Add(parameter);
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Category
+    {
+        private static readonly Dictionary<BuiltInCategory, Category> Known = new Dictionary<BuiltInCategory, Category>();
+
+        private Category(BuiltInCategory builtIn) { BuiltInCategory = builtIn; Id = new ElementId(builtIn); Name = builtIn.ToString(); }
+
+        public ElementId Id { get; }
+        public string Name { get; }
+        public BuiltInCategory BuiltInCategory { get; }
+
+        public static Category GetCategory(Document document, BuiltInCategory builtIn)
+        {
+            lock (Known)
+            {
+                if (!Known.TryGetValue(builtIn, out var category))
+                    Known[builtIn] = category = new Category(builtIn);
+                return category;
+            }
+        }
+    }
+
+    /// <summary>Stand-in: the categories the suite names, numbered by the stand-in.</summary>
+    public enum BuiltInCategory
+    {
+        INVALID = -1,
+        OST_Rooms = -3000,
+        OST_RvtLinks,
+        OST_ImportObjectStyles
+    }
+
+    public sealed class Document
+    {
+        private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
+        private long _nextId = 100000;
+
+        internal Document(Application application, string pathName)
+        {
+            Application = application;
+            PathName = pathName ?? "";
+        }
+
+        public Application Application { get; }
+        public string PathName { get; private set; }
+        public string Title => Path.GetFileNameWithoutExtension(PathName);
+        public bool IsWorkshared { get; private set; }
+        public bool IsFamilyDocument => PathName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase);
+        public bool IsValidObject { get; private set; } = true;
+        public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
+
+        /// <summary>Stand-in: puts an element into the document and gives it an id.</summary>
+        public T Add<T>(T element) where T : Element
+        {
+            element.Document = this;
+            element.Id = new ElementId(_nextId++);
+            _elements[element.Id] = element;
+            return element;
+        }
+
+        internal IEnumerable<Element> Elements => _elements.Values;
+
+        public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var element) ? element : null;
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            if (!_elements.Remove(id))
+                throw new Exceptions.ArgumentException("Элемент не найден: " + id);
+            return new List<ElementId> { id };
+        }
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
+
+        public void EnableWorksharing(string sharedLevelsAndGridsName, string defaultWorksetName) => IsWorkshared = true;
+
+        public IList<FailureMessage> GetWarnings() => new List<FailureMessage>();
+
+        public Document EditFamily(Family family) => new Document(Application, family.Name + ".rfa");
+
+        /// <summary>Stand-in: the model file the document was opened from is written as it was read.</summary>
+        public void SaveAs(string path, SaveAsOptions options)
+        {
+            if (File.Exists(path) && options?.OverwriteExistingFile != true)
+                throw new Exceptions.ArgumentException("Файл уже существует: " + path);
+            if (File.Exists(PathName))
+                File.Copy(PathName, path, true);
+            else
+                File.WriteAllBytes(path, Array.Empty<byte>());
+            PathName = path;
+        }
+
+        public void SaveAs(ModelPath path, SaveAsOptions options)
+        {
+            if (path is ServerPath)
+                throw new Exceptions.ArgumentException("Revit Server недоступен: " + ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
+            SaveAs(ModelPathUtils.ConvertModelPathToUserVisiblePath(path), options);
+        }
+
+        /// <summary>Stand-in: no exporter is installed.</summary>
+        public bool Export(string folder, string name, NavisworksExportOptions options)
+        {
+            throw new InvalidOperationException("Navisworks exporter is not installed.");
+        }
+
+        public bool Close(bool saveModified)
+        {
+            IsValidObject = false;
+            return true;
+        }
+    }
+
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        private IEnumerable<Element> _items;
+
+        public FilteredElementCollector(Document document) { _items = document.Elements.ToList(); }
+
+        public FilteredElementCollector OfClass(Type type) { _items = _items.Where(type.IsInstanceOfType); return this; }
+        public FilteredElementCollector OfCategory(BuiltInCategory category) { _items = _items.Where(e => e.Category?.BuiltInCategory == category); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() { _items = _items.Where(e => e is not ElementType); return this; }
+        public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
+        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+
+    public class Transaction : IDisposable
+    {
+        public Transaction(Document document, string name) { Document = document; Name = name; }
+
+        public Document Document { get; }
+        public string Name { get; }
+        public TransactionStatus Status { get; private set; }
+
+        public TransactionStatus Start() => Status = TransactionStatus.Started;
+        public TransactionStatus Commit() => Status = TransactionStatus.Committed;
+        public TransactionStatus RollBack() => Status = TransactionStatus.RolledBack;
+        public void Dispose() { }
+    }
+
+    public class XYZ
+    {
+        public static readonly XYZ Zero = new XYZ(0, 0, 0);
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+    }
+
+    public class ProjectLocation
+    {
+        public string Name { get; set; } = "Internal";
+        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition();
+    }
+
+    public class ProjectPosition
+    {
+        public double EastWest { get; set; }
+        public double NorthSouth { get; set; }
+        public double Elevation { get; set; }
+        public double Angle { get; set; }
+    }
+
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
+
+    public class View : Element
+    {
+        private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
+
+        public bool IsTemplate { get; set; }
+        public ViewType ViewType { get; set; }
+        public bool CanBePrinted { get; set; } = true;
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; }
+
+        public void SetCategoryHidden(ElementId categoryId, bool hide)
+        {
+            if (hide) _hidden.Add(categoryId); else _hidden.Remove(categoryId);
+        }
+
+        public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
+    }
+
+    public class View3D : View
+    {
+        public View3D() { ViewType = ViewType.ThreeD; }
+
+        public bool IsSectionBoxActive { get; set; }
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) =>
+            document.Add(new View3D { Name = "{3D}" });
+    }
+
+    public class ViewSheet : View
+    {
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+
+        /// <summary>Stand-in: the views placed on the sheet, as the host sets them.</summary>
+        public ISet<ElementId> PlacedViews { get; } = new HashSet<ElementId>();
+
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(PlacedViews);
+    }
+
+    public class ViewFamilyType : ElementType
+    {
+        public ViewFamily ViewFamily { get; set; }
+    }
+
+    public class SpatialElement : Element
+    {
+        public double Area { get; set; }
+    }
+
+    public class ImportInstance : Element { }
+    public class CADLinkType : ElementType { }
+    public class RevitLinkInstance : Element { }
+
+    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, LocallyUnloaded }
+
+    public interface ISaveSharedCoordinatesCallback { }
+
+    public class RevitLinkType : ElementType
+    {
+        public LinkedFileStatus Status { get; set; } = LinkedFileStatus.Loaded;
+        public LinkedFileStatus GetLinkedFileStatus() => Status;
+        public void Unload(ISaveSharedCoordinatesCallback callback) => Status = LinkedFileStatus.Unloaded;
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public class Room : SpatialElement { }
+}
