@@ -1,0 +1,89 @@
+// Stand-in for Revit Server (its admin REST service), written from the launcher's client
+// (007 Services/RevitServerClient): it answers GET <service>/|Folder|Sub/contents from a folder
+// tree on disk. Sub-folders are folders, *.rvt files are models, and the lines of "<model>.locks"
+// beside a model are the users who hold locks in it.
+// Start: dotnet run --project stubs/RevitServer -- --urls http://127.0.0.1:PORT <folder>
+using System.Net;
+using System.Text.Json;
+
+namespace RevitServer.StandIn;
+
+public sealed class RevitServerStandIn : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly string _root;
+
+    public RevitServerStandIn(string url, string root)
+    {
+        _root = Path.GetFullPath(root);
+        _listener.Prefixes.Add(url.TrimEnd('/') + "/");
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public static int Main(string[] args)
+    {
+        if (args.Length != 3 || args[0] != "--urls" || !Directory.Exists(args[2]))
+        {
+            Console.Error.WriteLine("usage: --urls http://127.0.0.1:PORT <folder>");
+            return 2;
+        }
+
+        using var server = new RevitServerStandIn(args[1], args[2]);
+        Console.WriteLine($"Revit Server stand-in on {args[1]} serving {server._root}");
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+
+    public void Dispose() => _listener.Close();
+
+    private async Task ServeAsync()
+    {
+        while (true)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception) when (!_listener.IsListening) { return; }
+
+            var response = context.Response;
+            try
+            {
+                var (status, body) = Answer(context.Request);
+                response.StatusCode = status;
+                response.ContentType = "application/json; charset=utf-8";
+                await response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(body));
+            }
+            catch (Exception ex)
+            {
+                response.StatusCode = 500;
+                Console.Error.WriteLine(ex);
+            }
+            finally { response.Close(); }
+        }
+    }
+
+    private (int Status, object Body) Answer(HttpListenerRequest request)
+    {
+        // /RevitServerAdminRESTService<year>/AdminRESTService.svc/<|pipe path>/contents
+        var parts = request.RawUrl!.Split('?')[0].Split('/').Select(Uri.UnescapeDataString).ToArray();
+        if (request.HttpMethod != "GET" || parts.Length != 5 || !parts[1].StartsWith("RevitServerAdminRESTService")
+            || parts[2] != "AdminRESTService.svc" || parts[4] != "contents" || !parts[3].StartsWith('|'))
+            return (404, new { Error = "unknown request" });
+        if (new[] { "User-Name", "User-Machine", "Operation-GUID" }.Any(h => string.IsNullOrEmpty(request.Headers[h])))
+            return (400, new { Error = "User-Name, User-Machine and Operation-GUID headers are required" });
+
+        var names = parts[3].Split('|', StringSplitOptions.RemoveEmptyEntries);
+        var folder = Path.Combine([_root, .. names]);
+        if (names.Any(n => n is "." or "..") || !Directory.Exists(folder))
+            return (404, new { Error = "no folder " + parts[3] });
+
+        var folders = Directory.GetDirectories(folder).Select(d => new { Name = Path.GetFileName(d) });
+        var models = Directory.GetFiles(folder, "*.rvt").Select(f => new
+        {
+            Name = Path.GetFileName(f),
+            ModelLocksInProgress = (File.Exists(f + ".locks") ? File.ReadAllLines(f + ".locks") : [])
+                .Where(u => u.Trim().Length > 0).Select(u => new { UserName = u.Trim() }),
+        });
+        return (200, new { Path = parts[3], Folders = folders, Models = models });
+    }
+}
