@@ -83,7 +83,7 @@ public sealed class AppServices : IDisposable
     {
         try
         {
-            var manifest = await Orchestrator.CheckForUpdatesAsync(force).ConfigureAwait(true);
+            var manifest = await Orchestrator.CheckForUpdatesAsync(force, CancellationToken.None).ConfigureAwait(true);
             Tray.UpdateStatus();
             if (manifest is null)
                 return;
@@ -94,7 +94,7 @@ public sealed class AppServices : IDisposable
                 Log.Info($"Updater self-update available: {manifest.Updater.Version}");
                 try
                 {
-                    await SelfUpdate.ApplyAsync(manifest.Updater).ConfigureAwait(true);
+                    await SelfUpdate.ApplyAsync(manifest.Updater, CancellationToken.None).ConfigureAwait(true);
                     Log.Info("Bootstrapper launched; updater will restart.");
                     System.Windows.Application.Current?.Shutdown();
                     return;
@@ -123,7 +123,7 @@ public sealed class AppServices : IDisposable
 
             if (Settings.Current.AutoDownload)
             {
-                await Orchestrator.PrepareUpdateAsync().ConfigureAwait(true);
+                await Orchestrator.PrepareUpdateAsync(null, CancellationToken.None).ConfigureAwait(true);
                 Notifications.Show(
                     $"ZALLAVEL.BIM {Domain.SemanticVersion.NormalizeDisplay(manifest.Version)}",
                     "Обновление скачано. Можно ставить после закрытия Revit.");
@@ -141,16 +141,17 @@ public sealed class AppServices : IDisposable
     }
 
     /// <summary>
-    /// Installs only when the pending download is marked Ready.
+    /// Installs only when the pending download is marked Ready. interactive is the user's click on
+    /// "Установить", which installs even with AutoInstallAfterRevitClose off.
     /// </summary>
-    public void TryInstallReady()
+    public void TryInstallReady(bool interactive = false)
     {
         if (Orchestrator.Pending is not { Ready: true })
             return;
 
-        // With auto-install off, nothing is installed here; running host years are only watched,
-        // and closing one re-enters this method.
-        if (!Settings.Current.AutoInstallAfterRevitClose)
+        // With auto-install off, nothing is installed automatically; running host years are only
+        // watched, and closing one re-enters this method.
+        if (!interactive && !Settings.Current.AutoInstallAfterRevitClose)
         {
             var running = Orchestrator.Pending.TargetYears
                 .Where(y => Revit.IsRevitYearRunning(y))
@@ -160,7 +161,7 @@ public sealed class AppServices : IDisposable
             return;
         }
 
-        var installed = Orchestrator.InstallReadyYears();
+        var installed = Orchestrator.InstallReadyYears(onlyClosedRevit: true);
         if (installed.Count > 0 && Settings.Current.NotifyAfterInstall)
             Notifications.Show(
                 $"ZALLAVEL.BIM {Domain.SemanticVersion.NormalizeDisplay(Orchestrator.Pending?.Version ?? Orchestrator.LastManifest?.Version)}",

@@ -36,10 +36,10 @@ public static class AppPaths
     /// together on install.
     /// </summary>
     public static string PluginDir(string revitYear) =>
-        Path.Combine(RevitAddinsRoot, revitYear, "EVNETEC BIM");
+        Path.Combine(RevitAddinsRoot, revitYear, "RALTEVIO");
 
     public static string AddinPath(string revitYear) =>
-        Path.Combine(RevitAddinsRoot, revitYear, "EVNETEC BIM.addin");
+        Path.Combine(RevitAddinsRoot, revitYear, "RALTEVIO.addin");
 
     public static string ProductUpdateDir(string product, string version) =>
         Path.Combine(UpdatesRoot, product, version);

@@ -36,8 +36,8 @@ public sealed class RevitDetector
             var addinPath = AppPaths.AddinPath(year);
             // The plugin counts as present if either the main DLL or the loader DLL exists.
             var pluginPresent = Directory.Exists(pluginDir) &&
-                (File.Exists(Path.Combine(pluginDir, "EVNETEC BIM.dll")) ||
-                 File.Exists(Path.Combine(pluginDir, "EVNETEC BIM.Loader.dll")));
+                (File.Exists(Path.Combine(pluginDir, "RALTEVIO.dll")) ||
+                 File.Exists(Path.Combine(pluginDir, "RALTEVIO.Loader.dll")));
 
             var version = pluginPresent ? TryReadPluginVersion(pluginDir) : null;
             result.Add(new InstalledBimTarget
@@ -181,9 +181,9 @@ public sealed class RevitDetector
 
     public static string? TryReadPluginVersion(string pluginDirectory)
     {
-        var dll = Path.Combine(pluginDirectory, "EVNETEC BIM.dll");
+        var dll = Path.Combine(pluginDirectory, "RALTEVIO.dll");
         if (!File.Exists(dll))
-            dll = Path.Combine(pluginDirectory, "EVNETEC BIM.Loader.dll");
+            dll = Path.Combine(pluginDirectory, "RALTEVIO.Loader.dll");
         if (!File.Exists(dll)) return null;
 
         try

@@ -94,9 +94,9 @@ public partial class MainWindow : Window
 
         if (page == "changelog")
             _changelog.Reload();
-        // Opening the updates page forces a reload; sidebar refreshes use force false.
+        // Opening the updates page re-detects the targets; sidebar refreshes only redraw.
         if (page == "updates")
-            _updates.Reload(force: true);
+            _updates.Reload(refreshTargets: true);
         if (page == "settings")
             _settings.Reload();
         if (page == "about")
@@ -152,6 +152,6 @@ public partial class MainWindow : Window
         }
 
         if (_currentPage == "updates")
-            _updates.Reload(force: false);
+            _updates.Reload(refreshTargets: false);
     }
 }

@@ -191,7 +191,7 @@ public partial class TrayFlyoutWindow
         }
         else
         {
-            await _services.RunCheckCycleAsync(silent: true, manualApply: true);
+            await _services.RunCheckCycleAsync(force: true, interactive: false);
         }
     }
 

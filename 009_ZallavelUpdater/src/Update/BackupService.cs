@@ -24,11 +24,11 @@ public sealed class BackupService
         Directory.CreateDirectory(backupDir);
 
         if (Directory.Exists(pluginDirectory))
-            CopyDirectory(pluginDirectory, Path.Combine(backupDir, "EVNETEC BIM"));
+            CopyDirectory(pluginDirectory, Path.Combine(backupDir, "RALTEVIO"));
 
         var addin = AppPaths.AddinPath(revitYear);
         if (File.Exists(addin))
-            File.Copy(addin, Path.Combine(backupDir, "EVNETEC BIM.addin"), overwrite: true);
+            File.Copy(addin, Path.Combine(backupDir, "RALTEVIO.addin"), overwrite: true);
 
         var export = PluginPaths.ExportProcessorAddinPath(revitYear);
         if (File.Exists(export))
@@ -44,7 +44,7 @@ public sealed class BackupService
     /// </summary>
     public void RestoreBackup(string backupDir, string revitYear)
     {
-        var pluginBackup = Path.Combine(backupDir, "EVNETEC BIM");
+        var pluginBackup = Path.Combine(backupDir, "RALTEVIO");
         var target = AppPaths.PluginDir(revitYear);
         if (Directory.Exists(pluginBackup))
         {
@@ -52,7 +52,7 @@ public sealed class BackupService
             CopyDirectory(pluginBackup, target);
         }
 
-        var addin = Path.Combine(backupDir, "EVNETEC BIM.addin");
+        var addin = Path.Combine(backupDir, "RALTEVIO.addin");
         if (File.Exists(addin))
             File.Copy(addin, AppPaths.AddinPath(revitYear), overwrite: true);
 

@@ -186,8 +186,8 @@ public sealed class PluginInstaller
         // one of the two plugin DLLs.
         if (!Directory.Exists(target))
             throw new InvalidOperationException("Staging-папка пакета пуста.");
-        if (!File.Exists(Path.Combine(target, "EVNETEC BIM.dll"))
-            && !File.Exists(Path.Combine(target, "EVNETEC BIM.Loader.dll")))
+        if (!File.Exists(Path.Combine(target, "RALTEVIO.dll"))
+            && !File.Exists(Path.Combine(target, "RALTEVIO.Loader.dll")))
             throw new InvalidOperationException("В пакете нет DLL плагина ZALLAVEL.BIM.");
     }
 }

@@ -486,12 +486,12 @@ public sealed class UpdateOrchestrator
 
         var addinSources = new[]
         {
-            Path.Combine(stagingRoot, "EVNETEC BIM.addin"),
-            Path.Combine(stagingRoot, "EVNETEC BIM", "EVNETEC BIM.addin"),
+            Path.Combine(stagingRoot, "RALTEVIO.addin"),
+            Path.Combine(stagingRoot, "RALTEVIO", "RALTEVIO.addin"),
         }.Where(File.Exists).ToList();
         if (addinSources.Count > 0)
         {
-            var addinDest = Path.Combine(stagingRoot, "EVNETEC BIM.addin");
+            var addinDest = Path.Combine(stagingRoot, "RALTEVIO.addin");
             // A root-level addin file already present is kept; otherwise the nested copy is lifted
             // to the staging root.
             if (!File.Exists(addinDest))
@@ -525,9 +525,9 @@ public sealed class UpdateOrchestrator
 
     private static bool LooksLikePluginFolder(string dir) =>
         Directory.Exists(dir) &&
-        (File.Exists(Path.Combine(dir, "EVNETEC BIM.dll")) ||
-         File.Exists(Path.Combine(dir, "EVNETEC BIM.Loader.dll")) ||
-         Directory.Exists(Path.Combine(dir, "EVNETEC BIM")));
+        (File.Exists(Path.Combine(dir, "RALTEVIO.dll")) ||
+         File.Exists(Path.Combine(dir, "RALTEVIO.Loader.dll")) ||
+         Directory.Exists(Path.Combine(dir, "RALTEVIO")));
 
     /// <summary>
     /// Each year gets its own manifest package when one with a URL exists. If none match, the first

@@ -250,7 +250,7 @@ public partial class ChangelogPage : System.Windows.Controls.UserControl
     /// </summary>
     private async void Check_Click(object sender, RoutedEventArgs e)
     {
-        await App.Services.RunCheckCycleAsync(silent: true, manualApply: true);
+        await App.Services.RunCheckCycleAsync(force: true, interactive: false);
         Reload();
     }
 }

@@ -51,7 +51,7 @@ public partial class UpdatesPage : System.Windows.Controls.UserControl
 
         var orch = App.Services.Orchestrator;
         if (refreshTargets)
-            orch.RefreshTargets(forceManifest: false);
+            orch.RefreshTargets(raiseEvent: false);
         // Shows the version of the first target that has the plugin installed, or a dash when
         // there is none; other targets may hold different versions, which the rows below show.
         var installed = orch.Targets.Where(t => t.IsPluginInstalled).Select(t => t.InstalledVersion).FirstOrDefault() ?? "—";
@@ -511,7 +511,7 @@ public partial class UpdatesPage : System.Windows.Controls.UserControl
             if (orch.Pending?.Ready == true)
             {
                 ActionButton.Content = "Установка…";
-                App.Services.TryInstallReady();
+                App.Services.TryInstallReady(interactive: true);
                 return;
             }
 
@@ -535,12 +535,12 @@ public partial class UpdatesPage : System.Windows.Controls.UserControl
                 ProgressPanel.Visibility = System.Windows.Visibility.Collapsed;
                 CancelButton.Visibility = System.Windows.Visibility.Collapsed;
                 ActionButton.Content = "Установка…";
-                App.Services.TryInstallReady();
+                App.Services.TryInstallReady(interactive: true);
                 return;
             }
 
             ActionButton.Content = "Проверка…";
-            await App.Services.RunCheckCycleAsync(true, showResultDialog: true);
+            await App.Services.RunCheckCycleAsync(true, interactive: true);
         }
         catch (System.OperationCanceledException)
         {
