@@ -2,6 +2,7 @@
 // opened in. No file formats: a document opened from a file keeps its path and no model.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.ApplicationServices
@@ -13,13 +14,26 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; }
 
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
+        public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
+
+        /// <summary>Stand-in: raised by the host after a transaction changed a document.</summary>
+        public void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
+
+        /// <summary>Stand-in: raised by the host after a synchronisation with central.</summary>
+        public void RaiseDocumentSynchronizedWithCentral(DocumentSynchronizedWithCentralEventArgs args) =>
+            DocumentSynchronizedWithCentral?.Invoke(this, args);
 
         // The UI events live here so that UIControlledApplication and UIApplication share them, as
         // they share one session in Revit.
         internal EventHandler<IdlingEventArgs> IdlingHandlers;
         internal EventHandler<DialogBoxShowingEventArgs> DialogBoxShowingHandlers;
+        internal readonly Dictionary<RevitCommandId, AddInCommandBinding> Bindings = new Dictionary<RevitCommandId, AddInCommandBinding>();
 
         internal void RaiseFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
+
+        /// <summary>Stand-in: an empty project; the template is not read.</summary>
+        public Document NewProjectDocument(string templateFileName) => new Document(this, "");
 
         public Document OpenDocumentFile(ModelPath modelPath, OpenOptions options)
         {
@@ -44,6 +58,18 @@ namespace Autodesk.Revit.ApplicationServices
         {
             add => Application.FailuresProcessing += value;
             remove => Application.FailuresProcessing -= value;
+        }
+
+        public event EventHandler<DocumentChangedEventArgs> DocumentChanged
+        {
+            add => Application.DocumentChanged += value;
+            remove => Application.DocumentChanged -= value;
+        }
+
+        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral
+        {
+            add => Application.DocumentSynchronizedWithCentral += value;
+            remove => Application.DocumentSynchronizedWithCentral -= value;
         }
     }
 }

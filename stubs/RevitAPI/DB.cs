@@ -36,6 +36,15 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public ParameterSet Parameters { get; } = new ParameterSet();
 
+        /// <summary>Stand-in: the elements this one is built on (a dimension's references, a tag's host).</summary>
+        public List<ElementId> DependsOn { get; } = new List<ElementId>();
+
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document.Elements.Where(e => e.DependsOn.Contains(Id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+
+        public Parameter get_Parameter(BuiltInParameter parameterId) =>
+            Parameters.OfType<Parameter>().FirstOrDefault(p => p.BuiltInParameter == parameterId);
+
         /// <summary>Stand-in: the external file an element refers to, as the test or host sets it.</summary>
         public ExternalFileReference ExternalFileReference { get; set; }
 
@@ -48,6 +57,7 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
+        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
         public bool IsReadOnly { get; set; }
         public bool HasValue => Value != null;
         public string Value { get; set; }
@@ -89,7 +99,28 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         OST_Rooms = -3000,
         OST_RvtLinks,
-        OST_ImportObjectStyles
+        OST_ImportObjectStyles,
+        OST_Grids,
+        OST_Walls
+    }
+
+    /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
+    public enum BuiltInParameter
+    {
+        INVALID = -1,
+        ALL_MODEL_INSTANCE_COMMENTS = -5000
+    }
+
+    public abstract class ElementFilter
+    {
+        public abstract bool PassesFilter(Element element);
+    }
+
+    public class ElementClassFilter : ElementFilter
+    {
+        private readonly Type _type;
+        public ElementClassFilter(Type type) { _type = type; }
+        public override bool PassesFilter(Element element) => _type.IsInstanceOfType(element);
     }
 
     public sealed class Document
@@ -109,6 +140,7 @@ namespace Autodesk.Revit.DB
         public bool IsWorkshared { get; private set; }
         public bool IsFamilyDocument => PathName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase);
         public bool IsValidObject { get; private set; } = true;
+        public bool IsReadOnly { get; set; }
         public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
 
         /// <summary>Stand-in: puts an element into the document and gives it an id.</summary>
@@ -224,7 +256,7 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
     public class View : Element
@@ -258,6 +290,9 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+
+        public string SheetNumber { get; set; } = "";
+        public bool IsPlaceholder { get; set; }
 
         /// <summary>Stand-in: the views placed on the sheet, as the host sets them.</summary>
         public ISet<ElementId> PlacedViews { get; } = new HashSet<ElementId>();

@@ -29,6 +29,22 @@ namespace Autodesk.Revit.UI
     public class ElementSet : List<Element> { }
     public class CategorySet : List<Category> { }
 
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
+    }
+
+    public enum ContextualHelpType { Url, ChmFile, ContextId }
+
+    public class ContextualHelp
+    {
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
+        public ContextualHelpType HelpType { get; }
+        public string HelpPath { get; }
+    }
+
     public class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
@@ -40,6 +56,34 @@ namespace Autodesk.Revit.UI
         public UIApplication(Application application) { Application = application; }
 
         public Application Application { get; }
+
+        /// <summary>Stand-in: the document the host has open, if any.</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+
+        /// <summary>Stand-in: the commands posted, in order; the host runs them.</summary>
+        public List<RevitCommandId> PostedCommands { get; } = new List<RevitCommandId>();
+
+        public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId commandId)
+        {
+            if (Application.Bindings.ContainsKey(commandId))
+                throw new Exceptions.ArgumentException("Команда уже привязана: " + commandId.Name);
+            return Application.Bindings[commandId] = new AddInCommandBinding(commandId);
+        }
+
+        public void RemoveAddInCommandBinding(RevitCommandId commandId)
+        {
+            Application.Bindings.Remove(commandId);
+            RevitCommandId.SetBound(commandId, false);
+        }
+
+        /// <summary>Stand-in: the binding of a command, for the host that runs it.</summary>
+        public AddInCommandBinding GetAddInCommandBinding(RevitCommandId commandId) =>
+            Application.Bindings.TryGetValue(commandId, out var binding) ? binding : null;
+
+        public bool CanPostCommand(RevitCommandId commandId) => commandId != null;
+        public void PostCommand(RevitCommandId commandId) => PostedCommands.Add(commandId);
 
         public event EventHandler<IdlingEventArgs> Idling
         {
@@ -149,6 +193,8 @@ namespace Autodesk.Revit.UI
         public string AvailabilityClassName { get; set; }
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
+        public ContextualHelp ContextualHelp { get; private set; }
+        public void SetContextualHelp(ContextualHelp help) => ContextualHelp = help;
     }
 
     public class RibbonItem
@@ -180,7 +226,7 @@ namespace Autodesk.Revit.UI
         public ImageSource LargeImage { get; set; }
     }
 
-    public enum TaskDialogResult { None, Ok, Cancel, Yes, No, Close }
+    public enum TaskDialogResult { None, Ok, Cancel, Yes, No, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
 
     public class TaskDialog
     {
@@ -194,6 +240,16 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
+    using Autodesk.Revit.DB;
+
+    public class BeforeExecutedEventArgs : EventArgs
+    {
+        public BeforeExecutedEventArgs(Document activeDocument, RevitCommandId commandId) { ActiveDocument = activeDocument; CommandId = commandId; }
+        public Document ActiveDocument { get; }
+        public RevitCommandId CommandId { get; }
+        public bool Cancel { get; set; }
+    }
+
     public class IdlingEventArgs : EventArgs { }
 
     public class DialogBoxShowingEventArgs : EventArgs
@@ -208,5 +264,50 @@ namespace Autodesk.Revit.UI.Events
     {
         public TaskDialogShowingEventArgs(string dialogId, string message) : base(dialogId) { Message = message; }
         public string Message { get; }
+    }
+}
+
+namespace Autodesk.Revit.UI
+{
+    using Autodesk.Revit.UI.Events;
+
+    /// <summary>Stand-in: the commands the suite names.</summary>
+    public enum PostableCommand { Delete, Undo }
+
+    public class RevitCommandId
+    {
+        private static readonly HashSet<string> Bound = new HashSet<string>();
+
+        private RevitCommandId(string name) { Name = name; }
+        public string Name { get; }
+        public bool CanHaveBinding => true;
+        public bool HasBinding { get { lock (Bound) return Bound.Contains(Name); } }
+        public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(name);
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId("ID_" + command.ToString().ToUpperInvariant());
+        internal static void SetBound(RevitCommandId id, bool bound) { lock (Bound) { if (bound) Bound.Add(id.Name); else Bound.Remove(id.Name); } }
+        public override bool Equals(object obj) => obj is RevitCommandId other && other.Name == Name;
+        public override int GetHashCode() => Name.GetHashCode();
+    }
+
+    public class AddInCommandBinding
+    {
+        internal AddInCommandBinding(RevitCommandId commandId) { RevitCommandId = commandId; RevitCommandId.SetBound(commandId, true); }
+        public RevitCommandId RevitCommandId { get; }
+        public event EventHandler<BeforeExecutedEventArgs> BeforeExecuted;
+
+        /// <summary>Stand-in: raised by the host before it runs the bound command.</summary>
+        public void RaiseBeforeExecuted(BeforeExecutedEventArgs args) => BeforeExecuted?.Invoke(this, args);
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    using Autodesk.Revit.DB;
+
+    public class Selection
+    {
+        private List<ElementId> _ids = new List<ElementId>();
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) => _ids = ids.ToList();
     }
 }

@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 
-namespace ZALLAVEL.LevelSpotElevations.Models;
+namespace RalteVio.Model.LevelSpot;
 
 /// <summary>
 /// Смещения (мм) для четырёх вариантов: сторона (влево/вправо) и направление полки (вверх/вниз).

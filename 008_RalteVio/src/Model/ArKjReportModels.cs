@@ -4,34 +4,8 @@ using Autodesk.Revit.DB;
 
 namespace RalteVio.Model
 {
-    /// <summary>Что сравниваем на видах отчёта.</summary>
-    public enum ArKjCheckKind
-    {
-        /// <summary>
-        /// Through `CategoriesFor`, `All` covers five categories, `Walls` adds columns, and
-        /// `Floors` adds foundations.
-        /// </summary>
-        All = 0,
-        Walls,
-        Floors
-    }
 
-    /// <summary>Статус строки отчёта.</summary>
-    public enum ArKjIssueStatus
-    {
-        New = 0,
-        Fixed,
-        NoFix,
-        Updated
-    }
 
-    /// <summary>Роль модели (АР / КЖ).</summary>
-    public enum ArKjDisciplineRole
-    {
-        NotSet = 0,
-        AR,
-        KJ
-    }
 
     /// <summary>Модель (основная или связанная) для сравнения.</summary>
     public sealed class ArKjModelRef

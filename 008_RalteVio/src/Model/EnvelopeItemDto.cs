@@ -1,0 +1,7 @@
+namespace RalteVio.Model
+{
+    /// <summary>One envelope element of a room's heat-loss result.</summary>
+    public class EnvelopeItemDto
+    {
+    }
+}
