@@ -37,12 +37,12 @@ public sealed class LoaderTests : IDisposable
         PluginContext.Directory = _dir;
         var dll = Path.Combine(_dir, "RALTEVIO.dll");
         File.Copy(typeof(PluginContext).Assembly.Location, dll);
+        var first = PluginContext.GetPluginAssembly();
         var reloads = 0;
         Action counter = () => reloads++;
         PluginContext.AssemblyReloaded += counter;
         try
         {
-            var first = PluginContext.GetPluginAssembly();
             Assert.Same(first, PluginContext.GetPluginAssembly());
             Assert.Equal(0, reloads);
 
