@@ -312,7 +312,12 @@ namespace Autodesk.Revit.DB
 
     public class ImportInstance : Element { }
     public class CADLinkType : ElementType { }
-    public class RevitLinkInstance : Element { }
+    public class RevitLinkInstance : Element
+    {
+        /// <summary>Stand-in: the linked model when it is loaded, as the host sets it.</summary>
+        public Document LinkDocument { get; set; }
+        public Document GetLinkDocument() => LinkDocument;
+    }
 
     public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, LocallyUnloaded }
 
