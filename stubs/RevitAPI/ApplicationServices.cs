@@ -30,7 +30,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal EventHandler<DialogBoxShowingEventArgs> DialogBoxShowingHandlers;
         internal readonly Dictionary<RevitCommandId, AddInCommandBinding> Bindings = new Dictionary<RevitCommandId, AddInCommandBinding>();
 
-        internal void RaiseFailuresProcessing(FailuresProcessingEventArgs args) => FailuresProcessing?.Invoke(this, args);
 
         /// <summary>Stand-in: an empty project; the template is not read.</summary>
         public Document NewProjectDocument(string templateFileName) => new Document(this, "");

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory category) : this((long)category) { }
 
         public long Value { get; }
-        public int IntegerValue => (int)Value;
 
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
@@ -273,8 +272,6 @@ namespace Autodesk.Revit.DB
         {
             if (hide) _hidden.Add(categoryId); else _hidden.Remove(categoryId);
         }
-
-        public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
     }
 
     public class View3D : View
