@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LicenseServer.StandIn;
 using RalteVio.Services;
 
@@ -11,7 +9,7 @@ namespace RalteVio.Tests;
 public sealed class ActivationServiceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-activation-").FullName;
-    private readonly string _url = "http://127.0.0.1:" + FreePort();
+    private readonly string _url = "http://127.0.0.1:" + TestServers.FreePort();
     private readonly LicenseServerStandIn _server;
 
     public ActivationServiceTests()
@@ -26,14 +24,6 @@ public sealed class ActivationServiceTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private static void WriteAccount(string json)
     {
@@ -113,7 +103,7 @@ public sealed class ActivationServiceTests : IDisposable
     [Fact]
     public void Unreachable_or_unset_server_says_so_and_keeps_the_tools_locked()
     {
-        WriteAccount($$"""{"serverUrl": "http://127.0.0.1:{{FreePort()}}"}""");
+        WriteAccount($$"""{"serverUrl": "http://127.0.0.1:{{TestServers.FreePort()}}"}""");
         var service = new ActivationService();
 
         var result = service.SignIn("user@example.org", "secret", startTrial: false);

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using RalteVio.Services;
 
 namespace RalteVio.Tests;
@@ -39,35 +37,11 @@ public sealed class UpdateServiceTests : IDisposable
     private void PointUpdaterAt(string baseUrl, string channel) =>
         Write("roaming/ZALLAVEL/Updater/settings.json", $$"""{"checkIntervalHours": 4, "channel": "{{channel}}", "manifestBaseUrl": "{{baseUrl}}/", "lastCheckUtc": "2025-01-31T10:00:00+00:00"}""");
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private string StartServer()
     {
-        var port = FreePort();
-        Directory.CreateDirectory(Path.Combine(_dir, "server"));
-        _server = Process.Start(new ProcessStartInfo("python3", $"-m http.server --bind 127.0.0.1 --directory server {port}")
-        {
-            WorkingDirectory = _dir,
-            RedirectStandardError = true
-        })!;
-        _server.BeginErrorReadLine();
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return $"http://127.0.0.1:{port}";
-            }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new TimeoutException("python3 -m http.server did not start");
+        _server = TestServers.StartStatic(Path.Combine(_dir, "server"), out var url);
+        return url;
     }
 
     [Fact]
@@ -110,7 +84,7 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task UnreachableServerOrMissingManifestThrowsForTheUnavailablePath()
     {
-        PointUpdaterAt($"http://127.0.0.1:{FreePort()}", "stable");
+        PointUpdaterAt($"http://127.0.0.1:{TestServers.FreePort()}", "stable");
         await Assert.ThrowsAsync<HttpRequestException>(() => new UpdateService().CheckAsync());
 
         PointUpdaterAt(StartServer(), "stable");

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using RevitServer.StandIn;
 using WorksetReleaser.Launcher.Services;
 
@@ -10,7 +8,7 @@ namespace WorksetReleaser.Launcher.Tests;
 public sealed class RevitServerClientTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("revit-server-").FullName;
-    private readonly string _host = "127.0.0.1:" + FreePort();
+    private readonly string _host = "127.0.0.1:" + TestServers.FreePort();
     private readonly RevitServerStandIn _server;
 
     public RevitServerClientTests() => _server = new RevitServerStandIn("http://" + _host, _dir);
@@ -21,14 +19,6 @@ public sealed class RevitServerClientTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     private void Write(string relative, string content = "")
     {
@@ -86,6 +76,6 @@ public sealed class RevitServerClientTests : IDisposable
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => new RevitServerClient(_host).GetContentsAsync("Нет"));
         Assert.Contains("404", missing.Message);
 
-        await Assert.ThrowsAsync<HttpRequestException>(() => new RevitServerClient("127.0.0.1:" + FreePort()).GetContentsAsync(""));
+        await Assert.ThrowsAsync<HttpRequestException>(() => new RevitServerClient("127.0.0.1:" + TestServers.FreePort()).GetContentsAsync(""));
     }
 }

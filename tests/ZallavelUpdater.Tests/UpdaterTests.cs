@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Zallavel.Install;
 using Zallavel.Updater.Configuration;
@@ -56,35 +54,11 @@ public sealed class UpdaterTests : IDisposable
 
     private static string Addin(string assembly) => "<RevitAddIns><AddIn><Assembly>" + assembly + "</Assembly></AddIn></RevitAddIns>";
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private string StartServer()
     {
-        var port = FreePort();
-        Directory.CreateDirectory(Path.Combine(_dir, "server"));
-        _server = Process.Start(new ProcessStartInfo("python3", $"-m http.server --bind 127.0.0.1 --directory server {port}")
-        {
-            WorkingDirectory = _dir,
-            RedirectStandardError = true
-        })!;
-        _server.BeginErrorReadLine();
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return $"http://127.0.0.1:{port}";
-            }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new TimeoutException("python3 -m http.server did not start");
+        _server = TestServers.StartStatic(Path.Combine(_dir, "server"), out var url);
+        return url;
     }
 
     /// <summary>The services as AppServices joins them, the settings pointing at the server.</summary>
@@ -174,7 +148,7 @@ public sealed class UpdaterTests : IDisposable
     public async Task Check_without_a_server_is_no_network_and_a_scheduled_one_falls_back_to_latest_json()
     {
         InstallOld();
-        var (orch, settings) = Orchestrator($"http://127.0.0.1:{FreePort()}");
+        var (orch, settings) = Orchestrator($"http://127.0.0.1:{TestServers.FreePort()}");
         await Assert.ThrowsAsync<HttpRequestException>(() => orch.CheckForUpdatesAsync(false, None));
         Assert.Equal("Не удалось проверить обновления", orch.StatusText);
         Assert.Null(orch.LastManifest);
