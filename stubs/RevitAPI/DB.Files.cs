@@ -141,6 +141,20 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.ToList();
         public void DeleteWarning(FailureMessageAccessor message) => _messages.Remove(message);
     }
+
+    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
+    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ZoomFitType { FitToPage, Zoom }
+
+    public class ImageExportOptions
+    {
+        public ExportRange ExportRange { get; set; }
+        public string FilePath { get; set; } = "";
+        public ImageFileType HLRandWFViewsFileType { get; set; }
+        public ImageFileType ShadowViewsFileType { get; set; }
+        public ZoomFitType ZoomType { get; set; }
+        public int PixelSize { get; set; } = 512;
+    }
 }
 
 namespace Autodesk.Revit.DB.Events

@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB
 
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId { get; internal set; } = "";
         public virtual string Name { get => _name; set => _name = value ?? ""; }
         public Category Category { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
@@ -147,6 +148,7 @@ namespace Autodesk.Revit.DB
         {
             element.Document = this;
             element.Id = new ElementId(_nextId++);
+            element.UniqueId = Guid.NewGuid().ToString("D") + "-" + element.Id.Value.ToString("x8");
             _elements[element.Id] = element;
             return element;
         }
@@ -154,6 +156,56 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Elements => _elements.Values;
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var element) ? element : null;
+
+        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+        /// <summary>Stand-in: the view the host shows; Revit's is read-only.</summary>
+        public View ActiveView { get; set; }
+
+        /// <summary>
+        /// Stand-in: no renderer. The current view is written as a blank white PNG of PixelSize
+        /// square at FilePath + ".png"; nothing else is exported.
+        /// </summary>
+        public void ExportImage(ImageExportOptions options)
+        {
+            if (options.ExportRange != ExportRange.VisibleRegionOfCurrentView || ActiveView == null)
+                throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид.");
+            File.WriteAllBytes(options.FilePath + ".png", BlankPng(options.PixelSize));
+        }
+
+        private static byte[] BlankPng(int size)
+        {
+            var rows = new MemoryStream();
+            using (var zlib = new System.IO.Compression.ZLibStream(rows, System.IO.Compression.CompressionLevel.Optimal, true))
+                for (var y = 0; y < size; y++)
+                {
+                    zlib.WriteByte(0);
+                    zlib.Write(Enumerable.Repeat((byte)255, size * 3).ToArray());
+                }
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, size);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), size);
+            header[8] = 8; header[9] = 2;
+            foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", rows.ToArray()), ("IEND", Array.Empty<byte>()) })
+            {
+                var chunk = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+                var word = new byte[4];
+                System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(word, data.Length);
+                png.Write(word);
+                png.Write(chunk);
+                var crc = 0xFFFFFFFFu;
+                foreach (var b in chunk)
+                {
+                    crc ^= b;
+                    for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
+                }
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(word, ~crc);
+                png.Write(word);
+            }
+            return png.ToArray();
+        }
 
         public ICollection<ElementId> Delete(ElementId id)
         {
@@ -264,6 +316,7 @@ namespace Autodesk.Revit.DB
 
         public bool IsTemplate { get; set; }
         public ViewType ViewType { get; set; }
+        public Level GenLevel { get; set; }
         public bool CanBePrinted { get; set; } = true;
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }

@@ -34,6 +34,13 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
+
+        public void RequestViewChange(View view) => Document.ActiveView = view;
+
+        /// <summary>Stand-in: the elements last zoomed to, for the host to read.</summary>
+        public ICollection<ElementId> ShownElements { get; private set; } = new List<ElementId>();
+
+        public void ShowElements(ICollection<ElementId> elementIds) => ShownElements = elementIds.ToList();
     }
 
     public enum ContextualHelpType { Url, ChmFile, ContextId }

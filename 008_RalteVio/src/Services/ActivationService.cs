@@ -72,7 +72,7 @@ namespace RalteVio.Services
                 var reply = raw.IsSuccess ? Read<AccountApiResponse>(raw.Body) : null;
                 if (!string.IsNullOrEmpty(reply?.Error)) throw new RefusedException(reply.Error);
                 if (string.IsNullOrEmpty(reply?.Token)) throw new RefusedException(Refusal(raw));
-                return Confirm(SaveToken(reply.Token));
+                return Confirm(SaveToken(reply.Token, reply.User?.DisplayName ?? reply.User?.Email ?? reply.Email ?? email.Trim()));
             });
         }
 
@@ -90,7 +90,7 @@ namespace RalteVio.Services
                 while (true)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(interval), cancellation);
-                    var (kind, text) = await Task.Run(() => Poll(device.DeviceCode!));
+                    var (kind, text, user) = await Task.Run(() => Poll(device.DeviceCode!));
                     switch (kind)
                     {
                         case DeviceLoginPollKind.Pending:
@@ -99,7 +99,7 @@ namespace RalteVio.Services
                             interval += 5;
                             continue;
                         case DeviceLoginPollKind.Approved:
-                            return await Task.Run(() => Run(() => Confirm(SaveToken(text))));
+                            return await Task.Run(() => Run(() => Confirm(SaveToken(text, user))));
                         default:
                             throw new RefusedException(text);
                     }
@@ -130,13 +130,15 @@ namespace RalteVio.Services
         }
 
         /// <summary>One poll; the text is the token when approved, otherwise the server's message.</summary>
-        private (DeviceLoginPollKind Kind, string Text) Poll(string deviceCode)
+        private (DeviceLoginPollKind Kind, string Text, string? User) Poll(string deviceCode)
         {
             var raw = Send("api/device/poll", new DevicePollRequest { DeviceCode = deviceCode }, null);
             if (raw.IsSuccess)
             {
-                var token = Read<AccountApiResponse>(raw.Body)?.Token;
-                return string.IsNullOrEmpty(token) ? (DeviceLoginPollKind.Failed, Refusal(raw)) : (DeviceLoginPollKind.Approved, token);
+                var reply = Read<AccountApiResponse>(raw.Body);
+                return string.IsNullOrEmpty(reply?.Token)
+                    ? (DeviceLoginPollKind.Failed, Refusal(raw), null)
+                    : (DeviceLoginPollKind.Approved, reply.Token, reply.User?.DisplayName ?? reply.User?.Email ?? reply.Email);
             }
 
             var kind = Read<ApiErrorResponse>(raw.Body)?.Error switch
@@ -147,7 +149,7 @@ namespace RalteVio.Services
                 "expired_token" => DeviceLoginPollKind.Expired,
                 _ => DeviceLoginPollKind.Failed
             };
-            return (kind, Refusal(raw));
+            return (kind, Refusal(raw), null);
         }
 
         /// <summary>The server's word on a token: only an active licence with a future end counts.</summary>
@@ -214,21 +216,22 @@ namespace RalteVio.Services
             return "Сервер учётных записей отказал: " + raw.StatusCode + " " + raw.Reason;
         }
 
-        private static string SaveToken(string token)
+        private static string SaveToken(string token, string? user)
         {
             var settings = LoadSettings();
             settings.Token = token;
+            settings.User = user;
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
             File.WriteAllText(SettingsPath, Write(settings));
             return token;
         }
 
-        private static AccountSettings LoadSettings()
+        internal static AccountSettings LoadSettings()
         {
             return File.Exists(SettingsPath) ? Read<AccountSettings>(File.ReadAllText(SettingsPath)) ?? new AccountSettings() : new AccountSettings();
         }
 
-        private static T? Read<T>(string? json) where T : class
+        internal static T? Read<T>(string? json) where T : class
         {
             try
             {
@@ -241,7 +244,7 @@ namespace RalteVio.Services
             }
         }
 
-        private static string Write(object value)
+        internal static string Write(object value)
         {
             using var stream = new MemoryStream();
             new DataContractJsonSerializer(value.GetType()).WriteObject(stream, value);
@@ -265,14 +268,19 @@ namespace RalteVio.Services
             public string? Tariff { get; }
         }
 
+        /// <summary>account.json: the server, and the session token and user name of the last sign-in.</summary>
         [DataContract]
-        private sealed class AccountSettings
+        internal sealed class AccountSettings
         {
             [DataMember(Name = "serverUrl", EmitDefaultValue = false)]
             public string? ServerUrl { get; set; }
 
             [DataMember(Name = "token", EmitDefaultValue = false)]
             public string? Token { get; set; }
+
+            /// <summary>The name the server gave the signed-in user (comments and tasks carry it).</summary>
+            [DataMember(Name = "user", EmitDefaultValue = false)]
+            public string? User { get; set; }
         }
 
         [DataContract]

@@ -6,5 +6,7 @@ namespace RalteVio.Services
     internal static class RevitElementId
     {
         public static long Long(ElementId id) => id.Value;
+
+        public static ElementId FromLong(long value) => new ElementId(value);
     }
 }
