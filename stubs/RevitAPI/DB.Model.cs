@@ -4,20 +4,6 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
-    public class Transform
-    {
-        public static Transform Identity => new Transform();
-    }
-
-    public abstract class GeometryObject { }
-    public abstract class Curve : GeometryObject { }
-
-    public class BoundingBoxXYZ
-    {
-        public XYZ Min { get; set; } = XYZ.Zero;
-        public XYZ Max { get; set; } = XYZ.Zero;
-    }
-
     public class Level : Element
     {
         public double Elevation { get; set; }
@@ -37,13 +23,13 @@ namespace Autodesk.Revit.DB
         public Category GraphicsStyleCategory { get; set; }
     }
 
-    public class CurveElement : Element
+    public partial class CurveElement : Element
     {
         public Element LineStyle { get; set; }
     }
 
-    public class Dimension : Element { }
-    public class SpotDimension : Dimension { }
+    public partial class Dimension : Element { }
+    public partial class SpotDimension : Dimension { }
 
     public class ForgeTypeId
     {

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
     }
 
-    public class Element
+    public partial class Element
     {
         private string _name = "";
 
@@ -123,7 +123,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => _type.IsInstanceOfType(element);
     }
 
-    public sealed class Document
+    public sealed partial class Document
     {
         private readonly Dictionary<ElementId, Element> _elements = new Dictionary<ElementId, Element>();
         private long _nextId = 100000;
@@ -284,15 +284,6 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class XYZ
-    {
-        public static readonly XYZ Zero = new XYZ(0, 0, 0);
-        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
-    }
-
     public class ProjectLocation
     {
         public string Name { get; set; } = "Internal";
@@ -310,7 +301,7 @@ namespace Autodesk.Revit.DB
     public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
-    public class View : Element
+    public partial class View : Element
     {
         private readonly HashSet<ElementId> _hidden = new HashSet<ElementId>();
 
@@ -362,7 +353,7 @@ namespace Autodesk.Revit.DB
 
     public class ImportInstance : Element { }
     public class CADLinkType : ElementType { }
-    public class RevitLinkInstance : Element
+    public partial class RevitLinkInstance : Element
     {
         /// <summary>Stand-in: the linked model when it is loaded, as the host sets it.</summary>
         public Document LinkDocument { get; set; }

@@ -31,9 +31,9 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
-        public UIDocument(Document document) { Document = document; }
+        public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(document); }
         public Document Document { get; }
-        public Selection.Selection Selection { get; } = new Selection.Selection();
+        public Selection.Selection Selection { get; }
 
         public void RequestViewChange(View view) => Document.ActiveView = view;
 
@@ -311,9 +311,45 @@ namespace Autodesk.Revit.UI.Selection
 {
     using Autodesk.Revit.DB;
 
-    public class Selection
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+
+    public interface ISelectionFilter
     {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>
+    /// Stand-in: the user's picks are answered in order from Picks, which the host or a test fills
+    /// (an XYZ for a point, a Reference or a list of them for objects); with none left the pick is
+    /// cancelled, as by Esc. Picked elements pass the filter as in Revit.
+    /// </summary>
+    public partial class Selection
+    {
+        private readonly Document _document;
         private List<ElementId> _ids = new List<ElementId>();
+
+        internal Selection(Document document) { _document = document; }
+
+        public Queue<object> Picks { get; } = new Queue<object>();
+
+        public XYZ PickPoint(string statusPrompt) => Next<XYZ>();
+
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
+
+        public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt) =>
+            PickObjects(objectType, filter, statusPrompt).First();
+
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
+        {
+            var next = Next<object>();
+            var picked = (next as IEnumerable<Reference> ?? new[] { (Reference)next })
+                .Where(r => filter == null || filter.AllowElement(_document.GetElement(r))).ToList();
+            return picked.Count > 0 ? picked : throw new Exceptions.OperationCanceledException("Ничего не выбрано.");
+        }
+
+        private T Next<T>() where T : class =>
+            Picks.Count > 0 ? (T)Picks.Dequeue() : throw new Exceptions.OperationCanceledException("Выбор отменён.");
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids) => _ids = ids.ToList();
     }
