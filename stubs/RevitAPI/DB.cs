@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
 
     public class Family : Element { }
 
-    public class Parameter
+    public partial class Parameter
     {
         public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
         public bool IsReadOnly { get; set; }
@@ -72,7 +72,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public class Category
+    public partial class Category
     {
         private static readonly Dictionary<BuiltInCategory, Category> Known = new Dictionary<BuiltInCategory, Category>();
 
@@ -101,14 +101,24 @@ namespace Autodesk.Revit.DB
         OST_RvtLinks,
         OST_ImportObjectStyles,
         OST_Grids,
-        OST_Walls
+        OST_Walls,
+        OST_SpotElevations,
+        OST_Lines,
+        OST_TextNotes,
+        OST_GenericAnnotation,
+        OST_Dimensions,
+        OST_SpotElevSymbols
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
     public enum BuiltInParameter
     {
         INVALID = -1,
-        ALL_MODEL_INSTANCE_COMMENTS = -5000
+        ALL_MODEL_INSTANCE_COMMENTS = -5000,
+        SPOT_ELEV_IS_RELATIVE,
+        SPOT_ELEV_BASE_TYPE,
+        SPOT_ELEVATION_LEADER_SHOULDER,
+        SPOT_ELEV_SYMBOL
     }
 
     public abstract class ElementFilter
@@ -254,7 +264,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FilteredElementCollector : IEnumerable<Element>
+    public partial class FilteredElementCollector : IEnumerable<Element>
     {
         private IEnumerable<Element> _items;
 
@@ -298,7 +308,7 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
     public partial class View : Element
@@ -318,7 +328,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         public View3D() { ViewType = ViewType.ThreeD; }
 

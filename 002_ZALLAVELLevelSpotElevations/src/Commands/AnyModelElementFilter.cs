@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;
 
-namespace ZALLAVEL.LevelSpotElevations.Commands;
+namespace RalteVio.Commands;
 
 /// <summary>
 /// Фильтр выбора элементов модели: исключает виды, аннотации и служебные элементы размещённых отметок.

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 
-namespace ZALLAVEL.LevelSpotElevations.Models
+namespace RalteVio.Model.LevelSpot
 {
     public sealed class LevelItem : INotifyPropertyChanged
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 
-namespace ZALLAVEL.LevelSpotElevations.Models;
+namespace RalteVio.Model.LevelSpot;
 
 internal static class SpotTypeResolver
 {
@@ -89,10 +89,10 @@ internal static class SpotTypeResolver
         return Contains(name, "верх") && !Contains(name, "вниз") && !Contains(name, "низ");
     }
 
-    public static bool MatchesSide(string? name, bool lookRight)
+    public static bool MatchesSide(string? name, bool isRight)
     {
         if (string.IsNullOrEmpty(name)) return false;
-        return lookRight ? Contains(name, "вправо") : Contains(name, "влево");
+        return isRight ? Contains(name, "вправо") : Contains(name, "влево");
     }
 
     public static bool HasSide(string? name)

@@ -35,6 +35,11 @@ namespace RalteVio.Model.LevelSpot
         public List<string> SelectedLevelNames { get; } = new List<string>();
         public string SpotTypeName { get; set; }
         public string TextTypeName { get; set; }
+        /// <summary>
+        /// Read from the file, but Save ignores this value and always writes the current schema
+        /// number.
+        /// </summary>
+        public int OffsetsSchema { get; set; }
         public VariantOffsets NumberOffsets { get; set; } = VariantOffsets.CreateNumberDefaults();
         public VariantOffsets NameOffsets { get; set; } = VariantOffsets.CreateNameDefaults();
     }
@@ -42,6 +47,8 @@ namespace RalteVio.Model.LevelSpot
     /// <summary>Хранение в AppData\Roaming\ZALLAVEL\LevelSpotElevations\dialog.settings.</summary>
     public static class DialogSettingsStore
     {
+        internal const int CurrentOffsetsSchema = 2;
+
         public static string FilePath
         {
             get
@@ -78,6 +85,15 @@ namespace RalteVio.Model.LevelSpot
                     Apply(loaded, key, val);
                 }
 
+                // Files written before the current offsets schema, or with no OffsetsSchema line
+                // at all (the value stays 0), have both offset sets replaced by defaults.
+                if (loaded.OffsetsSchema < CurrentOffsetsSchema)
+                {
+                    loaded.NumberOffsets = VariantOffsets.CreateNumberDefaults();
+                    loaded.NameOffsets = VariantOffsets.CreateNameDefaults();
+                    loaded.OffsetsSchema = CurrentOffsetsSchema;
+                }
+
                 return loaded;
             }
             catch
@@ -108,6 +124,7 @@ namespace RalteVio.Model.LevelSpot
                 Write(sb, "SymbolToRight", settings.SymbolToRight);
                 Write(sb, "HookUp", settings.HookUp);
                 Write(sb, "PlaceLevelNames", settings.PlaceLevelNames);
+                Write(sb, "OffsetsSchema", CurrentOffsetsSchema.ToString(CultureInfo.InvariantCulture));
                 WriteOffsets(sb, "Num", settings.NumberOffsets);
                 WriteOffsets(sb, "Name", settings.NameOffsets);
                 foreach (var level in settings.SelectedLevelNames)
@@ -131,6 +148,10 @@ namespace RalteVio.Model.LevelSpot
                 case "SymbolToRight": settings.SymbolToRight = IsTrue(value); break;
                 case "HookUp": settings.HookUp = IsTrue(value); break;
                 case "PlaceLevelNames": settings.PlaceLevelNames = IsTrue(value); break;
+                case "OffsetsSchema":
+                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var schema))
+                        settings.OffsetsSchema = schema;
+                    break;
                 case "Level":
                     if (!string.IsNullOrEmpty(value))
                         settings.SelectedLevelNames.Add(value);
