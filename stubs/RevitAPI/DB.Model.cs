@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class HostObject : Element { }
-    public class Wall : HostObject { }
+    public partial class Wall : HostObject { }
     public class Group : Element { }
     public class AssemblyInstance : Element { }
     public class DirectShape : Element
