@@ -58,15 +58,6 @@ namespace Autodesk.Revit.DB
 
     public class IndependentTag : Element { }
 
-    public class SketchPlane : Element
-    {
-        private Plane _plane;
-
-        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
-
-        public Plane GetPlane() => _plane;
-    }
-
     public partial class CurveElement
     {
         public Curve GeometryCurve { get; internal set; }
@@ -199,13 +190,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FilteredElementCollector
     {
-        /// <summary>What the view shows: not hidden in it, and no view-specific element of another view.</summary>
-        public FilteredElementCollector(Document document, ElementId viewId)
-        {
-            var view = (View)document.GetElement(viewId);
-            _items = document.Elements.Where(e => !view.HiddenElements.Contains(e.Id) && (!e.ViewSpecific || e.OwnerViewId == viewId)).ToList();
-        }
-
         public FilteredElementCollector WhereElementIsElementType() { _items = _items.Where(e => e is ElementType); return this; }
     }
 
