@@ -74,7 +74,7 @@ namespace Autodesk.Revit.DB
         public ModelPath GetAbsolutePath() => AbsolutePath == null ? null : new FilePath(AbsolutePath);
     }
 
-    public static class ExternalFileUtils
+    public static partial class ExternalFileUtils
     {
         public static ICollection<ElementId> GetAllExternalFileReferences(Document document) =>
             document.Elements.Where(e => e.ExternalFileReference != null).Select(e => e.Id).ToList();

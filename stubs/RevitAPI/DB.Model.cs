@@ -101,7 +101,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Stand-in: the project browser's sheet folders, as the host sets them.</summary>
-    public class BrowserOrganization
+    public partial class BrowserOrganization
     {
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, BrowserOrganization> ForSheets = new();
 

@@ -269,7 +269,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Categories
+    public partial class Categories
     {
         public Category NewSubcategory(Category parentCategory, string name) => parentCategory.AddSubcategory(name);
     }

@@ -107,7 +107,10 @@ namespace Autodesk.Revit.DB
         OST_TextNotes,
         OST_GenericAnnotation,
         OST_Dimensions,
-        OST_SpotElevSymbols
+        OST_SpotElevSymbols,
+        OST_GridHeads,
+        OST_Levels,
+        OST_LevelHeads
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -308,7 +311,7 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal, AreaPlan }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
     public partial class View : Element

@@ -29,7 +29,7 @@ namespace Autodesk.Revit.UI
     public class ElementSet : List<Element> { }
     public class CategorySet : List<Category> { }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(document); }
         public Document Document { get; }
@@ -58,7 +58,7 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication(Application application) { Application = application; }
 
@@ -257,7 +257,7 @@ namespace Autodesk.Revit.UI.Events
         public bool Cancel { get; set; }
     }
 
-    public class IdlingEventArgs : EventArgs { }
+    public partial class IdlingEventArgs : EventArgs { }
 
     public class DialogBoxShowingEventArgs : EventArgs
     {
@@ -279,7 +279,7 @@ namespace Autodesk.Revit.UI
     using Autodesk.Revit.UI.Events;
 
     /// <summary>Stand-in: the commands the suite names.</summary>
-    public enum PostableCommand { Delete, Undo }
+    public enum PostableCommand { Delete, Undo, HideElements }
 
     public class RevitCommandId
     {
