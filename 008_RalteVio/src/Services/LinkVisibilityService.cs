@@ -438,8 +438,11 @@ internal static class LinkVisibilityService
                 return "Elevation";
             case ViewType.Section:
                 return "Section";
+            // The window's view kind chips are tagged FloorPlan and CeilingPlan.
+            case ViewType.CeilingPlan:
+                return "CeilingPlan";
             default:
-                return "Plan";
+                return "FloorPlan";
         }
     }
 
