@@ -69,13 +69,13 @@ namespace Autodesk.Revit.DB
         public ElementId GetViewId(int index) => Slots[index] ?? ElementId.InvalidElementId;
     }
 
-    public class Viewport : Element
+    public partial class Viewport : Element
     {
         public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public class ScheduleSheetInstance : Element
+    public partial class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
     }

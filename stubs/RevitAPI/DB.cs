@@ -107,7 +107,8 @@ namespace Autodesk.Revit.DB
         OST_TextNotes,
         OST_GenericAnnotation,
         OST_Dimensions,
-        OST_SpotElevSymbols
+        OST_SpotElevSymbols,
+        OST_TitleBlocks
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -308,7 +309,7 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal, AreaPlan, Detail, Walkthrough, Report, CostReport, LoadsReport, PanelSchedule, ColumnSchedule }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
     public partial class View : Element
