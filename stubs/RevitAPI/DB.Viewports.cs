@@ -18,8 +18,8 @@ namespace Autodesk.Revit.DB
     public class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
     }
 
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
