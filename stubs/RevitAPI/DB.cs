@@ -110,7 +110,8 @@ namespace Autodesk.Revit.DB
         OST_SpotElevSymbols,
         OST_GridHeads,
         OST_Levels,
-        OST_LevelHeads
+        OST_LevelHeads,
+        OST_TitleBlocks
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -311,7 +312,7 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal, AreaPlan }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView, Internal, AreaPlan, Detail, Walkthrough, Report, CostReport, LoadsReport, PanelSchedule, ColumnSchedule }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation, Sheet }
 
     public partial class View : Element
