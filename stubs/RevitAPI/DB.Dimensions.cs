@@ -17,16 +17,16 @@ namespace Autodesk.Revit.DB
 
     public enum ShellLayerType { Exterior, Interior }
 
-    public abstract class Face : GeometryObject { }
+    public abstract partial class Face : GeometryObject { }
 
-    public class PlanarFace : Face
+    public partial class PlanarFace : Face
     {
         internal PlanarFace(XYZ origin, XYZ normal) { Origin = origin; FaceNormal = normal.Normalize(); }
         public XYZ Origin { get; }
         public XYZ FaceNormal { get; }
     }
 
-    public static class HostObjectUtils
+    public static partial class HostObjectUtils
     {
         /// <summary>
         /// Stand-in: the side face of a straight wall, half its width off its location line; the exterior is on the

@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Origin and three basis vectors; Inverse assumes orthonormal bases, as Revit's rigid transforms are.</summary>
-    public class Transform
+    public partial class Transform
     {
         public static Transform Identity => new Transform();
 
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject { }
 
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         /// <summary>Set when the curve comes from an element's geometry with references computed.</summary>
         public Reference Reference { get; internal set; }

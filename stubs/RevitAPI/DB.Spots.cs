@@ -56,7 +56,7 @@ namespace Autodesk.Revit.DB
         internal override void MoveBy(XYZ translation) => Coord += translation;
     }
 
-    public class IndependentTag : Element { }
+    public partial class IndependentTag : Element { }
 
     public partial class CurveElement
     {

@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element { }
 
-    public class Family : Element { }
+    public partial class Family : Element { }
 
     public partial class Parameter
     {
@@ -107,7 +107,12 @@ namespace Autodesk.Revit.DB
         OST_TextNotes,
         OST_GenericAnnotation,
         OST_Dimensions,
-        OST_SpotElevSymbols
+        OST_SpotElevSymbols,
+        OST_GenericModel,
+        OST_Floors,
+        OST_StructuralFoundation,
+        OST_MultiCategoryTags,
+        OST_KeynoteTags
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -118,7 +123,8 @@ namespace Autodesk.Revit.DB
         SPOT_ELEV_IS_RELATIVE,
         SPOT_ELEV_BASE_TYPE,
         SPOT_ELEVATION_LEADER_SHOULDER,
-        SPOT_ELEV_SYMBOL
+        SPOT_ELEV_SYMBOL,
+        ALL_MODEL_MARK
     }
 
     public abstract class ElementFilter
@@ -280,7 +286,7 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         public Transaction(Document document, string name) { Document = document; Name = name; }
 
