@@ -12,7 +12,10 @@ namespace RalteVio.Model.Openings
     public enum OpeningDimensionMode
     {
         NearestEdge = 0,
-        BothEdges
+        BothEdges,
+        // OpeningMarkingService dimensions to the opening's face, as for a round one; the window offers only
+        // the two above.
+        MonolithicFace
     }
 
     public enum OpeningViewScope

@@ -177,7 +177,7 @@ internal sealed partial class OpeningInsertionService
     private Transform GetLinkTransform(RevitLinkInstance link, OpeningCoordinateMode mode)
     {
         var transform = link.GetTotalTransform() ?? Transform.Identity;
-        if (mode == OpeningCoordinateMode.Shared)
+        if (mode == OpeningCoordinateMode.SharedCoordinates)
             return transform;
 
         try
