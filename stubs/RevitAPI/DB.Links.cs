@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly ElementId _categoryId;
         public ElementCategoryFilter(ElementId categoryId) { _categoryId = categoryId; }
+        public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category)) { }
         public override bool PassesFilter(Element element) => element.Category != null && element.Category.Id == _categoryId;
     }
 

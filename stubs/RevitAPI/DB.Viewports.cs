@@ -1,25 +1,11 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB) parts of views placed on sheets: UV values, a view's outline on paper, viewports with their box centre, rotation and title, schedule sheet instances.
 namespace Autodesk.Revit.DB
 {
-    public class UV
-    {
-        public UV(double u, double v) { U = u; V = v; }
-        public double U { get; }
-        public double V { get; }
-    }
-
     public class BoundingBoxUV
     {
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; }
         public UV Max { get; }
-    }
-
-    public class Outline
-    {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; }
-        public XYZ MaximumPoint { get; }
     }
 
     public enum ViewportRotation { None, Clockwise, Counterclockwise }

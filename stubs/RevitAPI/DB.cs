@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element { }
 
-    public class Family : Element { }
+    public partial class Family : Element { }
 
     public partial class Parameter
     {
@@ -111,7 +111,12 @@ namespace Autodesk.Revit.DB
         OST_GridHeads,
         OST_Levels,
         OST_LevelHeads,
-        OST_TitleBlocks
+        OST_TitleBlocks,
+        OST_GenericModel,
+        OST_Floors,
+        OST_StructuralFoundation,
+        OST_MultiCategoryTags,
+        OST_KeynoteTags
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -122,7 +127,8 @@ namespace Autodesk.Revit.DB
         SPOT_ELEV_IS_RELATIVE,
         SPOT_ELEV_BASE_TYPE,
         SPOT_ELEVATION_LEADER_SHOULDER,
-        SPOT_ELEV_SYMBOL
+        SPOT_ELEV_SYMBOL,
+        ALL_MODEL_MARK
     }
 
     public abstract class ElementFilter
@@ -284,7 +290,7 @@ namespace Autodesk.Revit.DB
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         public Transaction(Document document, string name) { Document = document; Name = name; }
 
