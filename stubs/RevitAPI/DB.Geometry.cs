@@ -175,7 +175,7 @@ namespace Autodesk.Revit.DB
         public Curve Curve { get; set; }
     }
 
-    public class LocationPoint : Location
+    public partial class LocationPoint : Location
     {
         public LocationPoint(XYZ point) { Point = point; }
         public XYZ Point { get; set; }

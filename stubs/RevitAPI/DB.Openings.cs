@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
             Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         public Family Family { get; set; }
 
@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
     }
 
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; set; }
 
@@ -163,13 +163,13 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public class Solid : GeometryObject
+    public partial class Solid : GeometryObject
     {
         public Solid(IEnumerable<Face> faces) { Faces = new FaceArray(faces); }
         public FaceArray Faces { get; }
     }
 
-    public class GeometryInstance : GeometryObject
+    public partial class GeometryInstance : GeometryObject
     {
         private readonly List<GeometryObject> _objects;
 

@@ -116,7 +116,11 @@ namespace Autodesk.Revit.DB
         OST_Floors,
         OST_StructuralFoundation,
         OST_MultiCategoryTags,
-        OST_KeynoteTags
+        OST_KeynoteTags,
+        OST_Cameras,
+        OST_MEPSpaces,
+        OST_Areas,
+        OST_HVAC_Zones
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -128,7 +132,8 @@ namespace Autodesk.Revit.DB
         SPOT_ELEV_BASE_TYPE,
         SPOT_ELEVATION_LEADER_SHOULDER,
         SPOT_ELEV_SYMBOL,
-        ALL_MODEL_MARK
+        ALL_MODEL_MARK,
+        WALL_USER_HEIGHT_PARAM
     }
 
     public abstract class ElementFilter

@@ -20,7 +20,7 @@ public partial class SheetRenumberWindow : Window
     private readonly SheetRenumberService _service = new();
     private readonly SheetRenumberSettings _settings = new();
     private List<SheetRenumberRow> _rows = new();
-    private Point _dragStart;
+    private System.Windows.Point _dragStart;
     private SheetRenumberRow? _dragged;
     private bool _loading;
 
