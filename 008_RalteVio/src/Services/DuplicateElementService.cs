@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
+using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
 using RalteVio.Model;
@@ -287,10 +288,10 @@ public sealed class DuplicateElementService
     {
         if (element is Rebar rebar)
         {
-            List<string> tokens = BuildRebarGeometryTokens(rebar);
-            if (tokens.Count == 0)
+            List<string> rebarTokens = BuildRebarGeometryTokens(rebar);
+            if (rebarTokens.Count == 0)
                 return null;
-            return HashSortedTokens(tokens);
+            return HashSortedTokens(rebarTokens);
         }
 
         if (element is Wall wall)

@@ -1,0 +1,130 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using RalteVio.Commands;
+using RalteVio.Services;
+
+namespace RalteVio.Tests;
+
+// «Дубликаты» below its window: what DuplicateElementService finds on the active view, and the window's
+// three actions (select, isolate, delete), which act on the later copies only.
+public sealed class DuplicateElementsTests
+{
+    private readonly Document _document = new Application("2025").NewProjectDocument("");
+    private readonly ViewPlan _plan;
+    private readonly WallType _wallType;
+
+    public DuplicateElementsTests()
+    {
+        _plan = _document.Add(new ViewPlan { Name = "План 1 этажа" });
+        _wallType = _document.Add(new WallType { Name = "Стена 200", Width = 0.656 });
+    }
+
+    private Wall Wall(double x0, double y0, double x1, double y1)
+    {
+        var wall = _document.Add(new Wall
+        {
+            Category = Category.GetCategory(_document, BuiltInCategory.OST_Walls),
+            Location = new LocationCurve(Line.CreateBound(new XYZ(x0, y0, 0), new XYZ(x1, y1, 0)))
+        });
+        wall.ChangeTypeId(_wallType.Id);
+        var height = new Parameter { BuiltInParameter = BuiltInParameter.WALL_USER_HEIGHT_PARAM, StorageType = StorageType.Double };
+        height.Set(10.0);
+        wall.Parameters.Insert(height);
+        return wall;
+    }
+
+    /// <summary>An element standing at the origin, its geometry a box solid inside an instance, as a family's is.</summary>
+    private T At<T>(T element, BuiltInCategory category, double height = 1) where T : Element
+    {
+        element.Category = Category.GetCategory(_document, category);
+        element.Location = new LocationPoint(XYZ.Zero);
+        element.BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(1, 1, height) };
+        element.Geometry.Add(new GeometryInstance(new GeometryObject[] { new Solid(XYZ.Zero, new XYZ(1, 1, height)) }));
+        return _document.Add(element);
+    }
+
+    private List<Model.DuplicateElementRow> Find() => new DuplicateElementService().Find(_document, _plan);
+
+    [Fact]
+    public void Three_walls_of_which_two_stand_in_one_place_give_one_row_with_the_later_as_the_duplicate()
+    {
+        var first = Wall(0, 0, 10, 0);
+        Wall(0, 5, 10, 5);
+        var copy = Wall(0, 0, 10, 0);
+
+        var row = Assert.Single(Find());
+        Assert.Equal(first.Id, row.OriginalId);
+        Assert.Equal(copy.Id, row.DuplicateId);
+        Assert.Equal("OST_Walls", row.Category);
+        Assert.Equal("Стена 200", row.FamilyAndType);
+    }
+
+    [Fact]
+    public void A_copy_shifted_by_a_millimetre_is_not_a_duplicate()
+    {
+        Wall(0, 0, 10, 0);
+        Wall(0, 0.00328, 10, 0.00328);
+
+        Assert.Empty(Find());
+    }
+
+    [Fact]
+    public void Instances_of_one_type_in_one_place_are_duplicates_only_when_their_solids_match()
+    {
+        var family = _document.Add(new Family { Name = "Тумба" });
+        var symbol = _document.Add(new FamilySymbol { Name = "600", Family = family });
+        FamilyInstance Instance(double height)
+        {
+            var instance = At(new FamilyInstance { Symbol = symbol }, BuiltInCategory.OST_GenericModel, height);
+            instance.ChangeTypeId(symbol.Id);
+            return instance;
+        }
+
+        var first = Instance(1);
+        Instance(2);
+        var copy = Instance(1);
+
+        var row = Assert.Single(Find());
+        Assert.Equal((first.Id, copy.Id), (row.OriginalId, row.DuplicateId));
+        Assert.Equal("Тумба · 600", row.FamilyAndType);
+    }
+
+    [Fact]
+    public void Rooms_annotations_and_nested_instances_are_not_compared()
+    {
+        var host = At(new FamilyInstance(), BuiltInCategory.OST_GenericModel);
+        for (var i = 0; i < 2; i++)
+        {
+            At(new Room(), BuiltInCategory.OST_Rooms);
+            At(new Element(), BuiltInCategory.OST_GenericAnnotation);
+            At(new FamilyInstance { SuperComponent = host }, BuiltInCategory.OST_StructuralFoundation);
+        }
+
+        Assert.Empty(Find());
+    }
+
+    [Fact]
+    public void Select_isolate_and_delete_act_on_the_later_copies_only()
+    {
+        var first = Wall(0, 0, 10, 0);
+        var other = Wall(0, 5, 10, 5);
+        var copies = new[] { Wall(0, 0, 10, 0), Wall(0, 5, 10, 5), Wall(0, 0, 10, 0) }.Select(w => w.Id).ToList();
+        var rows = Find();
+        Assert.Equal(copies.Order(), rows.Select(r => r.DuplicateId).Order());
+
+        var uiDocument = new UIDocument(_document);
+        Assert.Equal(3, DuplicateElementsCommand.SelectLaterCopies(uiDocument, rows));
+        Assert.Equal(copies.Order(), uiDocument.Selection.GetElementIds().Order());
+
+        DuplicateElementsCommand.IsolateLaterCopies(_document, _plan, rows);
+        Assert.Equal(copies.Order(), _plan.TemporaryIsolatedElementIds.Order());
+
+        Assert.Equal(3, DuplicateElementsCommand.DeleteLaterCopies(_document, rows));
+        Assert.All(copies, id => Assert.Null(_document.GetElement(id)));
+        Assert.NotNull(_document.GetElement(first.Id));
+        Assert.NotNull(_document.GetElement(other.Id));
+        Assert.Empty(Find());
+    }
+}
