@@ -7,7 +7,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         public Application(string versionNumber) { VersionNumber = versionNumber; }
 

@@ -127,14 +127,14 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetFailingElements() => _failing;
     }
 
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         private readonly FailureSeverity _severity;
         public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
         public FailureSeverity GetSeverity() => _severity;
     }
 
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         private readonly List<FailureMessageAccessor> _messages;
         public FailuresAccessor(IEnumerable<FailureMessageAccessor> messages) { _messages = messages.ToList(); }

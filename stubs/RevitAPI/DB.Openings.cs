@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
             Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         public Family Family { get; set; }
 
@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
     }
 
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get; set; }
 
@@ -109,7 +109,7 @@ namespace Autodesk.Revit.DB
         public double V { get; }
     }
 
-    public class IntersectionResult
+    public partial class IntersectionResult
     {
         internal IntersectionResult(XYZ point, double distance, UV uvPoint) { XYZPoint = point; Distance = distance; UVPoint = uvPoint; }
         public XYZ XYZPoint { get; }
@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
             var start = GetEndPoint(0);
             var along = GetEndPoint(1) - start;
             var onCurve = start + along * Math.Clamp((point - start).DotProduct(along) / along.DotProduct(along), 0, 1);
-            return new IntersectionResult(onCurve, point.DistanceTo(onCurve), null);
+            return new IntersectionResult(onCurve, point.DistanceTo(onCurve), null) { Parameter = onCurve.DistanceTo(start) };
         }
     }
 

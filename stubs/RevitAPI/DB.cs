@@ -116,7 +116,11 @@ namespace Autodesk.Revit.DB
         OST_Floors,
         OST_StructuralFoundation,
         OST_MultiCategoryTags,
-        OST_KeynoteTags
+        OST_KeynoteTags,
+        OST_PipeCurves,
+        OST_DuctCurves,
+        OST_PipeFitting,
+        OST_DuctFitting
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -128,7 +132,19 @@ namespace Autodesk.Revit.DB
         SPOT_ELEV_BASE_TYPE,
         SPOT_ELEVATION_LEADER_SHOULDER,
         SPOT_ELEV_SYMBOL,
-        ALL_MODEL_MARK
+        ALL_MODEL_MARK,
+        RBS_PIPE_DIAMETER_PARAM,
+        RBS_CURVE_DIAMETER_PARAM,
+        RBS_CURVE_WIDTH_PARAM,
+        RBS_CURVE_HEIGHT_PARAM,
+        RBS_PIPE_SYSTEM_TYPE_PARAM,
+        RBS_DUCT_SYSTEM_TYPE_PARAM,
+        RBS_START_LEVEL_PARAM,
+        FAMILY_LEVEL_PARAM,
+        INSTANCE_REFERENCE_LEVEL_PARAM,
+        INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
+        PHASE_CREATED,
+        ELEM_PARTITION_PARAM
     }
 
     public abstract class ElementFilter
@@ -288,7 +304,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Error }
 
     public partial class Transaction : IDisposable
     {
