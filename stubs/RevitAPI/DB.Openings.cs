@@ -109,7 +109,7 @@ namespace Autodesk.Revit.DB
         public double V { get; }
     }
 
-    public class IntersectionResult
+    public partial class IntersectionResult
     {
         internal IntersectionResult(XYZ point, double distance, UV uvPoint) { XYZPoint = point; Distance = distance; UVPoint = uvPoint; }
         public XYZ XYZPoint { get; }
@@ -125,7 +125,7 @@ namespace Autodesk.Revit.DB
             var start = GetEndPoint(0);
             var along = GetEndPoint(1) - start;
             var onCurve = start + along * Math.Clamp((point - start).DotProduct(along) / along.DotProduct(along), 0, 1);
-            return new IntersectionResult(onCurve, point.DistanceTo(onCurve), null);
+            return new IntersectionResult(onCurve, point.DistanceTo(onCurve), null) { Parameter = onCurve.DistanceTo(start) };
         }
     }
 
