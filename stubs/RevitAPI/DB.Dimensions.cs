@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB
 {
-    public class Grid : Element
+    public partial class Grid : Element
     {
         /// <summary>Stand-in: the grid's line, as the host sets it.</summary>
         public Curve Curve { get; set; }

@@ -199,7 +199,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Outline
+    public partial class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
         public XYZ MinimumPoint { get; }

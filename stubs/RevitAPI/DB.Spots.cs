@@ -153,7 +153,7 @@ namespace Autodesk.Revit.DB
         public byte Blue { get; }
     }
 
-    public class OverrideGraphicSettings
+    public partial class OverrideGraphicSettings
     {
         public bool Halftone { get; private set; }
         public int ProjectionLineWeight { get; private set; } = -1;

@@ -6,7 +6,7 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
-    public sealed class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public sealed partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
@@ -124,7 +124,22 @@ namespace Autodesk.Revit.DB
         OST_PipeCurves,
         OST_DuctCurves,
         OST_PipeFitting,
-        OST_DuctFitting
+        OST_DuctFitting,
+        OST_Topography,
+        OST_Roofs,
+        OST_Ceilings,
+        OST_CurtainWallPanels,
+        OST_Doors,
+        OST_Windows,
+        OST_Furniture,
+        OST_Casework,
+        OST_Ramps,
+        OST_Stairs,
+        OST_StructuralFraming,
+        OST_StructuralColumns,
+        OST_ReferencePlane,
+        OST_CenterElevationMarks,
+        OST_RoomSeparationLines
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
