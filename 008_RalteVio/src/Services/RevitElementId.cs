@@ -7,6 +7,9 @@ namespace RalteVio.Services
     {
         public static long Long(ElementId id) => id.Value;
 
+        /// <summary>The value as an int, as built-in category and parameter ids (all negative ints) are compared.</summary>
+        public static int RawInt(ElementId id) => (int)id.Value;
+
         public static ElementId FromLong(long value) => new ElementId(value);
     }
 }
