@@ -73,11 +73,11 @@ namespace Autodesk.Revit.DB
 
         private XYZ Size => _min == null ? XYZ.Zero : _max - _min;
 
-        public double Volume => Size.X * Size.Y * Size.Z;
+        public double Volume => _parts?.Sum(p => p.Volume) ?? Size.X * Size.Y * Size.Z;
 
         public double SurfaceArea => 2 * (Size.X * Size.Y + Size.Y * Size.Z + Size.Z * Size.X);
 
-        public XYZ ComputeCentroid() => _min != null
+        public XYZ ComputeCentroid() => _parts != null ? PartsCentroid() : _min != null
             ? (_min + _max) * 0.5
             : throw new Exceptions.InvalidOperationException("У тела нет объёма.");
     }

@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
     public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
     public enum ZoomFitType { FitToPage, Zoom }
 
-    public class ImageExportOptions
+    public partial class ImageExportOptions
     {
         public ExportRange ExportRange { get; set; }
         public string FilePath { get; set; } = "";

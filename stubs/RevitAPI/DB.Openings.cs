@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The elements whose boxes meet the outline (touching counts).</summary>
-    public class BoundingBoxIntersectsFilter : ElementFilter
+    public partial class BoundingBoxIntersectsFilter : ElementFilter
     {
         private readonly Outline _outline;
         public BoundingBoxIntersectsFilter(Outline outline) { _outline = outline; }

@@ -124,7 +124,9 @@ namespace Autodesk.Revit.DB
         OST_PipeCurves,
         OST_DuctCurves,
         OST_PipeFitting,
-        OST_DuctFitting
+        OST_DuctFitting,
+        OST_Columns,
+        OST_StructuralColumns
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -205,12 +207,17 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Stand-in: no renderer. The current view is written as a blank white PNG of PixelSize
-        /// square at FilePath + ".png"; nothing else is exported.
+        /// square at FilePath + ".png", a set of views as one such PNG each (ExportViewSet); nothing else is exported.
         /// </summary>
         public void ExportImage(ImageExportOptions options)
         {
+            if (options.ExportRange == ExportRange.SetOfViews)
+            {
+                ExportViewSet(options);
+                return;
+            }
             if (options.ExportRange != ExportRange.VisibleRegionOfCurrentView || ActiveView == null)
-                throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид.");
+                throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид или набор видов.");
             File.WriteAllBytes(options.FilePath + ".png", BlankPng(options.PixelSize));
         }
 
