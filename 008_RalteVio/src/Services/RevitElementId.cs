@@ -7,6 +7,8 @@ namespace RalteVio.Services
     {
         public static long Long(ElementId id) => id.Value;
 
+        public static int RawInt(ElementId id) => (int)id.Value;
+
         public static ElementId FromLong(long value) => new ElementId(value);
     }
 }

@@ -87,7 +87,7 @@ namespace RalteVio.Services.ArKjReport
 
                     // Stays -1 when the category cannot be read. `CategoryName` then comes from
                     // `CategoryLabel`, which falls back to the enum's `ToString`.
-                    var bic = unchecked((BuiltInCategory)-1L);
+                    var bic = unchecked((BuiltInCategory)(-1L));
                     try
                     {
                         bic = (BuiltInCategory)(long)RevitElementId.RawInt(element.Category.Id);
