@@ -139,7 +139,8 @@ namespace Autodesk.Revit.DB
         OST_StructuralColumns,
         OST_ReferencePlane,
         OST_CenterElevationMarks,
-        OST_RoomSeparationLines
+        OST_RoomSeparationLines,
+        OST_Columns
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -220,12 +221,17 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Stand-in: no renderer. The current view is written as a blank white PNG of PixelSize
-        /// square at FilePath + ".png"; nothing else is exported.
+        /// square at FilePath + ".png", a set of views as one such PNG each (ExportViewSet); nothing else is exported.
         /// </summary>
         public void ExportImage(ImageExportOptions options)
         {
+            if (options.ExportRange == ExportRange.SetOfViews)
+            {
+                ExportViewSet(options);
+                return;
+            }
             if (options.ExportRange != ExportRange.VisibleRegionOfCurrentView || ActiveView == null)
-                throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид.");
+                throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид или набор видов.");
             File.WriteAllBytes(options.FilePath + ".png", BlankPng(options.PixelSize));
         }
 
