@@ -165,7 +165,11 @@ namespace Autodesk.Revit.DB
         INSTANCE_REFERENCE_LEVEL_PARAM,
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM,
         PHASE_CREATED,
-        ELEM_PARTITION_PARAM
+        ELEM_PARTITION_PARAM,
+        ROOM_NAME,
+        ROOM_NUMBER,
+        ROOM_HEIGHT,
+        ROOM_UNBOUNDED_HEIGHT
     }
 
     public abstract class ElementFilter
@@ -436,5 +440,5 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement { }
+    public partial class Room : SpatialElement { }
 }
