@@ -14,12 +14,12 @@ namespace RalteVio.Services
     /// </summary>
     public class HeatLossUiSettingsService
     {
-        private static readonly string SettingsDirectory =
+        private static string SettingsDirectory =>
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "HeatLossPlugin");
 
-        private static readonly string SettingsPath =
+        private static string SettingsPath =>
             Path.Combine(SettingsDirectory, "heat_loss_ui_settings.json");
 
         /// <summary>
