@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
             : throw new Exceptions.InvalidOperationException("У экземпляра нет точки вставки: " + Id);
     }
 
-    public class Floor : HostObject { }
+    public partial class Floor : HostObject { }
     public class Ceiling : HostObject { }
 
     public class BasePoint : Element

@@ -51,7 +51,7 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference GetExternalFileReference() => ExternalFileReference;
     }
 
-    public class ElementType : Element { }
+    public partial class ElementType : Element { }
 
     public partial class Family : Element { }
 
@@ -169,7 +169,8 @@ namespace Autodesk.Revit.DB
         ROOM_NAME,
         ROOM_NUMBER,
         ROOM_HEIGHT,
-        ROOM_UNBOUNDED_HEIGHT
+        ROOM_UNBOUNDED_HEIGHT,
+        WALL_BASE_CONSTRAINT
     }
 
     public abstract class ElementFilter

@@ -1188,7 +1188,7 @@ public class EnvelopeDetectionService
                 : wall.IsFromLoggia ? "Наружная стена лоджии" : "Наружная стена",
             ConstructionType = wall.IsStainedGlassWall
                 ? EnvelopeConstructionType.Window
-                : wall.IsFromLoggia ? EnvelopeConstructionType.LoggiaOuterWall : EnvelopeConstructionType.OuterWall,
+                : wall.IsFromLoggia ? EnvelopeConstructionType.LoggiaExteriorWall : EnvelopeConstructionType.ExteriorWall,
             Width = wall.Width,
             Height = wall.Height,
             Area = wall.Area,

@@ -260,7 +260,7 @@ public class LinkedWallIndex
         }
     }
 
-    private static double SharedLength(Curve a, Curve b, double tolerance)
+    internal static double SharedLength(Curve a, Curve b, double tolerance)
     {
         var alines = ToLines(a);
         var blines = ToLines(b);
@@ -277,7 +277,7 @@ public class LinkedWallIndex
         return total;
     }
 
-    private static List<Line> ToLines(Curve curve)
+    internal static List<Line> ToLines(Curve curve)
     {
         var lines = new List<Line>();
         var line = curve as Line;
@@ -302,7 +302,7 @@ public class LinkedWallIndex
         return lines;
     }
 
-    private static Curve OffsetCurveInXY(Curve curve, double offsetFeet)
+    internal static Curve OffsetCurveInXY(Curve curve, double offsetFeet)
     {
         try
         {
