@@ -10,7 +10,7 @@ namespace RalteVio.Tests;
 
 // «Теплопотери» up to the settings, below the settings window: the rooms and levels of a loaded AR link as the
 // window collects them, the exclusions, typical floors and thermal classes its dialogs keep (in the user's
-// folders: XDG_CONFIG_HOME in a temporary folder), and the rooms the command counts.
+// folders: XDG_CONFIG_HOME in a temporary folder), and the rooms the command calculates.
 public sealed class HeatLossTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-heatloss-").FullName;
@@ -59,7 +59,7 @@ public sealed class HeatLossTests : IDisposable
         Rooms().Where(r => ids.Contains(r.Id)).Select(r => r.Number).ToArray();
 
     [Fact]
-    public void The_rooms_of_the_loaded_AR_link_are_counted_with_the_exclusions_and_building_levels_set()
+    public void The_rooms_of_the_loaded_AR_link_are_calculated_with_the_exclusions_and_building_levels_set()
     {
         var link = Assert.Single(new LinkedModelService().GetLoadedLinks(_host));
         var document = link.GetLinkDocument();
@@ -70,13 +70,13 @@ public sealed class HeatLossTests : IDisposable
         {
             SelectedRevitLinkName = new LinkItem(link).DisplayName,
             ResidentialLevelNames = new TypicalFloorService().CollectLevels(document).Select(l => l.Name).Where(n => n.StartsWith("Этаж")).ToList(),
-            ExcelOutputPath = "/tmp/Теплопотери.xlsx"
+            ExcelOutputPath = Path.Combine(_dir, "Теплопотери.xlsx")
         };
 
-        Assert.Equal(
-            "Связь АР: Дом_АР.rvt\nПомещений в связи: 10\nИсключено: 2\nНа уровнях состава здания к расчёту: 7\n" +
-            "Файл Excel: /tmp/Теплопотери.xlsx\n\nРасчёт теплопотерь по этим настройкам ещё не подключён: файл Excel не создан.",
-            HeatLossCommand.CountRooms(document, settings, excluded));
+        var message = HeatLossCommand.CalculateAndReport(document, settings, excluded, null, null);
+
+        Assert.StartsWith("Связь АР: Дом_АР.rvt\nРассчитано помещений: 7\n", message);
+        Assert.EndsWith("Отчёт Excel: " + settings.ExcelOutputPath, message);
     }
 
     [Fact]

@@ -13,8 +13,8 @@ namespace RalteVio.Commands;
 /// <summary>
 /// «Теплопотери»: the settings window takes the AR link, the building composition, the room exclusions,
 /// typical floors, thermal classes, exterior wall types, temperatures and K values; on export the command
-/// keeps the inputs for the next run and hands them on. The calculation and its Excel report are not built
-/// yet: the command reports the rooms of the chosen link it would calculate.
+/// keeps the inputs for the next run, calculates the heat loss of the link's rooms and writes the Excel
+/// report, then says where the report went, or why there is none.
 /// </summary>
 [Transaction(TransactionMode.Manual)]
 public sealed class HeatLossCommand : IExternalCommand
@@ -50,10 +50,9 @@ public sealed class HeatLossCommand : IExternalCommand
             settings.HostModelDisplayName = document.Title;
             new HeatLossUiSettingsService().SaveFrom(settings);
 
-            // The calculation takes settings, window.ExcludedRoomIds, window.TypicalFloorSettings,
-            // window.ThermalClassByRoomId and settings.ExteriorWallTypeSettings; until it is built, the rooms are counted.
             var linkDocument = window.SelectedLinkItem.Link.GetLinkDocument();
-            NoticeWindow.Show(hwnd, Title, CountRooms(linkDocument, settings, window.ExcludedRoomIds));
+            NoticeWindow.Show(hwnd, Title, CalculateAndReport(linkDocument, settings, window.ExcludedRoomIds,
+                window.TypicalFloorSettings, window.ThermalClassByRoomId));
             return Result.Succeeded;
         }
         catch (Exception ex)
@@ -65,23 +64,22 @@ public sealed class HeatLossCommand : IExternalCommand
     }
 
     /// <summary>
-    /// The rooms of the link as the settings window lists them, those excluded, and those left on the levels of
-    /// the building composition, with where the Excel report goes.
+    /// The heat loss of the link's rooms as the settings say, written to the settings' Excel file: where it went and
+    /// the building's total, or why there is no report (no file chosen, no room to calculate).
     /// </summary>
-    internal static string CountRooms(Document linkDocument, CalculationSettingsDto settings, ICollection<ElementId> excludedRoomIds)
+    internal static string CalculateAndReport(Document linkDocument, CalculationSettingsDto settings, ICollection<ElementId> excludedRoomIds,
+        TypicalFloorSettings typicalFloors, IReadOnlyDictionary<ElementId, string> thermalClassByRoomId)
     {
-        var normalizer = new LevelNormalizationService();
-        var levels = new HashSet<string>(
-            settings.ResidentialLevelNames.Concat(settings.CommercialLevelNames).Select(normalizer.NormalizeLevelName),
-            StringComparer.OrdinalIgnoreCase);
-        List<RoomInfo> rooms = new RoomCollectorService().CollectRooms(linkDocument);
-        int excluded = rooms.Count(room => excludedRoomIds.Contains(room.Id));
-        int calculated = rooms.Count(room => !excludedRoomIds.Contains(room.Id) && levels.Contains(room.LevelName));
+        if (string.IsNullOrWhiteSpace(settings.ExcelOutputPath))
+            return "Файл Excel не выбран: отчёт не создан.";
+        var results = new HeatLossCalculationService().Calculate(linkDocument, settings, excludedRoomIds, typicalFloors, thermalClassByRoomId);
+        if (results.Count == 0)
+            return "Связь АР: " + settings.SelectedRevitLinkName + "\n" +
+                   "Нет помещений к расчёту: все исключены, холодные или не на уровнях состава здания. Отчёт не создан.";
+        HeatLossExcelReportService.Write(settings.ExcelOutputPath, settings, results);
         return "Связь АР: " + settings.SelectedRevitLinkName + "\n" +
-               "Помещений в связи: " + rooms.Count + "\n" +
-               "Исключено: " + excluded + "\n" +
-               "На уровнях состава здания к расчёту: " + calculated + "\n" +
-               "Файл Excel: " + (string.IsNullOrWhiteSpace(settings.ExcelOutputPath) ? "не выбран" : settings.ExcelOutputPath) + "\n\n" +
-               "Расчёт теплопотерь по этим настройкам ещё не подключён: файл Excel не создан.";
+               "Рассчитано помещений: " + results.Count + "\n" +
+               "Теплопотери здания: " + results.Sum(r => r.TotalHeatLossRoundedW * r.TypicalMultiplier).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " Вт\n" +
+               "Отчёт Excel: " + settings.ExcelOutputPath;
     }
 }

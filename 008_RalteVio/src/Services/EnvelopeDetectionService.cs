@@ -106,8 +106,8 @@ public class EnvelopeDetectionService
         var result = new EnvelopeAnalysisResult();
         result.Diagnostics.Add(BuildLoadedAssemblyDiagnostic());
 
-        // Rooms are processed in order, and _openingKeys keeps its entries across rooms, so the
-        // first room that claims an opening keeps it.
+        // Rooms are processed in order, and _openingKeys keeps its entries across rooms, so an
+        // opening is taken once per room and wall, by the room it stands along.
         foreach (var room in _context.CalculationRooms)
         {
             var envelope = GetEnvelopeForCalculationRoom(room, _context);
@@ -779,6 +779,10 @@ public class EnvelopeDetectionService
                 AddDiagnostic(targetRoom, instance, instance.Category?.Name ?? "Opening", "Исключено", "Проём без корректной host-стены");
                 continue;
             }
+            // A wall can run past several rooms: the opening goes to the room (or loggia) whose
+            // boundary runs along the wall where it stands.
+            if (targetRoom != null && !StandsAlongRooms(instance, wallInfo.WallUniqueId, fromLoggia ? _context.LoggiaRooms : new List<Room> { targetRoom }))
+                continue;
             if (IsElementTypeExcluded(instance, targetRoom, instance.Category?.Name ?? "Opening") ||
                 IsElementTypeExcluded(instance.Host, targetRoom, "HostWall"))
                 continue;
@@ -1023,9 +1027,9 @@ public class EnvelopeDetectionService
     {
         if (wallInfo == null)
             return null;
-        // A unique id containing ":" is taken to be a linked-wall key and looked up in the link
-        // index instead of the host document.
-        if (!string.IsNullOrWhiteSpace(wallInfo.WallUniqueId) && wallInfo.WallUniqueId.Contains(":"))
+        // A unique id containing ":", other than a host wall's "host:" key, is taken to be a
+        // linked-wall key and looked up in the link index instead of the host document.
+        if (!string.IsNullOrWhiteSpace(wallInfo.WallUniqueId) && wallInfo.WallUniqueId.Contains(":") && !wallInfo.WallUniqueId.StartsWith("host:"))
             return _linkedWallIndex?.GetWall(wallInfo.WallUniqueId);
         return GetWall(wallInfo.WallId);
     }
@@ -1392,6 +1396,24 @@ public class EnvelopeDetectionService
             return toHost.OfPoint(point.Point);
         var bbox = element.get_BoundingBox(null);
         return bbox == null ? null : toHost.OfPoint((bbox.Min + bbox.Max) * 0.5);
+    }
+
+    /// <summary>
+    /// The opening's centre, in host coordinates, projects onto a boundary segment that one of the rooms has on
+    /// the wall; with no centre or no segments on record, nothing says otherwise.
+    /// </summary>
+    private bool StandsAlongRooms(FamilyInstance opening, string wallKey, List<Room> rooms)
+    {
+        var center = GetElementCenter(opening, _linkedWallIndex?.GetToHost(wallKey) ?? Transform.Identity);
+        if (center == null || string.IsNullOrWhiteSpace(wallKey) || !_boundariesByWallKey.TryGetValue(wallKey, out var segments))
+            return true;
+        return segments
+            .Where(b => rooms.Any(r => RevitElementId.Int(r.Id) == RevitElementId.Int(b.RoomId)))
+            .Any(b =>
+            {
+                double along = (center - b.Start).DotProduct((b.End - b.Start).Normalize());
+                return along >= 0 && along <= b.LengthFeet;
+            });
     }
 
     private static bool TryDistanceToWallSegment(XYZ point, Wall wall, out double distanceFeet)

@@ -1,0 +1,153 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using ClosedXML.Excel;
+using RalteVio.Commands;
+using RalteVio.Model;
+using RalteVio.Services;
+
+namespace RalteVio.Tests;
+
+// «Теплопотери» after the settings window, on a loaded AR link of three like floors (levels 3 m apart): on each,
+// a living room x 0–4 m, y 0–5 m and a kitchen x 4–7 m side by side, a corridor along y 5–7 m; outer walls round the
+// plan, inner walls between the rooms, a 1.5 × 1.5 m window in the living room's south wall. Room loops are wound
+// as the classifier expects (the outside on the left of each segment).
+public sealed class HeatLossCalculationTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-heatloss2-").FullName;
+    private readonly Document _linked = new Application("2025").NewProjectDocument("");
+    private readonly WallType _outer, _inner;
+    private readonly FamilySymbol _window;
+
+    public HeatLossCalculationTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+        _linked.IsLinked = true;
+        _outer = _linked.Add(new WallType { Name = "НС 400 газобетон" });
+        _inner = _linked.Add(new WallType { Name = "ВС 200 кирпич" });
+        _window = _linked.Add(new FamilySymbol { Name = "1500×1500", Family = _linked.Add(new Family { Name = "Окно ПВХ" }) });
+        for (int floor = 1; floor <= 3; floor++)
+            Floor(floor);
+        _linked.Add(new Level { Name = "Кровля", Elevation = 9 / 0.3048 });
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static XYZ P(double x, double y, double z) => new XYZ(x / 0.3048, y / 0.3048, z / 0.3048);
+
+    private void Floor(int floor)
+    {
+        double z = (floor - 1) * 3;
+        var level = _linked.Add(new Level { Name = "Этаж " + floor, Elevation = z / 0.3048 });
+        Wall Wall(WallType type, double x0, double y0, double x1, double y1)
+        {
+            var wall = _linked.Add(new Wall
+            {
+                Width = (type == _outer ? 0.4 : 0.2) / 0.3048, LevelId = level.Id, Category = Category.GetCategory(_linked, BuiltInCategory.OST_Walls),
+                Location = new LocationCurve(Line.CreateBound(P(x0, y0, z), P(x1, y1, z)))
+            });
+            wall.ChangeTypeId(type.Id);
+            return wall;
+        }
+        // A rectangle of the plan, its sides left, top, right and bottom bounded by the walls given, wound clockwise.
+        void Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
+        {
+            var room = _linked.Add(new Room
+            {
+                Name = name, Number = floor + number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, z)),
+                Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592
+            });
+            var corners = new[] { P(x0, y0, z), P(x0, y1, z), P(x1, y1, z), P(x1, y0, z) };
+            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]), wall.Id)).ToList());
+        }
+
+        Wall south = Wall(_outer, 0, 0, 7, 0), east = Wall(_outer, 7, 0, 7, 7), north = Wall(_outer, 7, 7, 0, 7), west = Wall(_outer, 0, 7, 0, 0);
+        Wall middle = Wall(_inner, 4, 0, 4, 5), hall = Wall(_inner, 0, 5, 7, 5);
+        Room("01", "Жилая комната", 0, 0, 4, 5, west, hall, middle, south);
+        Room("02", "Кухня", 4, 0, 7, 5, middle, hall, east, south);
+        Room("03", "Коридор", 0, 5, 7, 7, west, north, east, hall);
+        _linked.Add(new FamilyInstance
+        {
+            Symbol = _window, Host = south, LevelId = level.Id, Category = Category.GetCategory(_linked, BuiltInCategory.OST_Windows),
+            Location = new LocationPoint(P(2, 0, z + 0.9)), BoundingBox = new BoundingBoxXYZ { Min = P(1.25, -0.2, z + 0.9), Max = P(2.75, 0.2, z + 2.4) }
+        });
+    }
+
+    private CalculationSettingsDto Settings() => new CalculationSettingsDto
+    {
+        OutdoorTemperature = -26, SelectedRevitLinkName = "Дом_АР.rvt", ResidentialLevelNames = { "Этаж 1", "Этаж 2", "Этаж 3" },
+        ExcelOutputPath = Path.Combine(_dir, "Отчёт", "Теплопотери.xlsx")
+    };
+
+    private HashSet<ElementId> Rooms(params string[] numbers) =>
+        new RoomCollectorService().CollectRooms(_linked).Where(r => numbers.Contains(r.Number)).Select(r => r.Id).ToHashSet();
+
+    [Fact]
+    public void The_heat_loss_of_the_links_rooms_goes_to_the_excel_report_one_row_per_room_typical_floors_counted_by_their_group()
+    {
+        var settings = Settings();
+        var typical = new TypicalFloorSettings { Groups = { new TypicalFloorGroup { Name = "План 2-3 этажи", LevelNames = { "Этаж 2", "Этаж 3" }, CalculationLevelName = "Этаж 2", Multiplier = 2 } } };
+
+        var message = HeatLossCommand.CalculateAndReport(_linked, settings, Rooms("103"), typical, null);
+
+        // The excluded corridor and the third floor, which the second stands for, have no result.
+        var results = new HeatLossCalculationService().Calculate(_linked, settings, Rooms("103"), typical, null);
+        Assert.Equal(new[] { "101", "102", "201", "202", "203" }, results.Select(r => r.Room.Number));
+        Assert.Equal(new[] { 1, 1, 2, 2, 2 }, results.Select(r => r.TypicalMultiplier));
+        double building = results.Sum(r => r.TotalHeatLossRoundedW * r.TypicalMultiplier);
+        Assert.Equal("Связь АР: Дом_АР.rvt\nРассчитано помещений: 5\nТеплопотери здания: " + building + " Вт\nОтчёт Excel: " + settings.ExcelOutputPath, message);
+
+        using var book = new XLWorkbook(settings.ExcelOutputPath);
+        var sheet = book.Worksheet(HeatLossExcelReportService.SheetName);
+        var roomRows = sheet.RowsUsed().Where(r => results.Any(x => x.Room.Number == r.Cell(HeatLossExcelReportService.NumberColumn).GetString())).ToList();
+        Assert.Equal(results.Select(r => (r.Room.Number, r.TotalHeatLossRoundedW)),
+            roomRows.Select(r => (r.Cell(HeatLossExcelReportService.NumberColumn).GetString(), r.Cell(HeatLossExcelReportService.HeatLossColumn).GetDouble())));
+        Assert.Contains(sheet.RowsUsed(), r => r.Cell(1).GetString() == "План 2-3 этажи (типовые: Этаж 2, Этаж 3; × 2)");
+        Assert.Equal(building, sheet.LastRowUsed().Cell(HeatLossExcelReportService.HeatLossColumn).GetDouble());
+    }
+
+    [Fact]
+    public void A_corner_room_loses_through_its_two_outer_walls_less_the_window_and_the_window_with_their_additions_and_infiltration_only_when_its_flag_is_on()
+    {
+        var settings = Settings();
+        settings.GeneralCoefficient = 1.1;
+        settings.RoomInfiltrationFlags["Кухня"] = false;
+
+        var results = new HeatLossCalculationService().Calculate(_linked, settings, new HashSet<ElementId>(), null, null);
+
+        var living = results.Single(r => r.Room.Number == "101");
+        // The south wall 4 × 3 m less the 1.5 × 1.5 m window, the west wall 5 × 3 m, the window; K of the norms'
+        // defaults; Δt = 20 − (−26); orientation S 0 and W 0.05, a corner room facing no N/E side 0.1 more.
+        Assert.Equal(
+            new[] { ("НС1", "Ю", 9.75, 0.36, 46.0, 1.1), ("НС1", "З", 15.0, 0.36, 46.0, 1.15), ("ОК", "Ю", 2.25, 2.22, 46.0, 1.1) },
+            living.EnvelopeItems.OrderBy(i => i.ConstructionCode).ThenBy(i => i.Orientation == "Ю" ? 0 : 1)
+                .Select(i => (i.ConstructionCode, i.Orientation, i.AreaM2, i.K, i.DeltaT, Math.Round(i.AddTotalCoefficient, 2))));
+        double envelope = 0.36 * 9.75 * 46 * 1.1 + 0.36 * 15 * 46 * 1.15 + 2.22 * 2.25 * 46 * 1.1;
+        Assert.Equal(envelope, living.EnvelopeHeatLossW, 6);
+        // Infiltration: 0.28 · 3 m³/h per m² of the 20 m² floor · ρ of −26 °C air · Δt; gains 10 W/m².
+        double infiltration = 0.28 * 3 * 20 * (353.0 / 247) * 46;
+        Assert.Equal(infiltration, living.InfiltrationHeatLossW, 6);
+        Assert.Equal(200.0, living.InternalGainsW);
+        Assert.Equal((envelope + infiltration - 200) * 1.1, living.TotalHeatLossRawW, 6);
+        Assert.Equal(Math.Ceiling((envelope + infiltration - 200) * 1.1 / 10) * 10, living.TotalHeatLossRoundedW);
+
+        // The kitchen's infiltration is off; its east wall faces E (0.1), so the corner adds 0.05.
+        var kitchen = results.Single(r => r.Room.Number == "102");
+        Assert.Equal((0.0, 150.0), (kitchen.InfiltrationHeatLossW, kitchen.InternalGainsW));
+        Assert.Equal(new[] { ("В", 1.15), ("Ю", 1.05) }, kitchen.EnvelopeItems.Select(i => (i.Orientation, Math.Round(i.AddTotalCoefficient, 2))));
+    }
+
+    [Fact]
+    public void There_is_no_report_without_a_file_or_without_a_room_to_calculate()
+    {
+        var settings = Settings();
+        settings.ExcelOutputPath = " ";
+        Assert.Equal("Файл Excel не выбран: отчёт не создан.", HeatLossCommand.CalculateAndReport(_linked, settings, new HashSet<ElementId>(), null, null));
+
+        settings = Settings();
+        settings.ResidentialLevelNames = new List<string> { "Кровля" };
+        Assert.Equal("Связь АР: Дом_АР.rvt\nНет помещений к расчёту: все исключены, холодные или не на уровнях состава здания. Отчёт не создан.",
+            HeatLossCommand.CalculateAndReport(_linked, settings, new HashSet<ElementId>(), null, null));
+        Assert.False(File.Exists(settings.ExcelOutputPath));
+    }
+}
