@@ -16,18 +16,13 @@ public sealed class HeatLossCalculationTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-heatloss2-").FullName;
     private readonly Document _linked = new Application("2025").NewProjectDocument("");
-    private readonly WallType _outer, _inner;
-    private readonly FamilySymbol _window;
 
     public HeatLossCalculationTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
         _linked.IsLinked = true;
-        _outer = _linked.Add(new WallType { Name = "НС 400 газобетон" });
-        _inner = _linked.Add(new WallType { Name = "ВС 200 кирпич" });
-        _window = _linked.Add(new FamilySymbol { Name = "1500×1500", Family = _linked.Add(new Family { Name = "Окно ПВХ" }) });
         for (int floor = 1; floor <= 3; floor++)
-            Floor(floor);
+            Floor(_linked, floor);
         _linked.Add(new Level { Name = "Кровля", Elevation = 9 / 0.3048 });
     }
 
@@ -35,16 +30,24 @@ public sealed class HeatLossCalculationTests : IDisposable
 
     private static XYZ P(double x, double y, double z) => new XYZ(x / 0.3048, y / 0.3048, z / 0.3048);
 
-    private void Floor(int floor)
+    /// <summary>
+    /// One floor of the plan, its rooms in the document given; its walls and window there too, or in the model of the
+    /// link given, placed dx metres along x, where a floor slab on the level outlines the plan.
+    /// </summary>
+    private static void Floor(Document rooms, int floor, RevitLinkInstance link = null, double dx = 0)
     {
+        var model = link?.GetLinkDocument() ?? rooms;
         double z = (floor - 1) * 3;
-        var level = _linked.Add(new Level { Name = "Этаж " + floor, Elevation = z / 0.3048 });
+        var level = rooms.Add(new Level { Name = "Этаж " + floor, Elevation = z / 0.3048 });
+        var wallLevel = link == null ? level : model.Add(new Level { Name = level.Name, Elevation = level.Elevation });
+        var outer = model.Add(new WallType { Name = "НС 400 газобетон" });
+        var inner = model.Add(new WallType { Name = "ВС 200 кирпич" });
         Wall Wall(WallType type, double x0, double y0, double x1, double y1)
         {
-            var wall = _linked.Add(new Wall
+            var wall = model.Add(new Wall
             {
-                Width = (type == _outer ? 0.4 : 0.2) / 0.3048, LevelId = level.Id, Category = Category.GetCategory(_linked, BuiltInCategory.OST_Walls),
-                Location = new LocationCurve(Line.CreateBound(P(x0, y0, z), P(x1, y1, z)))
+                Width = (type == outer ? 0.4 : 0.2) / 0.3048, LevelId = wallLevel.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Walls),
+                Location = new LocationCurve(Line.CreateBound(P(x0 - dx, y0, z), P(x1 - dx, y1, z)))
             });
             wall.ChangeTypeId(type.Id);
             return wall;
@@ -52,25 +55,36 @@ public sealed class HeatLossCalculationTests : IDisposable
         // A rectangle of the plan, its sides left, top, right and bottom bounded by the walls given, wound clockwise.
         void Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
         {
-            var room = _linked.Add(new Room
+            var room = rooms.Add(new Room
             {
                 Name = name, Number = floor + number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, z)),
                 Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592
             });
             var corners = new[] { P(x0, y0, z), P(x0, y1, z), P(x1, y1, z), P(x1, y0, z) };
-            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]), wall.Id)).ToList());
+            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]),
+                link?.Id ?? wall.Id, link == null ? null : wall.Id)).ToList());
         }
 
-        Wall south = Wall(_outer, 0, 0, 7, 0), east = Wall(_outer, 7, 0, 7, 7), north = Wall(_outer, 7, 7, 0, 7), west = Wall(_outer, 0, 7, 0, 0);
-        Wall middle = Wall(_inner, 4, 0, 4, 5), hall = Wall(_inner, 0, 5, 7, 5);
+        Wall south = Wall(outer, 0, 0, 7, 0), east = Wall(outer, 7, 0, 7, 7), north = Wall(outer, 7, 7, 0, 7), west = Wall(outer, 0, 7, 0, 0);
+        Wall middle = Wall(inner, 4, 0, 4, 5), hall = Wall(inner, 0, 5, 7, 5);
         Room("01", "Жилая комната", 0, 0, 4, 5, west, hall, middle, south);
         Room("02", "Кухня", 4, 0, 7, 5, middle, hall, east, south);
         Room("03", "Коридор", 0, 5, 7, 7, west, north, east, hall);
-        _linked.Add(new FamilyInstance
+        model.Add(new FamilyInstance
         {
-            Symbol = _window, Host = south, LevelId = level.Id, Category = Category.GetCategory(_linked, BuiltInCategory.OST_Windows),
-            Location = new LocationPoint(P(2, 0, z + 0.9)), BoundingBox = new BoundingBoxXYZ { Min = P(1.25, -0.2, z + 0.9), Max = P(2.75, 0.2, z + 2.4) }
+            Symbol = model.Add(new FamilySymbol { Name = "1500×1500", Family = model.Add(new Family { Name = "Окно ПВХ" }) }),
+            Host = south, LevelId = wallLevel.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Windows),
+            Location = new LocationPoint(P(2 - dx, 0, z + 0.9)), BoundingBox = new BoundingBoxXYZ { Min = P(1.25 - dx, -0.2, z + 0.9), Max = P(2.75 - dx, 0.2, z + 2.4) }
         });
+        if (link == null)
+            return;
+        var sketch = model.Add(new Sketch());
+        var outline = new CurveArray();
+        var slab = new[] { P(-dx, 0, z), P(-dx, 7, z), P(7 - dx, 7, z), P(7 - dx, 0, z) };
+        for (int i = 0; i < 4; i++)
+            outline.Append(Line.CreateBound(slab[i], slab[(i + 1) % 4]));
+        sketch.Profile.Append(outline);
+        model.Add(new Floor { LevelId = wallLevel.Id, SketchId = sketch.Id });
     }
 
     private CalculationSettingsDto Settings() => new CalculationSettingsDto
@@ -135,6 +149,26 @@ public sealed class HeatLossCalculationTests : IDisposable
         var kitchen = results.Single(r => r.Room.Number == "102");
         Assert.Equal((0.0, 150.0), (kitchen.InfiltrationHeatLossW, kitchen.InternalGainsW));
         Assert.Equal(new[] { ("В", 1.15), ("Ю", 1.05) }, kitchen.EnvelopeItems.Select(i => (i.Orientation, Math.Round(i.AddTotalCoefficient, 2))));
+    }
+
+    [Fact]
+    public void Walls_of_a_link_of_the_AR_model_are_outer_where_they_run_along_the_outline_of_its_slabs_and_bring_their_windows()
+    {
+        var rooms = new Application("2025").NewProjectDocument("");
+        var walls = new Application("2025").NewProjectDocument("");
+        walls.IsLinked = true;
+        var link = rooms.Add(new RevitLinkInstance { Name = "Фасад.rvt", LinkDocument = walls, Transform = Transform.CreateTranslation(P(10, 0, 0)) });
+        Floor(rooms, 1, link, 10);
+        // No room across the hall wall: only the outline of the slabs tells that it stands inside.
+        rooms.Delete(new RoomCollectorService().GetPlacedRooms(rooms).Single(r => r.Number == "103").Id);
+        var settings = Settings();
+        settings.ResidentialLevelNames = new List<string> { "Этаж 1" };
+
+        var results = new HeatLossCalculationService().Calculate(rooms, settings, new HashSet<ElementId>(), null, null);
+
+        Assert.Equal(new[] { ("НС1", "З", 15.0), ("НС1", "Ю", 9.75), ("ОК", "Ю", 2.25) },
+            results.Single(r => r.Room.Number == "101").EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation, i.AreaM2)));
+        Assert.Equal(new[] { ("В", 15.0), ("Ю", 9.0) }, results.Single(r => r.Room.Number == "102").EnvelopeItems.Select(i => (i.Orientation, i.AreaM2)));
     }
 
     [Fact]

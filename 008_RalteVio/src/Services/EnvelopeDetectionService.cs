@@ -1310,7 +1310,8 @@ public class EnvelopeDetectionService
 
     /// <summary>
     /// Inserts are enumerated first, then every instance hosted by the wall in the preferred
-    /// categories; the id set keeps an instance found both ways from being returned twice.
+    /// categories, both in the wall's own model (a linked wall's are in its link); the id set
+    /// keeps an instance found both ways from being returned twice.
     /// </summary>
     private IEnumerable<FamilyInstance> GetOpeningCandidatesFromWall(Wall wall, string requiredCode)
     {
@@ -1319,7 +1320,7 @@ public class EnvelopeDetectionService
         {
             if (insertId == null || insertId == ElementId.InvalidElementId)
                 continue;
-            if (_document.GetElement(insertId) is not FamilyInstance instance)
+            if (wall.Document.GetElement(insertId) is not FamilyInstance instance)
                 continue;
             if (!ids.Add(RevitElementId.Int(instance.Id)))
                 continue;
@@ -1334,7 +1335,7 @@ public class EnvelopeDetectionService
 
         foreach (var category in preferred)
         {
-            var collector = new FilteredElementCollector(_document)
+            var collector = new FilteredElementCollector(wall.Document)
                 .OfCategory(category)
                 .WhereElementIsNotElementType();
             foreach (FamilyInstance instance in collector.OfType<FamilyInstance>())
