@@ -158,12 +158,14 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>
         /// A new view of the document with this one's settings (name with " Копия N", hidden categories and
-        /// elements, overrides; a 3D view's section box). Stand-in: only 3D views are duplicated.
+        /// elements, overrides; a 3D view's section box). Stand-in: only 3D views and plans (DB.GostPlan.cs) are duplicated.
         /// </summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
+            if (this is ViewPlan && !IsTemplate)
+                return DuplicatePlan();
             if (this is not View3D source || IsTemplate)
-                throw new Exceptions.InvalidOperationException("Стенд: дублируются только 3D-виды.");
+                throw new Exceptions.InvalidOperationException("Стенд: дублируются только 3D-виды и планы.");
             var names = Document.Elements.OfType<View>().Select(v => v.Name).ToHashSet();
             var n = 1;
             while (names.Contains(Name + " Копия " + n))

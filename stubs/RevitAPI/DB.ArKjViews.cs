@@ -231,7 +231,7 @@ namespace Autodesk.Revit.DB
         private Parameter Find(Element element) => element?.Parameters.OfType<Parameter>().FirstOrDefault(p => p.Id == ParameterId);
     }
 
-    public static class ParameterFilterRuleFactory
+    public static partial class ParameterFilterRuleFactory
     {
         /// <summary>Passes a value that doesn't hold the text, case aside.</summary>
         public static FilterRule CreateNotContainsRule(ElementId parameter, string value) =>

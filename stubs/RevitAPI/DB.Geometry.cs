@@ -216,7 +216,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ CropBox { get; set; }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         public ViewPlan() { ViewType = ViewType.FloorPlan; }
     }

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
     public enum HorizontalTextAlignment { Left, Center, Right }
     public enum VerticalTextAlignment { Top, Middle, Bottom }
 
-    public class TextNoteOptions
+    public partial class TextNoteOptions
     {
         public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; }
@@ -29,7 +29,7 @@ namespace Autodesk.Revit.DB
         public VerticalTextAlignment VerticalAlignment { get; set; }
     }
 
-    public class TextNote : Element
+    public partial class TextNote : Element
     {
         public string Text { get; set; } = "";
         public XYZ Coord { get; set; }
@@ -139,7 +139,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public static class ElementTransformUtils
+    public static partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementId, XYZ translation) =>
             (document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("Элемент не найден: " + elementId)).MoveBy(translation);

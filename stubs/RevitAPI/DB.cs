@@ -140,7 +140,18 @@ namespace Autodesk.Revit.DB
         OST_ReferencePlane,
         OST_CenterElevationMarks,
         OST_RoomSeparationLines,
-        OST_Columns
+        OST_Columns,
+        OST_Sections,
+        OST_PlumbingFixtures,
+        OST_PipeInsulations,
+        OST_DuctInsulations,
+        OST_DuctTerminal,
+        OST_DuctAccessory,
+        OST_PipeAccessory,
+        OST_FlexPipeCurves,
+        OST_FlexDuctCurves,
+        OST_MechanicalEquipment,
+        OST_EdgeSlab
     }
 
     /// <summary>Stand-in: the built-in parameters the suite names, numbered by the stand-in.</summary>
@@ -170,7 +181,8 @@ namespace Autodesk.Revit.DB
         ROOM_NUMBER,
         ROOM_HEIGHT,
         ROOM_UNBOUNDED_HEIGHT,
-        WALL_BASE_CONSTRAINT
+        WALL_BASE_CONSTRAINT,
+        SYMBOL_NAME_PARAM
     }
 
     public abstract class ElementFilter
