@@ -101,7 +101,7 @@ public partial class GostPlanDimensionService
             });
         }
     }
-    private static ChainSegment NewSegment(double tStart, double tEnd, double faceCoordinate, XYZ u, XYZ n, int chain, string subText)
+    private static ChainSegment NewSegment(double tStart, double tEnd, double faceCoordinate, XYZ u, XYZ n, int chain = 0, string subText = null)
     {
         return new ChainSegment
         {

@@ -106,6 +106,7 @@ namespace RalteVio.Services
             public XYZ Point { get; set; }
             public string LevelName { get; set; }
             public string RoomName { get; set; }
+            public double AreaM2 { get; set; }
             public double HeightM { get; set; }
             public string Text { get; set; }
             public XYZ BoxMin { get; set; }

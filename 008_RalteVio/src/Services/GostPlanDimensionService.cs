@@ -251,17 +251,17 @@ namespace RalteVio.Services
                 if (emitWestEast)
                 {
                     double outerCoordA;
-                    FindBoundaryAxis(levelWalls, horizontal: false, loggia.BoxMin.Y, loggia.BoxMin.X, loggia.BoxMax.X, findMin: true, out outerCoordA);
+                    FindBoundaryAxis(levelWalls, verticalWalls: false, loggia.BoxMin.Y, loggia.BoxMin.X, loggia.BoxMax.X, outsideIsNegative: true, out outerCoordA);
                     double outerCoordB;
-                    FindBoundaryAxis(levelWalls, horizontal: false, loggia.BoxMax.Y, loggia.BoxMin.X, loggia.BoxMax.X, findMin: false, out outerCoordB);
+                    FindBoundaryAxis(levelWalls, verticalWalls: false, loggia.BoxMax.Y, loggia.BoxMin.X, loggia.BoxMax.X, outsideIsNegative: false, out outerCoordB);
                     dominant = (expandedMax.Y + outerCoordB) - (expandedMin.Y - outerCoordA);
                 }
                 else
                 {
                     double outerCoordA;
                     double outerCoordB;
-                    FindBoundaryAxis(levelWalls, horizontal: true, loggia.BoxMin.X, loggia.BoxMin.Y, loggia.BoxMax.Y, findMin: true, out outerCoordA);
-                    FindBoundaryAxis(levelWalls, horizontal: true, loggia.BoxMax.X, loggia.BoxMin.Y, loggia.BoxMax.Y, findMin: false, out outerCoordB);
+                    FindBoundaryAxis(levelWalls, verticalWalls: true, loggia.BoxMin.X, loggia.BoxMin.Y, loggia.BoxMax.Y, outsideIsNegative: true, out outerCoordA);
+                    FindBoundaryAxis(levelWalls, verticalWalls: true, loggia.BoxMax.X, loggia.BoxMin.Y, loggia.BoxMax.Y, outsideIsNegative: false, out outerCoordB);
                     dominant = (expandedMax.X + outerCoordB) - (expandedMin.X - outerCoordA);
                 }
 
