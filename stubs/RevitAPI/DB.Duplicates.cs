@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB
 {
-    public class WallType : ElementType
+    public partial class WallType : ElementType
     {
         /// <summary>Stand-in: the type's thickness, as the host sets it.</summary>
         public double Width { get; set; }

@@ -170,7 +170,8 @@ namespace Autodesk.Revit.DB
         ROOM_NUMBER,
         ROOM_HEIGHT,
         ROOM_UNBOUNDED_HEIGHT,
-        WALL_BASE_CONSTRAINT
+        WALL_BASE_CONSTRAINT,
+        HOST_AREA_COMPUTED
     }
 
     public abstract class ElementFilter
