@@ -612,7 +612,7 @@ public partial class ExteriorEnvelopeAnalysisService
 
                 XYZ firstUnit = firstDirection.Normalize();
                 XYZ secondUnit = secondDirection.Normalize();
-                if (!(Math.Abs(firstUnit.DotProduct(secondUnit)) < 0.94))
+                if (Math.Abs(firstUnit.DotProduct(secondUnit)) < 0.94)
                 {
                     continue;
                 }

@@ -64,6 +64,9 @@ public class LinkedGeometryIndex
         var match = _walls.FindByBoundary(boundaryCurve, room, preferredLink);
         return match == null ? null : new LinkedWallGeometryMatch { Wall = GetWall(match.Key), OverlapLengthFeet = match.OverlapLengthFeet };
     }
+
+    /// <summary>The curve as straight pieces (LinkedWallIndex.ToLines); none for no curve.</summary>
+    public static List<Line> ToLines(Curve curve) => curve == null ? new List<Line>() : LinkedWallIndex.ToLines(curve);
 }
 
 /// <summary>A wall of a loaded link: its location line in host coordinates, its thickness in feet.</summary>

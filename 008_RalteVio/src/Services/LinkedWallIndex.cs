@@ -361,7 +361,7 @@ public class LinkedWallIndex
         return Math.Max(0, Math.Min(lenA, hi) - Math.Max(0, lo));
     }
 
-    private static double DistancePointToLine2D(XYZ p, XYZ origin, XYZ dir)
+    internal static double DistancePointToLine2D(XYZ p, XYZ origin, XYZ dir)
     {
         var ap = p - origin;
         var projection = origin + dir * ap.DotProduct(dir);
