@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB, .Architecture) parts of the GOST plan dimensions: wall kinds, floor plans made on a level or duplicated, categories a view can hide, the line category by its id, text notes turned about a vertical axis, "contains" filter rules, phases and the rooms on the two sides of a window or door, a room's unbounded height.
+// Stand-in for the Revit API (Autodesk.Revit.DB, .Architecture) parts of the GOST plan dimensions and the exterior envelope: wall kinds, floor plans made on a level or duplicated, categories a view can hide, the line category by its id, text notes turned about a vertical axis, "contains" filter rules, phases and the rooms on the two sides of a window or door, a room's unbounded height.
 using System.Collections;
 using Autodesk.Revit.DB.Architecture;
 

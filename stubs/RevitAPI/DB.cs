@@ -182,7 +182,8 @@ namespace Autodesk.Revit.DB
         ROOM_HEIGHT,
         ROOM_UNBOUNDED_HEIGHT,
         WALL_BASE_CONSTRAINT,
-        SYMBOL_NAME_PARAM
+        SYMBOL_NAME_PARAM,
+        HOST_AREA_COMPUTED
     }
 
     public abstract class ElementFilter
