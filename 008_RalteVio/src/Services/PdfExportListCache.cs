@@ -50,6 +50,8 @@ namespace RalteVio.Services
                 return;
             }
 
+            // Lists stored for another document are dropped with it.
+            if (!ReferenceEquals(_document, document)) Invalidate();
             _document = document;
             _pathKey = PathKey(document);
             // The count is taken at store time; adding or deleting a sheet afterwards changes the
@@ -104,7 +106,7 @@ namespace RalteVio.Services
             }
 
             // Rebinds the cache to this document without resetting the sheet list or the stored
-            // count.
+            // count; another document's lists are dropped.
             TouchDocument(document);
             // A null input is stored as an empty list, which counts as a hit with no names.
             _printSetNames = names?.ToList() ?? new List<string>();
@@ -164,6 +166,7 @@ namespace RalteVio.Services
 
         private static void TouchDocument(Document document)
         {
+            if (!ReferenceEquals(_document, document)) Invalidate();
             _document = document;
             _pathKey = PathKey(document);
             // The count is kept if one is already set, so storing names cannot hide a sheet change
