@@ -24,9 +24,6 @@ public sealed class UpdateServiceTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static string InstalledVersion =>
-        FileVersionInfo.GetVersionInfo(typeof(UpdateService).Assembly.Location).FileVersion!;
-
     private void Write(string relative, string content)
     {
         var path = Path.Combine(_dir, relative);
@@ -69,7 +66,8 @@ public sealed class UpdateServiceTests : IDisposable
     {
         var baseUrl = StartServer();
         PointUpdaterAt(baseUrl, "stable");
-        var installed = InstalledVersion;
+        // RALTEVIO.dll is built as the product's 1.0.20.
+        var installed = "1.0.20";
         Write("server/stable/manifest.json", $$$"""
             {"version":"{{{installed}}}","changelog":[{"version":"0.9"},{"version":"{{{installed}}}","notes":{"improvements":["Быстрее"]}}]}
             """);
