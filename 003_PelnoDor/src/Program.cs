@@ -214,9 +214,11 @@ namespace PelnoDor
 
                     using (var graphics = XGraphics.FromPdfPage(newPage))
                     {
-                        var dst = new XRect(0, 0, newPage.Width.Point, newPage.Height.Point);
-                        var srcRect = new XRect(srcX, srcY, cropW, cropH);
-                        graphics.DrawImage(form, dst, srcRect, XGraphicsUnit.Point);
+                        // PDFsharp ignores a source rectangle for a PDF page, so the whole source is
+                        // drawn at one scale (page / crop), shifted by the crop's offset; the page
+                        // clips the rest.
+                        var scale = newPage.Width.Point / cropW;
+                        graphics.DrawImage(form, -srcX * scale, -srcY * scale, sourceWidth * scale, sourceHeight * scale);
                     }
                 }
 

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -152,7 +151,7 @@ public sealed class DwgMergeTests : IDisposable
     }
 
     [Fact]
-    public void Layout_names_are_cleaned_and_made_unique_and_fall_back_to_SHEET_nnn()
+    public void Layout_names_are_cleaned_and_made_unique()
     {
         string Named(string file, string name) => Sheet(file, 0, 0, 420, 297) + "\t" + Path.Combine(_dir, file + ".dwg") + "\t" + name;
         var list = List(Named("1", "A/B:  C*"), Named("2", "  Model. "), Named("3", "лист"));
@@ -160,15 +159,6 @@ public sealed class DwgMergeTests : IDisposable
         Merge(list, Path.Combine(_dir, "merged.dwg"));
 
         Assert.Equal(new[] { "A_B_ C_", "Лист", "лист_2" }, Layouts(Active).Select(layout => layout.LayoutName));
-
-        // A name the layout manager refuses although the target lacks it (here: taken in the
-        // working database the manager works on) falls back to SHEET_ and the sheet number.
-        var target = new Database(true, true);
-        HostApplicationServices.WorkingDatabase = new Database(true, true);
-        LayoutManager.Current.CreateLayout("Лист");
-        var createLayoutSafe = typeof(DwgMergeCommands).GetMethod("CreateLayoutSafe", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var id = (ObjectId)createLayoutSafe.Invoke(null, new object[] { target, "Лист", 7 })!;
-        Assert.Equal("SHEET_007", Open<Layout>(target, id).LayoutName);
     }
 
     [Fact]

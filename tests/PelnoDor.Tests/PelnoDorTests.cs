@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -82,20 +85,29 @@ public sealed class PelnoDorTests : IDisposable
     }
 
     [Fact]
-    public void Fit_page_gives_every_page_the_target_size()
+    public void Fit_page_crops_every_page_to_the_target_size_at_one_scale()
     {
-        var input = MakePdf("wide.pdf", 600, 800);
+        var widths = new[] { 600.0, 800.0 };
+        var input = MakePdf("wide.pdf", widths);
         var output = Path.Combine(_dir, "fitted.pdf");
 
         var (code, error) = Run("--fit-page", input, output, "420", "297");
 
         Assert.True(code == 0, error);
-        using var document = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        using var document = PdfReader.Open(output, PdfDocumentOpenMode.Modify);
         Assert.Equal(2, document.PageCount);
+        // Both sources are wider than A3: each is scaled to the page's height and centred across it.
+        var scale = XUnit.FromMillimeter(297).Point / 400;
         for (var i = 0; i < 2; i++)
         {
-            Assert.Equal(420, document.Pages[i].Width.Millimeter, 1);
-            Assert.Equal(297, document.Pages[i].Height.Millimeter, 1);
+            var page = document.Pages[i];
+            Assert.Equal(420, page.Width.Millimeter, 1);
+            Assert.Equal(297, page.Height.Millimeter, 1);
+            // The source page is drawn as a form: "sx 0 0 sy tx ty cm /Fm0 Do".
+            var content = Encoding.ASCII.GetString(page.Contents.CreateSingleContent().Stream.UnfilteredValue);
+            var cm = Regex.Match(content, @"(\S+) 0 0 (\S+) (\S+) (\S+) cm[^\n]*Do").Groups;
+            var values = Enumerable.Range(1, 4).Select(g => double.Parse(cm[g].Value, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(new[] { scale, scale, (page.Width.Point - widths[i] * scale) / 2, 0 }, values, (a, b) => Math.Abs(a - b) < 0.001);
         }
     }
 
