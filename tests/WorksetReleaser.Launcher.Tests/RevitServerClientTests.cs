@@ -4,14 +4,15 @@ using WorksetReleaser.Launcher.Services;
 
 namespace WorksetReleaser.Launcher.Tests;
 
-// The client against the Revit Server stand-in, which serves a folder tree each test makes.
+// The client against the Revit Server stand-in, which serves a folder tree each test makes as the
+// service of Revit 2023, a year older than the client tries first.
 public sealed class RevitServerClientTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("revit-server-").FullName;
     private readonly string _host = "127.0.0.1:" + TestServers.FreePort();
     private readonly RevitServerStandIn _server;
 
-    public RevitServerClientTests() => _server = new RevitServerStandIn("http://" + _host, _dir);
+    public RevitServerClientTests() => _server = new RevitServerStandIn("http://" + _host, "2023", _dir);
 
     public void Dispose()
     {
@@ -30,7 +31,7 @@ public sealed class RevitServerClientTests : IDisposable
     private static string Names(IEnumerable<ServerNode> nodes) => string.Join(", ", nodes.Select(n => n.Name));
 
     [Fact]
-    public async Task Lists_root_and_subfolders_folders_first_with_the_occupants_of_models()
+    public async Task Finds_the_older_service_and_lists_folders_first_with_the_occupants_of_models()
     {
         Write("Alpha.rvt");
         Write("Проекты/Дом.rvt");
@@ -49,7 +50,7 @@ public sealed class RevitServerClientTests : IDisposable
         Assert.Equal("Проекты|Дом.rvt", model.PipePath);
         Assert.True(model.IsOccupied);
         Assert.Equal(["ivanov", "petrov"], model.Occupants);
-        Assert.Equal($"RSN://{_host}/Проекты/Дом.rvt", client.ToRsnPath(model.PipePath));
+        Assert.Equal("RSN://127.0.0.1/Проекты/Дом.rvt", client.ToRsnPath(model.PipePath));
 
         Assert.Equal("Deep.rvt", Names(await client.GetContentsAsync(sub[0].PipePath)));
     }
