@@ -1,5 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.ApplicationServices): the session that documents are
-// opened in. No file formats: a document opened from a file keeps its path and no model.
+// opened in. No file formats: a document opened from a file keeps its path and holds the elements
+// registered for that path (Models), none when nothing is.
+using System.Collections.Concurrent;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
@@ -34,6 +36,12 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: an empty project; the template is not read.</summary>
         public Document NewProjectDocument(string templateFileName) => new Document(this, "");
 
+        /// <summary>
+        /// Stand-in: the elements each model file holds, by its full path, as the host or a test puts
+        /// them there (made in any document, so that they have their ids) and as SaveAs leaves them.
+        /// </summary>
+        public static readonly ConcurrentDictionary<string, IList<Element>> Models = new ConcurrentDictionary<string, IList<Element>>();
+
         public Document OpenDocumentFile(ModelPath modelPath, OpenOptions options)
         {
             var path = ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath);
@@ -41,7 +49,10 @@ namespace Autodesk.Revit.ApplicationServices
                 throw new Exceptions.ArgumentException("Revit Server недоступен: " + path);
             if (!File.Exists(path))
                 throw new FileNotFoundException(path, path);
-            return new Document(this, path);
+            var document = new Document(this, path);
+            if (Models.TryGetValue(Path.GetFullPath(path), out var elements))
+                document.Hold(elements);
+            return document;
         }
     }
 

@@ -230,6 +230,17 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<Element> Elements => _elements.Values;
 
+        /// <summary>Stand-in: takes in the elements of a model file under the ids they have.</summary>
+        internal void Hold(IEnumerable<Element> elements)
+        {
+            foreach (var element in elements)
+            {
+                element.Document = this;
+                _elements[element.Id] = element;
+                _nextId = Math.Max(_nextId, element.Id.Value + 1);
+            }
+        }
+
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var element) ? element : null;
 
         public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
@@ -302,7 +313,7 @@ namespace Autodesk.Revit.DB
 
         public Document EditFamily(Family family) => new Document(Application, family.Name + ".rfa");
 
-        /// <summary>Stand-in: the model file the document was opened from is written as it was read.</summary>
+        /// <summary>Stand-in: the model file the document was opened from is written as it was read; the new file holds the document's elements.</summary>
         public void SaveAs(string path, SaveAsOptions options)
         {
             if (File.Exists(path) && options?.OverwriteExistingFile != true)
@@ -311,6 +322,7 @@ namespace Autodesk.Revit.DB
                 File.Copy(PathName, path, true);
             else
                 File.WriteAllBytes(path, Array.Empty<byte>());
+            Application.Models[Path.GetFullPath(path)] = Elements.ToList();
             PathName = path;
         }
 

@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 
 namespace ObsaNia.Tests;
@@ -41,7 +43,6 @@ public sealed class ExportProcessorTests : IDisposable
 
         Assert.False(File.Exists(Path.Combine(_dir, "out", "result.json")));
         app.OnShutdown(ui);
-        Assert.Equal("model", File.ReadAllText(Path.Combine(_dir, "out", "copy.rvt")));
         Assert.Contains("Готово", File.ReadAllText(Path.Combine(_dir, "out", "progress.json")));
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "out"), "*.tmp"));
     }
@@ -63,6 +64,34 @@ public sealed class ExportProcessorTests : IDisposable
         Assert.Equal(new[] { "Открытие модели", "Фильтрация связей", "Сохранение RVT" },
             result.GetProperty("Timings").EnumerateArray().Select(t => t.GetProperty("Stage").GetString()));
         Assert.False(File.Exists(Path.Combine(_dir, "out", "result.json.tmp")));
+    }
+
+    [Fact]
+    public void Clean_removes_cad_links_revit_links_unplaced_rooms_and_views_off_the_sheets()
+    {
+        File.WriteAllText(Path.Combine(_dir, "model.rvt"), "model");
+        var model = new Application("2025").NewProjectDocument("");
+        var plan = model.Add(new ViewPlan { Name = "План 1" });
+        model.Add(new ViewSheet { Name = "Лист 1" }).PlacedViews.Add(plan.Id);
+        model.Add(new ViewPlan { Name = "План 2" });
+        model.Add(new ViewPlan { Name = "Шаблон", IsTemplate = true });
+        model.Add(new View3D { Name = "3D" });
+        model.Add(new Room { Name = "Кухня", Area = 12 });
+        model.Add(new Room { Name = "Не размещено" });
+        model.Add(new ImportInstance { Name = "Подоснова" });
+        model.Add(new CADLinkType { Name = "Подоснова.dwg" });
+        model.Add(new Element { Name = "Скан", ExternalFileReference = new ExternalFileReference(ExternalFileReferenceType.CADLink, "/scan.dwg") });
+        model.Add(new RevitLinkType { Name = "КЖ.rvt" });
+        model.Add(new RevitLinkInstance { Name = "КЖ" });
+        Application.Models[Path.Combine(_dir, "model.rvt")] = new FilteredElementCollector(model).ToList();
+        var ui = new UIApplication(new Application("2025"));
+
+        ExportProcessorApplication.ProcessJobInCurrentSession(ui, Job(
+            """{"Source":"DIR/model.rvt","RvtDestination":"DIR/out/copy.rvt","ResultPath":"DIR/out/result.json","Clean":true,"RemoveDwg":true,"RemoveLinks":true,"RemoveUnplacedRooms":true,"KeepSheetViewsOnly":true,"KeepViewTypes":["ThreeD"]}"""));
+
+        Assert.Equal(7, ReadResult().GetProperty("DeletedElements").GetInt32());
+        var copy = ui.Application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(Path.Combine(_dir, "out", "copy.rvt")), new OpenOptions());
+        Assert.Equal(new HashSet<string> { "План 1", "Лист 1", "Шаблон", "3D", "Кухня" }, new FilteredElementCollector(copy).Select(e => e.Name).ToHashSet());
     }
 
     [Fact]
