@@ -19,13 +19,6 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
 
-        /// <summary>Stand-in: raised by the host after a transaction changed a document.</summary>
-        public void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
-
-        /// <summary>Stand-in: raised by the host after a synchronisation with central.</summary>
-        public void RaiseDocumentSynchronizedWithCentral(DocumentSynchronizedWithCentralEventArgs args) =>
-            DocumentSynchronizedWithCentral?.Invoke(this, args);
-
         // The UI events live here so that UIControlledApplication and UIApplication share them, as
         // they share one session in Revit.
         internal EventHandler<IdlingEventArgs> IdlingHandlers;

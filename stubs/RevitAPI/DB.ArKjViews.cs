@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
         private readonly List<ElementId> _filters = new List<ElementId>();
         private readonly Dictionary<ElementId, bool> _filterVisibility = new Dictionary<ElementId, bool>();
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
-        private readonly Dictionary<int, WorksetVisibility> _worksetVisibility = new Dictionary<int, WorksetVisibility>();
 
         /// <summary>As in Revit, a view's name is unique among the document's views of its kind (templates apart; sheets may share names).</summary>
         public override string Name
@@ -74,10 +73,8 @@ namespace Autodesk.Revit.DB
             ? filterId
             : throw new Exceptions.ArgumentException("Фильтр не применён к виду: " + filterId);
 
-        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible) => _worksetVisibility[worksetId.IntegerValue] = visible;
-
-        public WorksetVisibility GetWorksetVisibility(WorksetId worksetId) =>
-            _worksetVisibility.TryGetValue(worksetId.IntegerValue, out var visible) ? visible : WorksetVisibility.UseGlobalSetting;
+        /// <summary>Stand-in: nothing is drawn, so workset visibility is not kept.</summary>
+        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible) { }
 
         /// <summary>A template of this view's kind that keeps its display, category visibility and overrides and its filters, named as the view.</summary>
         public View CreateViewTemplate()
@@ -220,8 +217,6 @@ namespace Autodesk.Revit.DB
 
         internal ElementId ParameterId { get; }
 
-        public ElementId GetRuleParameter() => ParameterId;
-
         internal bool ElementPasses(Element element)
         {
             var parameter = Find(element) ?? Find(element.Document?.GetElement(element.GetTypeId()));
@@ -294,8 +289,6 @@ namespace Autodesk.Revit.DB
 
         public static bool IsNameUnique(Document document, string name) =>
             !document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name);
-
-        public ICollection<ElementId> GetCategories() => _categories.ToList();
 
         public void SetCategories(ICollection<ElementId> categories)
         {

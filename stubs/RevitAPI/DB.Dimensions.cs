@@ -112,7 +112,6 @@ namespace Autodesk.Revit.DB
 
         /// <summary>As in Revit: empty for a dimension of one segment, whose measure is Value.</summary>
         public DimensionSegmentArray Segments { get; internal set; }
-        public int NumberOfSegments => Segments.Size;
         public double? Value { get; internal set; }
     }
 }

@@ -25,9 +25,7 @@ namespace Autodesk.Revit.DB
         public static XYZ operator /(XYZ a, double k) => new XYZ(a.X / k, a.Y / k, a.Z / k);
 
         public XYZ Add(XYZ other) => this + other;
-        public XYZ Subtract(XYZ other) => this - other;
         public XYZ Multiply(double k) => this * k;
-        public XYZ Divide(double k) => this / k;
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public double DistanceTo(XYZ other) => (this - other).GetLength();
@@ -161,7 +159,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Reference> _items = new List<Reference>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public void Append(Reference reference) => _items.Add(reference);
         public Reference get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();

@@ -138,7 +138,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Connector> _items;
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -68,9 +68,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class DetailCurve : CurveElement { }
-    public class DetailLine : DetailCurve { }
     public class ModelCurve : CurveElement { }
-    public class ModelLine : ModelCurve { }
 
     public partial class SpotDimension
     {
@@ -229,7 +227,6 @@ namespace Autodesk.Revit.DB
         private static long _nextSubcategoryId = -2000000;
         private readonly List<Category> _subCategories = new List<Category>();
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
-        private readonly Dictionary<GraphicsStyleType, int> _lineWeights = new Dictionary<GraphicsStyleType, int>();
 
         internal Category(Category parent, string name)
         {
@@ -243,8 +240,8 @@ namespace Autodesk.Revit.DB
         public IEnumerable<Category> SubCategories => _subCategories.ToList();
         public Color LineColor { get; set; }
 
-        public int? GetLineWeight(GraphicsStyleType type) => _lineWeights.TryGetValue(type, out var weight) ? weight : null;
-        public void SetLineWeight(int lineWeight, GraphicsStyleType type) => _lineWeights[type] = lineWeight;
+        /// <summary>Stand-in: nothing is drawn, so line weights are not kept.</summary>
+        public void SetLineWeight(int lineWeight, GraphicsStyleType type) { }
 
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type)
         {

@@ -335,11 +335,6 @@ namespace Autodesk.Revit.UI.Selection
 
         public XYZ PickPoint(string statusPrompt) => Next<XYZ>();
 
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-
-        public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt) =>
-            PickObjects(objectType, filter, statusPrompt).First();
-
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
         {
             var next = Next<object>();

@@ -23,7 +23,7 @@ public sealed class RevitServerStandIn : IDisposable
         _service = "RevitServerAdminRESTService" + year;
         _listener.Prefixes.Add(url.TrimEnd('/') + "/");
         _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _ = Task.Run(() => LoopbackServer.ServeAsync(_listener, request => { var (status, body) = Answer(request); return LoopbackServer.Json(status, body); }));
     }
 
     public static int Main(string[] args)
@@ -41,31 +41,6 @@ public sealed class RevitServerStandIn : IDisposable
     }
 
     public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
-
-            var response = context.Response;
-            try
-            {
-                var (status, body) = Answer(context.Request);
-                response.StatusCode = status;
-                response.ContentType = "application/json; charset=utf-8";
-                await response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(body));
-            }
-            catch (Exception ex)
-            {
-                response.StatusCode = 500;
-                Console.Error.WriteLine(ex);
-            }
-            finally { response.Close(); }
-        }
-    }
 
     private (int Status, object Body) Answer(HttpListenerRequest request)
     {

@@ -37,7 +37,7 @@ public sealed class TaskServerStandIn : IDisposable
             _users[token] = name!.GetValue<string>();
         _listener.Prefixes.Add(url.TrimEnd('/') + "/");
         _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _ = Task.Run(() => LoopbackServer.ServeAsync(_listener, Answer));
     }
 
     public static int Main(string[] args)
@@ -55,32 +55,6 @@ public sealed class TaskServerStandIn : IDisposable
     }
 
     public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
-
-            var response = context.Response;
-            try
-            {
-                var (status, body, type) = Answer(context.Request);
-                Console.WriteLine($"{context.Request.HttpMethod} {context.Request.RawUrl} -> {status}");
-                response.StatusCode = status;
-                response.ContentType = type;
-                await response.OutputStream.WriteAsync(body);
-            }
-            catch (Exception ex)
-            {
-                response.StatusCode = 500;
-                Console.Error.WriteLine(ex);
-            }
-            finally { response.Close(); }
-        }
-    }
 
     private (int Status, byte[] Body, string Type) Answer(HttpListenerRequest request)
     {
@@ -104,8 +78,8 @@ public sealed class TaskServerStandIn : IDisposable
         {
             return (request.HttpMethod, part) switch
             {
-                ("GET", "catalog") => Json(200, new JsonObject { ["projects"] = _catalog["projects"]?.DeepClone() ?? new JsonArray(), ["sections"] = _catalog["sections"]?.DeepClone() ?? new JsonArray() }),
-                ("GET", "my") => Json(200, new JsonArray(_tasks.Where(t => new[] { "creator_name", "assignee", "reviewer" }.Any(k => Text(t, k) == user)).Select(t => (JsonNode)t.DeepClone()).ToArray())),
+                ("GET", "catalog") => LoopbackServer.Json(200, new JsonObject { ["projects"] = _catalog["projects"]?.DeepClone() ?? new JsonArray(), ["sections"] = _catalog["sections"]?.DeepClone() ?? new JsonArray() }),
+                ("GET", "my") => LoopbackServer.Json(200, new JsonArray(_tasks.Where(t => new[] { "creator_name", "assignee", "reviewer" }.Any(k => Text(t, k) == user)).Select(t => (JsonNode)t.DeepClone()).ToArray())),
                 ("POST", "") => Create(request, user),
                 _ => NotFound(request, path)
             };
@@ -116,7 +90,7 @@ public sealed class TaskServerStandIn : IDisposable
         switch (request.HttpMethod, part)
         {
             case ("GET", ""):
-                return Json(200, task);
+                return LoopbackServer.Json(200, task);
             case ("GET", "comments"):
                 return List(_comments, id);
             case ("GET", "attachments"):
@@ -127,7 +101,7 @@ public sealed class TaskServerStandIn : IDisposable
                 var comment = Body(request);
                 if (string.IsNullOrWhiteSpace(Text(comment, "text"))) return Refuse(400, "invalid_request", "Пустой комментарий.");
                 var type = Text(comment, "comment_type");
-                return Json(201, Add(_comments, task, new JsonObject
+                return LoopbackServer.Json(201, Add(_comments, task, new JsonObject
                 {
                     ["author"] = user,
                     ["comment_type"] = string.IsNullOrWhiteSpace(type) ? "Комментарий" : type,
@@ -149,7 +123,7 @@ public sealed class TaskServerStandIn : IDisposable
                         ["file_size"] = body.Length
                     });
                     _files[(int)item["id"]!] = body.ToArray();
-                    return Json(201, item);
+                    return LoopbackServer.Json(201, item);
                 }
             case ("POST", "status"):
                 var change = Body(request);
@@ -158,7 +132,7 @@ public sealed class TaskServerStandIn : IDisposable
                 Record(task, user, "Смена статуса", "Статус", Text(task, "status"), status);
                 task["status"] = status;
                 task["block_reason"] = Text(change, "block_reason");
-                return Json(200, task);
+                return LoopbackServer.Json(200, task);
             default:
                 return NotFound(request, path);
         }
@@ -170,7 +144,7 @@ public sealed class TaskServerStandIn : IDisposable
         if (string.IsNullOrWhiteSpace(Text(task, "title"))) return Refuse(400, "invalid_request", "Не указано название задачи.");
         var clientId = Text(task, "client_request_id");
         var known = _tasks.FirstOrDefault(t => clientId.Length > 0 && Text(t, "client_request_id") == clientId && Text(t, "creator_name") == user);
-        if (known != null) return Json(200, known);
+        if (known != null) return LoopbackServer.Json(200, known);
 
         if (string.IsNullOrWhiteSpace(Text(task, "status"))) task["status"] = "Новая";
         task["creator_name"] = user;
@@ -178,7 +152,7 @@ public sealed class TaskServerStandIn : IDisposable
         task["created_at"] = Now();
         _tasks.Add(task);
         Record(task, user, "Создание", "", "", Text(task, "status"));
-        return Json(201, task);
+        return LoopbackServer.Json(201, task);
     }
 
     /// <summary>Numbers the item within its kind, ties it to the task and marks the task as updated.</summary>
@@ -196,7 +170,7 @@ public sealed class TaskServerStandIn : IDisposable
         Add(_history, task, new JsonObject { ["user_name"] = user, ["action"] = action, ["field_name"] = field, ["old_value"] = oldValue, ["new_value"] = newValue });
 
     private static (int, byte[], string) List(List<JsonObject> items, int taskId) =>
-        Json(200, new JsonArray(items.Where(i => (int)i["task_id"]! == taskId).Select(i => (JsonNode)i.DeepClone()).ToArray()));
+        LoopbackServer.Json(200, new JsonArray(items.Where(i => (int)i["task_id"]! == taskId).Select(i => (JsonNode)i.DeepClone()).ToArray()));
 
     private static JsonObject Body(HttpListenerRequest request)
     {
@@ -209,11 +183,8 @@ public sealed class TaskServerStandIn : IDisposable
 
     private static string Now() => DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz");
 
-    private static (int, byte[], string) Json(int status, JsonNode body) =>
-        (status, JsonSerializer.SerializeToUtf8Bytes(body), "application/json; charset=utf-8");
-
     private static (int, byte[], string) Refuse(int status, string error, string message) =>
-        Json(status, new JsonObject { ["error"] = error, ["message"] = message });
+        LoopbackServer.Json(status, new JsonObject { ["error"] = error, ["message"] = message });
 
     private static (int, byte[], string) NotFound(HttpListenerRequest request, string path) =>
         Refuse(404, "not_found", "Нет такого запроса: " + request.HttpMethod + " " + path);
