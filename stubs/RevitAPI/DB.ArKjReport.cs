@@ -166,25 +166,26 @@ namespace Autodesk.Revit.DB
                 return DuplicatePlan();
             if (this is not View3D source || IsTemplate)
                 throw new Exceptions.InvalidOperationException("Стенд: дублируются только 3D-виды и планы.");
+            var copy = AddCopy(new View3D { Category = Category, IsPerspective = source.IsPerspective, IsSectionBoxActive = source.IsSectionBoxActive });
+            if (source.GetSectionBox() is { } box)
+                copy.SetSectionBox(box);
+            return copy.Id;
+        }
+
+        /// <summary>The copy named " Копия N" after this view, with its template, hidden categories and elements and overrides, added to the document.</summary>
+        private T AddCopy<T>(T copy) where T : View
+        {
             var names = Document.Elements.OfType<View>().Select(v => v.Name).ToHashSet();
             var n = 1;
             while (names.Contains(Name + " Копия " + n))
                 n++;
-            var copy = new View3D
-            {
-                Name = Name + " Копия " + n,
-                Category = Category,
-                IsPerspective = source.IsPerspective,
-                IsSectionBoxActive = source.IsSectionBoxActive,
-                ViewTemplateId = ViewTemplateId
-            };
-            if (source.GetSectionBox() is { } box)
-                copy.SetSectionBox(box);
+            copy.Name = Name + " Копия " + n;
+            copy.ViewTemplateId = ViewTemplateId;
             copy._hidden.UnionWith(_hidden);
             copy.HiddenElements.UnionWith(HiddenElements);
             foreach (var pair in _overrides)
                 copy._overrides[pair.Key] = pair.Value;
-            return Document.Add(copy).Id;
+            return Document.Add(copy);
         }
     }
 
@@ -204,13 +205,10 @@ namespace Autodesk.Revit.DB
         /// <summary>As Revit names them: FilePath + " - " + the view's kind + " - " + its name + ".png", one blank PNG each.</summary>
         private void ExportViewSet(ImageExportOptions options)
         {
-            var views = options.GetViewsAndSheets().Select(id => GetElement(id) as View).ToList();
-            if (views.Count == 0 || views.Any(v => v == null || v.IsTemplate))
-                throw new Exceptions.ArgumentException("Нет видов для выгрузки.");
-            foreach (var view in views)
+            foreach (var view in ExportedViews(options.GetViewsAndSheets()))
             {
                 var kind = view.ViewType == ViewType.ThreeD ? "3D View" : view.ViewType.ToString();
-                File.WriteAllBytes(options.FilePath + " - " + kind + " - " + view.Name + ".png", BlankPng(options.PixelSize));
+                File.WriteAllBytes(options.FilePath + " - " + kind + " - " + view.Name + ".png", BlankPng);
             }
         }
     }

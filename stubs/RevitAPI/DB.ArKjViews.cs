@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB) parts of check 3D views: view names unique per kind, display style and detail level, section boxes, templates made from a view, category, filter and workset settings kept on a view, parameter filters and their string rules, filterable parameters and their labels, shared parameter elements, fill patterns, worksets, outlines that grow and meet.
-using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -333,31 +332,16 @@ namespace Autodesk.Revit.DB
 
     public class Workset
     {
-        internal Workset(WorksetId id, string name) { Id = id; Name = name; }
+        private Workset() { }
         public WorksetId Id { get; }
         public string Name { get; }
-
-        /// <summary>A user workset of a workshared model.</summary>
-        public static Workset Create(Document document, string name)
-        {
-            if (!document.IsWorkshared)
-                throw new Exceptions.InvalidOperationException("Совместная работа не включена.");
-            var workset = new Workset(new WorksetId(document.Worksets.Count + 1), name);
-            document.Worksets.Add(workset);
-            return workset;
-        }
     }
 
+    /// <summary>Stand-in: the model holds no user worksets.</summary>
     public class FilteredWorksetCollector
     {
-        private readonly Document _document;
-        public FilteredWorksetCollector(Document document) { _document = document; }
-        public IList<Workset> ToWorksets() => _document.Worksets.ToList();
-    }
-
-    public sealed partial class Document
-    {
-        internal List<Workset> Worksets { get; } = new List<Workset>();
+        public FilteredWorksetCollector(Document document) { }
+        public IList<Workset> ToWorksets() => new List<Workset>();
     }
 
     public partial class Grid
@@ -374,17 +358,10 @@ namespace Autodesk.Revit.DB
 
     public partial class Outline
     {
-        // The corners are read-only to callers; the outline itself grows them.
-        [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "<MinimumPoint>k__BackingField")]
-        private static extern ref XYZ MinimumOf(Outline outline);
-
-        [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "<MaximumPoint>k__BackingField")]
-        private static extern ref XYZ MaximumOf(Outline outline);
-
         public void AddPoint(XYZ point)
         {
-            MinimumOf(this) = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
-            MaximumOf(this) = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
+            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
+            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
         }
 
         /// <summary>Whether the boxes overlap, or lie no farther apart than the tolerance (touching counts).</summary>

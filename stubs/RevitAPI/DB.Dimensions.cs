@@ -100,7 +100,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DimensionSegment> _items;
         internal DimensionSegmentArray(IEnumerable<DimensionSegment> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public DimensionSegment get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

@@ -87,7 +87,6 @@ namespace Autodesk.Revit.DB
     public class CurveArray : IEnumerable
     {
         private readonly List<Curve> _items = new List<Curve>();
-        public int Size => _items.Count;
         public void Append(Curve curve) => _items.Add(curve);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -95,7 +94,6 @@ namespace Autodesk.Revit.DB
     public class CurveArrArray : IEnumerable
     {
         private readonly List<CurveArray> _items = new List<CurveArray>();
-        public int Size => _items.Count;
         public void Append(CurveArray curveArray) => _items.Add(curveArray);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -122,7 +120,7 @@ namespace Autodesk.Revit.DB.Architecture
             if (segments.Count == 0)
                 return false;
             var bottom = segments[0].GetEndPoint(0).Z;
-            var height = Area > 0 && Volume > 0 ? Volume / Area : 0;
+            var height = UnboundedHeight;
             if (point.Z < bottom - 1e-6 || point.Z > bottom + height + 1e-6)
                 return false;
             var inside = false;

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(double k, XYZ a) => a * k;
         public static XYZ operator /(XYZ a, double k) => new XYZ(a.X / k, a.Y / k, a.Z / k);
 
-        public XYZ Add(XYZ other) => this + other;
         public XYZ Multiply(double k) => this * k;
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double GetLength() => Math.Sqrt(DotProduct(this));
@@ -160,7 +159,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Reference> _items = new List<Reference>();
         public int Size => _items.Count;
         public void Append(Reference reference) => _items.Add(reference);
-        public Reference get_Item(int index) => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

@@ -39,24 +39,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Duplicate of a plan without its detailing: the level, type, scale, crop, template and what it hides or overrides.</summary>
         private ElementId DuplicatePlan()
         {
-            var names = Document.Elements.OfType<View>().Select(v => v.Name).ToHashSet();
-            var n = 1;
-            while (names.Contains(Name + " Копия " + n))
-                n++;
-            var copy = new ViewPlan
-            {
-                Name = Name + " Копия " + n,
-                GenLevel = GenLevel,
-                Scale = Scale,
-                CropBox = CropBox,
-                CropBoxActive = CropBoxActive,
-                ViewTemplateId = ViewTemplateId
-            };
-            copy._hidden.UnionWith(_hidden);
-            copy.HiddenElements.UnionWith(HiddenElements);
-            foreach (var pair in _overrides)
-                copy._overrides[pair.Key] = pair.Value;
-            Document.Add(copy);
+            var copy = AddCopy(new ViewPlan { GenLevel = GenLevel, Scale = Scale, CropBox = CropBox, CropBoxActive = CropBoxActive });
             if (GetTypeId() != ElementId.InvalidElementId)
                 copy.ChangeTypeId(GetTypeId());
             return copy.Id;
@@ -109,7 +92,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Phase> _items;
         internal PhaseArray(IEnumerable<Phase> phases) { _items = phases.ToList(); }
-        public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

@@ -334,7 +334,6 @@ namespace Autodesk.Revit.DB.Mechanical
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
     }
 
-    public class MechanicalSystemType : MEPSystemType { }
 
     public class Duct : MEPCurve
     {
@@ -367,7 +366,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start() => _status = TransactionStatus.Started;
         public TransactionStatus Assimilate() => _status = TransactionStatus.Committed;
         public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => _status;
         public void Dispose() { }
     }
 

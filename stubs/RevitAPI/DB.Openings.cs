@@ -202,8 +202,8 @@ namespace Autodesk.Revit.DB
     public partial class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; }
-        public XYZ MaximumPoint { get; }
+        public XYZ MinimumPoint { get; private set; }
+        public XYZ MaximumPoint { get; private set; }
     }
 
     /// <summary>The elements whose boxes meet the outline (touching counts).</summary>
@@ -213,10 +213,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxIntersectsFilter(Outline outline) { _outline = outline; }
 
         public override bool PassesFilter(Element element) =>
-            element.get_BoundingBox(null) is { } box
-            && box.Min.X <= _outline.MaximumPoint.X && box.Max.X >= _outline.MinimumPoint.X
-            && box.Min.Y <= _outline.MaximumPoint.Y && box.Max.Y >= _outline.MinimumPoint.Y
-            && box.Min.Z <= _outline.MaximumPoint.Z && box.Max.Z >= _outline.MinimumPoint.Z;
+            element.get_BoundingBox(null) is { } box && new Outline(box.Min, box.Max).Intersects(_outline, 0);
     }
 
     public class LogicalOrFilter : ElementFilter

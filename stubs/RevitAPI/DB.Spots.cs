@@ -52,8 +52,6 @@ namespace Autodesk.Revit.DB
             note.ChangeTypeId(options.TypeId);
             return note;
         }
-
-        internal override void MoveBy(XYZ translation) => Coord += translation;
     }
 
     public partial class IndependentTag : Element { }
@@ -62,9 +60,6 @@ namespace Autodesk.Revit.DB
     {
         public Curve GeometryCurve { get; internal set; }
         public SketchPlane SketchPlane { get; internal set; }
-
-        internal override void MoveBy(XYZ translation) =>
-            GeometryCurve = Line.CreateBound(GeometryCurve.GetEndPoint(0) + translation, GeometryCurve.GetEndPoint(1) + translation);
     }
 
     public class DetailCurve : CurveElement { }
@@ -287,23 +282,17 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Length { get; } = new ForgeTypeId("length");
     }
 
-    /// <summary>Stand-in: the project's length unit (millimetres unless the host sets another).</summary>
-    public class Units
-    {
-        public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Millimeters;
-    }
+    /// <summary>Stand-in: the project's units, lengths in millimetres.</summary>
+    public class Units { }
 
     public static class UnitFormatUtils
     {
-        /// <summary>Length in the project's unit, rounded as Revit's default millimetre accuracy (whole numbers).</summary>
+        /// <summary>Length in millimetres, rounded as Revit's default millimetre accuracy (whole numbers).</summary>
         public static string Format(Units units, ForgeTypeId specTypeId, double value, bool forEditing)
         {
             if (specTypeId.TypeId != SpecTypeId.Length.TypeId)
                 throw new Exceptions.ArgumentException("Вид величины не поддерживается: " + specTypeId.TypeId);
-            var converted = UnitUtils.ConvertFromInternalUnits(value, units.LengthUnit);
-            return units.LengthUnit == UnitTypeId.Millimeters
-                ? Math.Round(converted).ToString(CultureInfo.CurrentCulture)
-                : converted.ToString("0.###", CultureInfo.CurrentCulture);
+            return Math.Round(UnitUtils.ConvertFromInternalUnits(value, UnitTypeId.Millimeters)).ToString(CultureInfo.CurrentCulture);
         }
     }
 
@@ -353,7 +342,7 @@ namespace Autodesk.Revit.Creation
             var host = Owner.GetElement(reference) as CurveElement
                 ?? throw new Exceptions.ArgumentException("Ссылка не на линию.");
             var line = reference.GeometryObject as Curve ?? host.GeometryCurve;
-            if (DistanceToSegment(origin, line.GetEndPoint(0), line.GetEndPoint(1)) > Tolerance)
+            if (line.Project(origin).Distance > Tolerance)
                 throw new Exceptions.InvalidOperationException("Точка отметки не лежит на элементе.");
             var spotType = new FilteredElementCollector(Owner).OfClass(typeof(DimensionType)).Cast<DimensionType>()
                 .FirstOrDefault(t => t.StyleType == DimensionStyleType.SpotElevation)
@@ -382,13 +371,6 @@ namespace Autodesk.Revit.Creation
             curve.Parameters.Insert(new Parameter { BuiltInParameter = BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, Definition = new Definition("Комментарии") });
             curve.Geometry.Add(geometryCurve);
             return Owner.Add(curve);
-        }
-
-        private static double DistanceToSegment(XYZ point, XYZ a, XYZ b)
-        {
-            var ab = b - a;
-            var t = Math.Clamp((point - a).DotProduct(ab) / ab.DotProduct(ab), 0, 1);
-            return point.DistanceTo(a + ab * t);
         }
     }
 }

@@ -249,8 +249,7 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; set; }
 
         /// <summary>
-        /// Stand-in: no renderer. The current view is written as a blank white PNG of PixelSize
-        /// square at FilePath + ".png", a set of views as one such PNG each (ExportViewSet); nothing else is exported.
+        /// Stand-in: no renderer. The current view is written as a blank PNG at FilePath + ".png", a set of views as one such PNG each (ExportViewSet); nothing else is exported.
         /// </summary>
         public void ExportImage(ImageExportOptions options)
         {
@@ -261,42 +260,11 @@ namespace Autodesk.Revit.DB
             }
             if (options.ExportRange != ExportRange.VisibleRegionOfCurrentView || ActiveView == null)
                 throw new Exceptions.ArgumentException("Стенд выгружает только текущий вид или набор видов.");
-            File.WriteAllBytes(options.FilePath + ".png", BlankPng(options.PixelSize));
+            File.WriteAllBytes(options.FilePath + ".png", BlankPng);
         }
 
-        private static byte[] BlankPng(int size)
-        {
-            var rows = new MemoryStream();
-            using (var zlib = new System.IO.Compression.ZLibStream(rows, System.IO.Compression.CompressionLevel.Optimal, true))
-                for (var y = 0; y < size; y++)
-                {
-                    zlib.WriteByte(0);
-                    zlib.Write(Enumerable.Repeat((byte)255, size * 3).ToArray());
-                }
-            var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            var header = new byte[13];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, size);
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), size);
-            header[8] = 8; header[9] = 2;
-            foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", rows.ToArray()), ("IEND", Array.Empty<byte>()) })
-            {
-                var chunk = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-                var word = new byte[4];
-                System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(word, data.Length);
-                png.Write(word);
-                png.Write(chunk);
-                var crc = 0xFFFFFFFFu;
-                foreach (var b in chunk)
-                {
-                    crc ^= b;
-                    for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-                }
-                System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(word, ~crc);
-                png.Write(word);
-            }
-            return png.ToArray();
-        }
+        /// <summary>A white 1×1 PNG: what is exported stands for the view, nothing is drawn.</summary>
+        private static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4//8/AAX+Av4N70a4AAAAAElFTkSuQmCC");
 
         public ICollection<ElementId> Delete(ElementId id)
         {

@@ -92,7 +92,7 @@ public sealed class CreateTaskCommand : IExternalCommand
     internal static string ExportSnapshot(Document document)
     {
         var folder = Directory.CreateTempSubdirectory("zallavel-task-").FullName;
-        var name = string.Concat(("Снимок — " + document.ActiveView.Name).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        var name = PdfDwgExportService.SafeName("Снимок — " + document.ActiveView.Name);
         document.ExportImage(new ImageExportOptions
         {
             ExportRange = ExportRange.VisibleRegionOfCurrentView,

@@ -46,7 +46,7 @@ public sealed class TwoPointDimensionCommand : IExternalCommand
             var store = new AlongLineDimensionSettingsStore();
             var settings = store.Load();
             var service = new TwoPointDimensionService(document, view);
-            var links = new FilteredElementCollector(document).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>().ToList();
+            var links = new LinkedModelService().GetLoadedLinks(document);
             var window = new TwoPointDimensionWindow(service, settings, links);
             if (RevitDialog.Show(window, hwnd) != true) return Result.Cancelled;
             store.Save(settings);

@@ -6,24 +6,14 @@ namespace RalteVio.Model
     /// <summary>Base of the link visibility dialog's pick-list entries.</summary>
     internal abstract class LinkVisibilityPickItem : INotifyPropertyChanged
     {
-        private string _title;
-        private string _subtitle;
         private bool _isSelected;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public string Title
-        {
-            get => _title;
-            set { _title = value; Changed(); }
-        }
+        public string Title { get; set; }
 
         /// <summary>Second line of the row (view type, instance count, model or annotation).</summary>
-        public string Subtitle
-        {
-            get => _subtitle;
-            set { _subtitle = value; Changed(); }
-        }
+        public string Subtitle { get; set; }
 
         /// <summary>Lower-case text the dialog's search boxes match against.</summary>
         public string SearchText { get; set; }

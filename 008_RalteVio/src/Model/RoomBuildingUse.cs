@@ -88,7 +88,7 @@ namespace RalteVio.Model
             return Housing;
         }
 
-        private static string NormalizeKey(string value)
+        internal static string NormalizeKey(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? "<БЕЗ ИМЕНИ>" : value.Trim();
         }

@@ -47,17 +47,12 @@ namespace RalteVio.Model
             get
             {
                 if (!string.IsNullOrWhiteSpace(InstanceKey)) return InstanceKey;
-                string name = KeyPart(RoomType);
-                return string.IsNullOrWhiteSpace(LevelName) ? name : name + "||" + KeyPart(LevelName);
+                string name = RoomBuildingUse.NormalizeKey(RoomType);
+                return string.IsNullOrWhiteSpace(LevelName) ? name : name + "||" + RoomBuildingUse.NormalizeKey(LevelName);
             }
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        private static string KeyPart(string value)
-        {
-            return string.IsNullOrWhiteSpace(value) ? "<БЕЗ ИМЕНИ>" : value.Trim();
-        }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {

@@ -24,12 +24,7 @@ namespace RalteVio.Model
         /// </summary>
         public static string BuildInstanceKey(string number, string name, string levelName)
         {
-            return (number ?? string.Empty).Trim() + "||" + KeyPart(name) + "||" + KeyPart(levelName);
-        }
-
-        private static string KeyPart(string value)
-        {
-            return string.IsNullOrWhiteSpace(value) ? "<БЕЗ ИМЕНИ>" : value.Trim();
+            return (number ?? string.Empty).Trim() + "||" + RoomBuildingUse.NormalizeKey(name) + "||" + RoomBuildingUse.NormalizeKey(levelName);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace RalteVio.Services
             {
                 Client = "RALTEVIO",
                 DeviceName = Environment.MachineName,
-                PluginVersion = typeof(ActivationService).Assembly.GetName().Version?.ToString() ?? string.Empty
+                PluginVersion = AppInfo.FullAssemblyVersion
             };
             var raw = Send("api/device/start", request, null);
             var device = raw.IsSuccess ? Read<DeviceStartResponse>(raw.Body) : null;
@@ -188,9 +188,8 @@ namespace RalteVio.Services
 
         private static ApiRawResponse Send(string path, object? body, string? token)
         {
-            var serverUrl = LoadSettings().ServerUrl;
-            if (!Uri.TryCreate(serverUrl?.TrimEnd('/') + "/", UriKind.Absolute, out var server) || !server.Scheme.StartsWith("http"))
-                throw new RefusedException("Адрес сервера учётных записей не задан: укажите serverUrl в " + SettingsPath + ".");
+            var server = ServerUri()
+                ?? throw new RefusedException("Адрес сервера учётных записей не задан: укажите serverUrl в " + SettingsPath + ".");
 
             using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, new Uri(server, path));
             if (body != null) request.Content = new StringContent(Write(body), Encoding.UTF8, "application/json");
@@ -207,13 +206,20 @@ namespace RalteVio.Services
             }
         }
 
+        /// <summary>"serverUrl" of account.json as an http(s) address; null when it is unset or not one.</summary>
+        internal static Uri? ServerUri() =>
+            Uri.TryCreate(LoadSettings().ServerUrl?.TrimEnd('/') + "/", UriKind.Absolute, out var server) && server.Scheme.StartsWith("http") ? server : null;
+
+        private static string Refusal(ApiRawResponse raw) =>
+            ServerWords(raw.Body) ?? "Сервер учётных записей отказал: " + raw.StatusCode + " " + raw.Reason;
+
         /// <summary>The server's own words for a refusal: message, detail or error, whichever it sent.</summary>
-        private static string Refusal(ApiRawResponse raw)
+        internal static string? ServerWords(string? body)
         {
-            var error = Read<ApiErrorResponse>(raw.Body);
+            var error = Read<ApiErrorResponse>(body);
             foreach (var text in new[] { error?.Message, error?.Detail, error?.Error })
                 if (!string.IsNullOrWhiteSpace(text)) return text;
-            return "Сервер учётных записей отказал: " + raw.StatusCode + " " + raw.Reason;
+            return null;
         }
 
         private static string SaveToken(string token, string? user)

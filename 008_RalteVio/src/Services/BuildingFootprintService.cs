@@ -26,7 +26,7 @@ public class BuildingFootprintService
     {
         // The tolerance of the wall index (ExteriorWallTypeSettings.ToleranceMm, at least 10 mm): the length of
         // outline left uncovered that CreateClosureDiagnostics overlooks.
-        _toleranceFeet = Math.Max(10.0, settings?.ToleranceMm ?? 100.0) / 304.8;
+        _toleranceFeet = RevitUnitService.FromMillimeters(Math.Max(10.0, settings?.ToleranceMm ?? 100.0));
         foreach (var level in (index?.Floors ?? new List<LinkedFloorGeometryInfo>()).GroupBy(f => f.NormalizedLevelName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
         {
             var slabs = level.Select(floor => (Floor: floor, Edges: HostEdges(floor))).Where(slab => slab.Edges.Count > 0).ToList();

@@ -21,12 +21,12 @@ namespace RalteVio.Services
         /// </summary>
         private static readonly (string Code, string Description, double K)[] Constructions =
         {
-            ("НС1", "Наружная стена", 0.36),
-            ("ОК", "Окно", 2.22),
-            ("НД", "Наружная дверь", 1.45),
-            ("ПЕР", "Перекрытие над подвалом", 0.27),
-            ("ПОЛ 4", "Пол по грунту, зона IV", 0.07),
-            ("ПОКР", "Покрытие", 0.24)
+            (EnvelopeClassifier.OuterWallCode, "Наружная стена", 0.36),
+            (EnvelopeClassifier.WindowCode, "Окно", 2.22),
+            (EnvelopeClassifier.ExteriorDoorCode, "Наружная дверь", 1.45),
+            (EnvelopeClassifier.FloorCode, "Перекрытие над подвалом", 0.27),
+            (EnvelopeClassifier.GroundFloorCode, "Пол по грунту, зона IV", 0.07),
+            (EnvelopeClassifier.RoofCode, "Покрытие", 0.24)
         };
 
         /// <summary>

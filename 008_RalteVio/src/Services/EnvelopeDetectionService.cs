@@ -1027,9 +1027,8 @@ public class EnvelopeDetectionService
     {
         if (wallInfo == null)
             return null;
-        // A unique id containing ":", other than a host wall's "host:" key, is taken to be a
-        // linked-wall key and looked up in the link index instead of the host document.
-        if (!string.IsNullOrWhiteSpace(wallInfo.WallUniqueId) && wallInfo.WallUniqueId.Contains(":") && !wallInfo.WallUniqueId.StartsWith("host:"))
+        // A linked-wall key is looked up in the link index instead of the host document.
+        if (IsLinkedWallKey(wallInfo.WallUniqueId))
             return _linkedWallIndex?.GetWall(wallInfo.WallUniqueId);
         return GetWall(wallInfo.WallId);
     }
@@ -1093,6 +1092,10 @@ public class EnvelopeDetectionService
     {
         return "host:" + RevitElementId.Int(wallId);
     }
+
+    /// <summary>A unique id containing ":", other than a host wall's "host:" key, is a linked-wall key.</summary>
+    private static bool IsLinkedWallKey(string key) =>
+        !string.IsNullOrWhiteSpace(key) && key.Contains(":") && !key.StartsWith("host:");
 
     private static string WallGroupKey(ElementId roomId, string wallKey, bool fromLoggia)
     {
@@ -1450,7 +1453,7 @@ public class EnvelopeDetectionService
 
         // Linked wall curves sit in link coordinates and are moved into host space before
         // distances are measured.
-        if (!string.IsNullOrWhiteSpace(wallInfo?.WallUniqueId) && wallInfo.WallUniqueId.Contains(":"))
+        if (IsLinkedWallKey(wallInfo?.WallUniqueId))
             curve = curve.CreateTransformed(_linkedWallIndex.GetToHost(wallInfo.WallUniqueId));
 
         return TryDistanceToCurveSegment(hostPoint, curve, out distanceFeet);

@@ -35,7 +35,7 @@ public partial class ExteriorEnvelopeAnalysisService
         var sourceToHost = options.SourceToHost ?? Transform.Identity;
         var hostToSource = sourceToHost.Inverse;
         // Clamped to at least 1 mm, as in ClassifyHostedAndNearbyElements.
-        var tolerance = RevitUnitService.FromMeters(Math.Max(1, options.WallPackageToleranceMm) / 1000.0);
+        var tolerance = RevitUnitService.FromMillimeters(Math.Max(1, options.WallPackageToleranceMm));
 
         var walls = CollectWallCandidates(options, sourceToHost, tolerance);
         var wallById = walls.ToDictionary(w => w.Wall.Id);

@@ -18,7 +18,7 @@ public class HeatLossCalculationService
     /// <summary>Additions by orientation, СНиП 2.04.05-91* прил. 9 а (СП 50.13330 / СП 60.13330 practice).</summary>
     private static readonly Dictionary<string, double> OrientationAdditions = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
     {
-        ["С"] = 0.10, ["СВ"] = 0.10, ["СЗ"] = 0.10, ["В"] = 0.10, ["ЮВ"] = 0.05, ["З"] = 0.05, ["Ю"] = 0, ["ЮЗ"] = 0
+        ["С"] = 0.10, ["В"] = 0.10, ["З"] = 0.05, ["Ю"] = 0
     };
 
     /// <summary>

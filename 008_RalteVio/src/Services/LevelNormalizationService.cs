@@ -10,8 +10,6 @@ namespace RalteVio.Services
     /// </summary>
     public sealed class LevelNormalizationService
     {
-        /// <summary>The roof's floor index, as LevelStoreyHeightService.RoofFloorIndex reads it.</summary>
-        private const int RoofFloorIndex = 100;
 
         /// <summary>"B1", "B2 Паркинг": basement levels, counted down from -1.</summary>
         private static readonly Regex Basement = new Regex(@"^[BВ](\d+)(?!\d)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -37,7 +35,7 @@ namespace RalteVio.Services
             var name = levelName.Trim();
             if (Contains(name, "кровл") || Contains(name, "roof"))
             {
-                return RoofFloorIndex;
+                return LevelStoreyHeightService.RoofFloorIndex;
             }
 
             var basement = Basement.Match(name);
@@ -75,7 +73,7 @@ namespace RalteVio.Services
             }
 
             var floor = GetFloorIndex(levelName);
-            if (floor == RoofFloorIndex)
+            if (floor == LevelStoreyHeightService.RoofFloorIndex)
             {
                 return "Кровля";
             }

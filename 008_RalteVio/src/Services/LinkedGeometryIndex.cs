@@ -22,7 +22,6 @@ public class LinkedGeometryIndex
         _walls = new LinkedWallIndex(hostDocument, settings);
         var levelNormalizer = new LevelNormalizationService();
         Floors = _walls.Links
-            .Where(link => link.GetLinkDocument() != null)
             .SelectMany(link => new FilteredElementCollector(link.GetLinkDocument())
                 .OfClass(typeof(Floor))
                 .WhereElementIsNotElementType()

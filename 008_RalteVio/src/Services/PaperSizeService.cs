@@ -15,7 +15,6 @@ namespace RalteVio.Services
     {
         /// <summary>How far a measured side may stand from the format's side (line weights, rounding).</summary>
         private const double ToleranceMm = 5;
-        private const double MmPerFoot = 304.8;
 
         /// <summary>Short × long side of the ISO A formats, in millimetres.</summary>
         private static readonly (string Name, double ShortMm, double LongMm)[] IsoFormats =
@@ -52,7 +51,7 @@ namespace RalteVio.Services
             var measured = (titleBlocks ?? Array.Empty<Element>())
                 .Select(block => (Block: block, Box: block.get_BoundingBox(sheet) ?? block.get_BoundingBox(null)))
                 .Where(x => x.Box != null)
-                .Select(x => (x.Block, W: (x.Box.Max.X - x.Box.Min.X) * MmPerFoot, H: (x.Box.Max.Y - x.Box.Min.Y) * MmPerFoot))
+                .Select(x => (x.Block, W: RevitUnitService.ToMillimeters(x.Box.Max.X - x.Box.Min.X), H: RevitUnitService.ToMillimeters(x.Box.Max.Y - x.Box.Min.Y)))
                 .OrderByDescending(x => Math.Abs(x.W * x.H))
                 .FirstOrDefault();
             FastPaper paper;

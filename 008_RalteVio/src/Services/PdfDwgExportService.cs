@@ -87,7 +87,7 @@ namespace RalteVio.Services
             return SafeName(string.IsNullOrWhiteSpace(name) ? item.Id.ToString() : name.Trim());
         }
 
-        private static string SafeName(string name) =>
+        internal static string SafeName(string name) =>
             string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 
         /// <summary>
@@ -105,8 +105,8 @@ namespace RalteVio.Services
                 PaperFormat = Enum.TryParse<ExportPaperFormat>("ISO_" + item.PaperFormat, out var paper) ? paper : ExportPaperFormat.Default,
                 PaperOrientation = orientation == "Альбомная" ? PageOrientationType.Landscape : orientation == "Книжная" ? PageOrientationType.Portrait : PageOrientationType.Auto,
                 PaperPlacement = profile.PdfPlacement == "Смещение от угла" ? PaperPlacementType.LowerLeft : PaperPlacementType.Center,
-                OriginOffsetX = UnitUtils.ConvertToInternalUnits(profile.PdfOffsetXMillimeters, UnitTypeId.Millimeters),
-                OriginOffsetY = UnitUtils.ConvertToInternalUnits(profile.PdfOffsetYMillimeters, UnitTypeId.Millimeters),
+                OriginOffsetX = RevitUnitService.FromMillimeters(profile.PdfOffsetXMillimeters),
+                OriginOffsetY = RevitUnitService.FromMillimeters(profile.PdfOffsetYMillimeters),
                 ZoomType = profile.PdfZoomType == "Вписать" ? ZoomType.FitToPage : ZoomType.Zoom,
                 ZoomPercentage = profile.PdfZoomType == "Заданный масштаб" ? profile.PdfZoomPercentage : 100,
                 ColorDepth = profile.PdfColorDepth == "Оттенки серого" ? ColorDepthType.GrayScale : profile.PdfColorDepth == "Чёрные линии" ? ColorDepthType.BlackLine : ColorDepthType.Color,

@@ -116,9 +116,9 @@ namespace RalteVio.Services
 
         private static byte[] Send(HttpMethod method, string path, HttpContent? content)
         {
+            var server = ActivationService.ServerUri()
+                ?? throw new InvalidOperationException("Адрес сервера не задан: укажите serverUrl в " + ActivationService.SettingsPath + ".");
             var settings = ActivationService.LoadSettings();
-            if (!Uri.TryCreate(settings.ServerUrl?.TrimEnd('/') + "/", UriKind.Absolute, out var server) || !server.Scheme.StartsWith("http"))
-                throw new InvalidOperationException("Адрес сервера не задан: укажите serverUrl в " + ActivationService.SettingsPath + ".");
 
             using var request = new HttpRequestMessage(method, new Uri(server, path)) { Content = content };
             if (!string.IsNullOrEmpty(settings.Token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.Token);
@@ -127,11 +127,8 @@ namespace RalteVio.Services
             response.Content.ReadAsStream().CopyTo(body);
             if (response.IsSuccessStatusCode) return body.ToArray();
 
-            // The server's own words: message, detail or error, whichever it sent.
-            var error = ActivationService.Read<ApiErrorResponse>(Encoding.UTF8.GetString(body.ToArray()));
-            var text = error?.Message ?? error?.Detail ?? error?.Error;
-            throw new TaskApiException((int)response.StatusCode,
-                string.IsNullOrWhiteSpace(text) ? "Сервер задач отказал: " + (int)response.StatusCode + " " + response.ReasonPhrase : text);
+            throw new TaskApiException((int)response.StatusCode, ActivationService.ServerWords(Encoding.UTF8.GetString(body.ToArray()))
+                ?? "Сервер задач отказал: " + (int)response.StatusCode + " " + response.ReasonPhrase);
         }
 
         private static string MediaType(string name) => Path.GetExtension(name).ToLowerInvariant() switch

@@ -13,7 +13,7 @@ namespace RalteVio.Services
     public sealed class TwoPointDimensionService
     {
         /// <summary>Half a millimetre in feet: references closer than this would make a zero segment.</summary>
-        private const double ZeroSegment = 0.5 / 304.8;
+        private static readonly double ZeroSegment = RevitUnitService.FromMillimeters(0.5);
         private const double Parallel = 1e-6;
 
         private readonly Document _document;

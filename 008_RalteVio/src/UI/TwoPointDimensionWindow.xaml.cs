@@ -28,7 +28,7 @@ namespace RalteVio.UI
             _service = service;
             _settings = settings;
             _links = links;
-            LinkButton.IsEnabled = links.Any(l => l.GetLinkDocument() != null);
+            LinkButton.IsEnabled = links.Count > 0;
             RepeatBox.IsChecked = settings.RepeatUntilEscape;
             SuppressZeroBox.IsChecked = settings.SuppressZeroSegments;
 
