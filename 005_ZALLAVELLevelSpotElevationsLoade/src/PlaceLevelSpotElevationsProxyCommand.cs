@@ -15,9 +15,9 @@ namespace ZALLAVEL.LevelSpotElevations.Loader
     [Regeneration(RegenerationOption.Manual)]
     public sealed class PlaceLevelSpotElevationsProxyCommand : IExternalCommand
     {
-        private const string PluginAssemblyName = "ZALLAVEL.LevelSpotElevations";
-        private const string PluginFileName = "ZALLAVEL.LevelSpotElevations.Core.dll";
-        private const string CommandTypeName = "ZALLAVEL.LevelSpotElevations.Commands.PlaceLevelSpotElevationsCommand";
+        private const string PluginAssemblyName = "RALTEVIO";
+        private const string PluginFileName = "RALTEVIO.dll";
+        private const string CommandTypeName = "RalteVio.Commands.PlaceLevelSpotElevationsCommand";
         private static readonly object Sync = new object();
         private static Assembly _plugin;
         private static DateTime _stampUtc;

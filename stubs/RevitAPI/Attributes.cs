@@ -30,4 +30,9 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentException(string message) : base(message) { }
     }
+
+    public class ArgumentOutOfRangeException : ArgumentException
+    {
+        public ArgumentOutOfRangeException(string message) : base(message) { }
+    }
 }

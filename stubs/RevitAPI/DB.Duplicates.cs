@@ -120,12 +120,30 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
 
-    /// <summary>Stand-in: a rebar set and its host; it has no bar positions, so its geometry can't be read.</summary>
+    /// <summary>Stand-in: a rebar set of the Rebar category, its host and its bars' centre lines.</summary>
     public class Rebar : Element
     {
+        public Rebar() { Category = Category.GetCategory(null, BuiltInCategory.OST_Rebar); }
+
         /// <summary>Stand-in: the element the rebar is placed in, as the host sets it.</summary>
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
 
+        /// <summary>Stand-in: the centre lines of the bar at each position, in model coordinates, as the host sets them; null where a position has no bar.</summary>
+        public List<IList<Curve>> Bars { get; } = new List<IList<Curve>>();
+
         public ElementId GetHostId() => HostId;
+
+        public int NumberOfBarPositions => Bars.Count;
+
+        public bool DoesBarExistAtPosition(int barPosition) => Bar(barPosition) != null;
+
+        /// <summary>The bar's centre lines; the stand-in's bars have no hooks or bends to leave out.</summary>
+        public IList<Curve> GetTransformedCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
+            MultiplanarOption multiplanarOption, int barPositionIndex) =>
+            Bar(barPositionIndex)?.ToList() ?? throw new Exceptions.ArgumentException("На позиции нет стержня.");
+
+        private IList<Curve> Bar(int position) => position >= 0 && position < Bars.Count
+            ? Bars[position]
+            : throw new Exceptions.ArgumentOutOfRangeException("Нет позиции стержня " + position + ".");
     }
 }

@@ -69,7 +69,20 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Origin { get; internal set; }
         public XYZ LeaderShoulderPosition { get; set; }
-        public XYZ LeaderEndPosition { get; set; }
+        private XYZ _leaderEnd;
+
+        /// <summary>As in Revit, a mark with a leader has its text at the leader's end: the text moves with the end.</summary>
+        public XYZ LeaderEndPosition
+        {
+            get => _leaderEnd;
+            set
+            {
+                if (HasLeader && _leaderEnd != null && value != null && TextPosition != null)
+                    TextPosition += value - _leaderEnd;
+                _leaderEnd = value;
+            }
+        }
+
         public XYZ TextPosition { get; set; }
         public bool HasLeader { get; set; }
         public bool LeaderHasShoulder { get; set; }
@@ -94,7 +107,7 @@ namespace Autodesk.Revit.DB
         {
             Origin += translation;
             LeaderShoulderPosition += translation;
-            LeaderEndPosition += translation;
+            _leaderEnd += translation;
             TextPosition += translation;
         }
     }
@@ -219,7 +232,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Category
     {
-        private static long _nextSubcategoryId = -2000000;
+        /// <summary>Subcategories are elements in Revit (positive ids); these lie above any id a stand-in document gives.</summary>
+        private static long _nextSubcategoryId = 900000000;
         private readonly List<Category> _subCategories = new List<Category>();
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
 
@@ -228,7 +242,7 @@ namespace Autodesk.Revit.DB
             Parent = parent;
             Name = name;
             BuiltInCategory = BuiltInCategory.INVALID;
-            Id = new ElementId(Interlocked.Decrement(ref _nextSubcategoryId));
+            Id = new ElementId(Interlocked.Increment(ref _nextSubcategoryId));
         }
 
         public Category Parent { get; }

@@ -333,7 +333,20 @@ namespace Autodesk.Revit.UI.Selection
 
         public Queue<object> Picks { get; } = new Queue<object>();
 
-        public XYZ PickPoint(string statusPrompt) => Next<XYZ>();
+        /// <summary>
+        /// As in Revit, the point lies on the active view's work plane: a plan has its level's, a section or
+        /// elevation none until one is set, and then the pick is refused.
+        /// </summary>
+        public XYZ PickPoint(string statusPrompt)
+        {
+            var view = _document.ActiveView;
+            if (view is ViewPlan && view.SketchPlane == null)
+                return Next<XYZ>();
+            var plane = view?.SketchPlane?.GetPlane()
+                ?? throw new Exceptions.InvalidOperationException("На активном виде нет рабочей плоскости.");
+            var point = Next<XYZ>();
+            return point - plane.Normal * (point - plane.Origin).DotProduct(plane.Normal);
+        }
 
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
         {

@@ -1,6 +1,7 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using RalteVio.Commands;
 using RalteVio.Services;
@@ -89,6 +90,26 @@ public sealed class DuplicateElementsTests
         var row = Assert.Single(Find());
         Assert.Equal((first.Id, copy.Id), (row.OriginalId, row.DuplicateId));
         Assert.Equal("Тумба · 600", row.FamilyAndType);
+    }
+
+    [Fact]
+    public void Rebars_in_one_host_are_duplicates_when_every_bar_matches_and_not_when_the_last_is_5_mm_off()
+    {
+        var host = Wall(0, 0, 10, 0);
+        Rebar Rebar(double lastBarY)
+        {
+            var rebar = new Rebar { HostId = host.Id, BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(10, 1, 0.1) } };
+            foreach (var y in new[] { 0.0, 0.5, lastBarY })
+                rebar.Bars.Add(new Curve[] { Line.CreateBound(new XYZ(0, y, 0.05), new XYZ(10, y, 0.05)) });
+            return _document.Add(rebar);
+        }
+
+        var first = Rebar(1);
+        Rebar(1 + 5 / 304.8);
+        var copy = Rebar(1);
+
+        var row = Assert.Single(Find());
+        Assert.Equal((first.Id, copy.Id, "OST_Rebar"), (row.OriginalId, row.DuplicateId, row.Category));
     }
 
     [Fact]

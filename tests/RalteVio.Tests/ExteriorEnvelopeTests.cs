@@ -156,7 +156,7 @@ public sealed class ExteriorEnvelopeTests : IDisposable
     }
 
     [Fact]
-    public void A_window_in_the_wall_between_a_room_and_its_loggia_is_exterior_in_the_package_of_the_rooms_insulated_wall()
+    public void A_window_and_a_door_in_the_wall_between_a_room_and_its_loggia_are_exterior_in_the_package_of_the_rooms_insulated_wall()
     {
         var level = Level();
         // The room's west side is insulated; a plain brick wall parts it from the loggia to the south.
@@ -166,11 +166,16 @@ public sealed class ExteriorEnvelopeTests : IDisposable
         Room(level, "101", "Жилая комната", 0, 0, 6, 4, brick, null, null, west);
         Room(level, "102", "Лоджия", 0, -1.5, 6, -0.25, null, null, brick, null);
         var window = Instance(brick, BuiltInCategory.OST_Windows, 3, -0.125);
+        var door = Instance(brick, BuiltInCategory.OST_Doors, 1, -0.125);
 
-        var row = Analyze(level.Document).Rows.Single(r => r.ElementId == window.Id);
+        var rows = Analyze(level.Document).Rows;
 
-        Assert.Equal((true, "101", "ОК-0001", "Проём между помещением и лоджией по утеплителю >= 50 мм [LOGGIA]"),
-            (row.IsExterior, row.RoomNumber, row.PackageId, row.DetectionMethod));
+        foreach (var (opening, type) in new[] { (window, "ОК"), (door, "НД") })
+        {
+            var row = rows.Single(r => r.ElementId == opening.Id);
+            Assert.Equal((true, "101", "ОК-0001", "Проём между помещением и лоджией по утеплителю >= 50 мм [LOGGIA]", type),
+                (row.IsExterior, row.RoomNumber, row.PackageId, row.DetectionMethod, row.EnvelopeType));
+        }
     }
 
     [Fact]

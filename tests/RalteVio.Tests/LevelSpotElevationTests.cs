@@ -1,11 +1,12 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using RalteVio.Commands;
 using RalteVio.Model.LevelSpot;
 
 namespace RalteVio.Tests;
 
-// «Высотные отметки»: what the command does after its window and the picks, on a section.
+// «Высотные отметки»: what the command does after its window, on a section.
 public sealed class LevelSpotElevationTests : IDisposable
 {
     private const double Mm = 1 / 304.8;
@@ -30,12 +31,18 @@ public sealed class LevelSpotElevationTests : IDisposable
         doc.Add(new ElementType { Name = "ВНИЗ", Category = Category.GetCategory(doc, BuiltInCategory.OST_SpotElevSymbols) });
         var symbol = doc.Add(new ElementType { Name = "ВВЕРХ ВПРАВО", Category = Category.GetCategory(doc, BuiltInCategory.OST_SpotElevSymbols) });
         spotType.Parameters.Insert(new Parameter { BuiltInParameter = BuiltInParameter.SPOT_ELEV_SYMBOL, StorageType = StorageType.ElementId });
-        var wall = doc.Add(new Wall());
+        var wall = doc.Add(new Wall { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-1, -1, 0), Max = new XYZ(1, 1, 10) } });
         var before = new FilteredElementCollector(doc).ToElementIds();
         var number = new VariantOffsets { RightUpDxMm = 14, RightUpDyMm = 3 };
         var name = new VariantOffsets { RightUpDxMm = 2, RightUpDyMm = -4 };
+        // The section has no work plane: Revit refuses a point pick there until the command sets one.
+        doc.ActiveView = view;
+        var uiDocument = new UIDocument(doc);
+        uiDocument.Selection.Picks.Enqueue(new Reference(wall));
+        uiDocument.Selection.Picks.Enqueue(new XYZ(10, 5, 0));
 
-        PlaceLevelSpotElevationsCommand.PlaceAll(doc, view, XYZ.Zero, new XYZ(10, 5, 0), 0, new[] { second, ground },
+        Assert.True(PlaceLevelSpotElevationsCommand.PickSchemeAndColumn(uiDocument, view, out var schemeCenter, out var shelfLength, out var column));
+        PlaceLevelSpotElevationsCommand.PlaceAll(doc, view, schemeCenter, column, shelfLength, new[] { second, ground },
             spotType, textType, number, name, placeLevelNames: true, useLeader: false, lookRight: true, hookUp: true);
 
         Assert.All(before, id => Assert.NotNull(doc.GetElement(id)));
@@ -76,6 +83,8 @@ public sealed class LevelSpotElevationTests : IDisposable
         Assert.True(spot.HasLeader);
         Assert.True(spot.Origin.IsAlmostEqualTo(new XYZ(2, 0, level.Elevation), 1e-9));
         Assert.True(spot.LeaderEndPosition.IsAlmostEqualTo(new XYZ(10, 0, level.Elevation), 1e-9));
+        // The text stands at the shelf end, drawn back by 13.5 mm of paper as the command nudges a mark that looks right.
+        Assert.True(spot.TextPosition.IsAlmostEqualTo(spot.LeaderEndPosition - new XYZ(13.5 * 100 * Mm, 0, 0), 1e-9));
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(TextNote)));
     }
 
@@ -109,6 +118,19 @@ public sealed class LevelSpotElevationTests : IDisposable
             Assert.False(PlaceLevelSpotElevationsCommand.IsSupportedView(view));
             Assert.StartsWith(text, PlaceLevelSpotElevationsCommand.GetUnsupportedViewMessage(view));
         }
+    }
+
+    [Fact]
+    public void The_005_proxy_byte_loads_the_RALTEVIO_dll_beside_it_and_runs_its_spot_command()
+    {
+        var message = "";
+
+        // With no open document the command gives up without a word; a proxy that finds no file or type says so.
+        var result = new ZALLAVEL.LevelSpotElevations.Loader.PlaceLevelSpotElevationsProxyCommand()
+            .Execute(new ExternalCommandData(new UIApplication(new Application("2025"))), ref message, new ElementSet());
+
+        Assert.Equal((Result.Failed, ""), (result, message));
+        Assert.Contains(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "RALTEVIO" && a.Location == "");
     }
 
     [Fact]
