@@ -11,7 +11,7 @@ namespace RalteVio.Tests;
 // «Теплопотери» after the settings window, on a loaded AR link of three like floors (levels 3 m apart): on each,
 // a living room x 0–4 m, y 0–5 m and a kitchen x 4–7 m side by side, a corridor along y 5–7 m; outer walls round the
 // plan, inner walls between the rooms, a 1.5 × 1.5 m window in the living room's south wall. Room loops are wound
-// as the classifier expects (the outside on the left of each segment).
+// as Revit winds them (counter-clockwise, the room on the left of each segment).
 public sealed class HeatLossCalculationTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-heatloss2-").FullName;
@@ -52,7 +52,7 @@ public sealed class HeatLossCalculationTests : IDisposable
             wall.ChangeTypeId(type.Id);
             return wall;
         }
-        // A rectangle of the plan, its sides left, top, right and bottom bounded by the walls given, wound clockwise.
+        // A rectangle of the plan, its sides bottom, right, top and left bounded by the walls given, wound counter-clockwise.
         void Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
         {
             var room = rooms.Add(new Room
@@ -60,16 +60,16 @@ public sealed class HeatLossCalculationTests : IDisposable
                 Name = name, Number = floor + number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, z)),
                 Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592
             });
-            var corners = new[] { P(x0, y0, z), P(x0, y1, z), P(x1, y1, z), P(x1, y0, z) };
+            var corners = new[] { P(x0, y0, z), P(x1, y0, z), P(x1, y1, z), P(x0, y1, z) };
             room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]),
                 link?.Id ?? wall.Id, link == null ? null : wall.Id)).ToList());
         }
 
         Wall south = Wall(outer, 0, 0, 7, 0), east = Wall(outer, 7, 0, 7, 7), north = Wall(outer, 7, 7, 0, 7), west = Wall(outer, 0, 7, 0, 0);
         Wall middle = Wall(inner, 4, 0, 4, 5), hall = Wall(inner, 0, 5, 7, 5);
-        Room("01", "Жилая комната", 0, 0, 4, 5, west, hall, middle, south);
-        Room("02", "Кухня", 4, 0, 7, 5, middle, hall, east, south);
-        Room("03", "Коридор", 0, 5, 7, 7, west, north, east, hall);
+        Room("01", "Жилая комната", 0, 0, 4, 5, south, middle, hall, west);
+        Room("02", "Кухня", 4, 0, 7, 5, south, east, hall, middle);
+        Room("03", "Коридор", 0, 5, 7, 7, hall, east, north, west);
         model.Add(new FamilyInstance
         {
             Symbol = model.Add(new FamilySymbol { Name = "1500×1500", Family = model.Add(new Family { Name = "Окно ПВХ" }) }),
@@ -121,22 +121,24 @@ public sealed class HeatLossCalculationTests : IDisposable
     }
 
     [Fact]
-    public void A_corner_room_loses_through_its_two_outer_walls_less_the_window_and_the_window_with_their_additions_and_infiltration_only_when_its_flag_is_on()
+    public void Rooms_lose_through_their_outer_walls_less_the_windows_the_windows_the_first_floor_slab_and_the_roof_with_their_additions_and_infiltration_only_when_its_flag_is_on()
     {
         var settings = Settings();
         settings.GeneralCoefficient = 1.1;
+        settings.BuildingFloorsCount = 3;
         settings.RoomInfiltrationFlags["Кухня"] = false;
 
+        var message = HeatLossCommand.CalculateAndReport(_linked, settings, new HashSet<ElementId>(), null, null);
         var results = new HeatLossCalculationService().Calculate(_linked, settings, new HashSet<ElementId>(), null, null);
 
         var living = results.Single(r => r.Room.Number == "101");
-        // The south wall 4 × 3 m less the 1.5 × 1.5 m window, the west wall 5 × 3 m, the window; K of the norms'
-        // defaults; Δt = 20 − (−26); orientation S 0 and W 0.05, a corner room facing no N/E side 0.1 more.
+        // The south wall 4 × 3 m less the 1.5 × 1.5 m window, the west wall 5 × 3 m, the window, the 4 × 5 m slab of
+        // the first floor; K of the norms' defaults; Δt = 20 − (−26); orientation S 0 and W 0.05, a corner room facing
+        // no N/E side 0.1 more on its walls and window, none on the slab.
         Assert.Equal(
-            new[] { ("НС1", "Ю", 9.75, 0.36, 46.0, 1.1), ("НС1", "З", 15.0, 0.36, 46.0, 1.15), ("ОК", "Ю", 2.25, 2.22, 46.0, 1.1) },
-            living.EnvelopeItems.OrderBy(i => i.ConstructionCode).ThenBy(i => i.Orientation == "Ю" ? 0 : 1)
-                .Select(i => (i.ConstructionCode, i.Orientation, i.AreaM2, i.K, i.DeltaT, Math.Round(i.AddTotalCoefficient, 2))));
-        double envelope = 0.36 * 9.75 * 46 * 1.1 + 0.36 * 15 * 46 * 1.15 + 2.22 * 2.25 * 46 * 1.1;
+            new[] { ("НС1", "Ю", 9.75, 0.36, 46.0, 0.0, 1.1), ("НС1", "З", 15.0, 0.36, 46.0, 0.05, 1.15), ("ОК", "Ю", 2.25, 2.22, 46.0, 0.0, 1.1), ("ПЕР", "", 20.0, 0.27, 46.0, 0.0, 1.0) },
+            living.EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation ?? "", i.AreaM2, i.K, i.DeltaT, i.AddByOrientation, Math.Round(i.AddTotalCoefficient, 2))));
+        double envelope = 0.36 * 9.75 * 46 * 1.1 + 0.36 * 15 * 46 * 1.15 + 2.22 * 2.25 * 46 * 1.1 + 0.27 * 20 * 46;
         Assert.Equal(envelope, living.EnvelopeHeatLossW, 6);
         // Infiltration: 0.28 · 3 m³/h per m² of the 20 m² floor · ρ of −26 °C air · Δt; gains 10 W/m².
         double infiltration = 0.28 * 3 * 20 * (353.0 / 247) * 46;
@@ -148,7 +150,22 @@ public sealed class HeatLossCalculationTests : IDisposable
         // The kitchen's infiltration is off; its east wall faces E (0.1), so the corner adds 0.05.
         var kitchen = results.Single(r => r.Room.Number == "102");
         Assert.Equal((0.0, 150.0), (kitchen.InfiltrationHeatLossW, kitchen.InternalGainsW));
-        Assert.Equal(new[] { ("В", 1.15), ("Ю", 1.05) }, kitchen.EnvelopeItems.Select(i => (i.Orientation, Math.Round(i.AddTotalCoefficient, 2))));
+        Assert.Equal(new[] { ("Ю", 1.05), ("В", 1.15), ("", 1.0) }, kitchen.EnvelopeItems.Select(i => (i.Orientation ?? "", Math.Round(i.AddTotalCoefficient, 2))));
+
+        // The top floor's corridor: its north wall faces N (0.1), and the 7 × 2 m roof is K · A · Δt.
+        var corridor = results.Single(r => r.Room.Number == "303");
+        Assert.Equal((0.1, 1.15), corridor.EnvelopeItems.Where(i => i.Orientation == "С").Select(i => (i.AddByOrientation, Math.Round(i.AddTotalCoefficient, 2))).Single());
+        var roof = corridor.EnvelopeItems.Single(i => i.ConstructionCode == "ПОКР");
+        Assert.Equal(0.24 * 14 * (corridor.Room.TemperatureInside + 26), HeatLossCalculationService.ItemHeatLossW(roof), 6);
+        Assert.DoesNotContain(results.Where(r => r.Room.Number.StartsWith('2')).SelectMany(r => r.EnvelopeItems), i => i.ConstructionCode is "ПЕР" or "ПОКР");
+
+        // The report's rows of the slab and the roof.
+        using var book = new XLWorkbook(settings.ExcelOutputPath);
+        var rows = book.Worksheet(HeatLossExcelReportService.SheetName).RowsUsed().ToList();
+        foreach (var item in new[] { living.EnvelopeItems.Last(), roof })
+            Assert.Contains(rows, r => r.Cell(4).GetString() == item.ConstructionCode + " " + item.ConstructionName
+                && r.Cell(HeatLossExcelReportService.HeatLossColumn).GetDouble() == Math.Round(HeatLossCalculationService.ItemHeatLossW(item), 1));
+        Assert.EndsWith("Отчёт Excel: " + settings.ExcelOutputPath, message);
     }
 
     [Fact]
@@ -166,9 +183,9 @@ public sealed class HeatLossCalculationTests : IDisposable
 
         var results = new HeatLossCalculationService().Calculate(rooms, settings, new HashSet<ElementId>(), null, null);
 
-        Assert.Equal(new[] { ("НС1", "З", 15.0), ("НС1", "Ю", 9.75), ("ОК", "Ю", 2.25) },
-            results.Single(r => r.Room.Number == "101").EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation, i.AreaM2)));
-        Assert.Equal(new[] { ("В", 15.0), ("Ю", 9.0) }, results.Single(r => r.Room.Number == "102").EnvelopeItems.Select(i => (i.Orientation, i.AreaM2)));
+        Assert.Equal(new[] { ("НС1", "Ю", 9.75), ("НС1", "З", 15.0), ("ОК", "Ю", 2.25), ("ПЕР", "", 20.0) },
+            results.Single(r => r.Room.Number == "101").EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation ?? "", i.AreaM2)));
+        Assert.Equal(new[] { ("Ю", 9.0), ("В", 15.0), ("", 15.0) }, results.Single(r => r.Room.Number == "102").EnvelopeItems.Select(i => (i.Orientation ?? "", i.AreaM2)));
     }
 
     [Fact]

@@ -969,9 +969,9 @@ public class EnvelopeDetectionService
                     XYZ start = curve.GetEndPoint(0);
                     XYZ end = curve.GetEndPoint(1);
                     XYZ dir = (end - start).Normalize();
-                    // The left-hand normal of the segment direction sets the orientation; it faces
-                    // outward only if the loop winds the way the classifier expects.
-                    XYZ normal = new XYZ(-dir.Y, dir.X, 0);
+                    // Revit winds a room's outer loop counter-clockwise and its inner loops clockwise,
+                    // so the room lies left of each segment: the right-hand normal faces out of it.
+                    XYZ normal = new XYZ(dir.Y, -dir.X, 0);
                     var source = ResolveBoundarySource(segment, curve, room);
 
                     result.Add(new BoundaryInfo
@@ -1236,7 +1236,7 @@ public class EnvelopeDetectionService
     /// Items for rooms without a DTO are dropped. DeltaT is inside minus outdoor temperature
     /// rounded to 0.1, e.g. 20 − (−26) = 46.0.
     /// </summary>
-    private static void AddInfo(EnvelopeAnalysisResult result, EnvelopeElementInfo info, IReadOnlyDictionary<ElementId, RoomDto> rooms, CalculationSettingsDto settings)
+    internal static void AddInfo(EnvelopeAnalysisResult result, EnvelopeElementInfo info, IReadOnlyDictionary<ElementId, RoomDto> rooms, CalculationSettingsDto settings)
     {
         if (info == null || !rooms.TryGetValue(info.RoomId, out var roomDto))
             return;

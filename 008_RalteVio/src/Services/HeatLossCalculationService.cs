@@ -65,10 +65,16 @@ public class HeatLossCalculationService
         List<RoomDto> rooms = collector.ToDtos(calculationRooms, settings);
         var roomById = rooms.ToDictionary(r => r.RoomId);
 
-        EnvelopeAnalysisResult analysis = new EnvelopeDetectionService().Analyze(document, calculationRooms, allRooms, roomById, excluded, settings, thermalClassByRoomId);
-        // The measured elements of «Размеры по ГОСТ» come from GostPlanDimensionService, which is not in the build:
-        // none are given, and the detected envelope stands as it is.
+        var detection = new EnvelopeDetectionService();
+        EnvelopeAnalysisResult analysis = detection.Analyze(document, calculationRooms, allRooms, roomById, excluded, settings, thermalClassByRoomId);
+        // The measured elements of «Размеры по ГОСТ» would come from GostPlanDimensionService's envelope pass:
+        // none are given yet, and the detected envelope stands as it is.
         new GostEnvelopeReconciliationService().Apply(analysis, new List<GostEnvelopeElementDto>(), roomById);
+        // Floor of a basement, slab of the first floor, roof of the top floor: by floor index and the building's floors.
+        var levelContext = new BuildingLevelContext { BuildingFloorsCount = settings.BuildingFloorsCount };
+        foreach (var room in calculationRooms)
+            foreach (var info in detection.GetHorizontalEnvelopeForRoom(room, levelContext))
+                EnvelopeDetectionService.AddInfo(analysis, info, roomById, settings);
 
         return rooms.Select(room =>
         {
