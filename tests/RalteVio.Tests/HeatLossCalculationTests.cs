@@ -132,13 +132,14 @@ public sealed class HeatLossCalculationTests : IDisposable
         var results = new HeatLossCalculationService().Calculate(_linked, settings, new HashSet<ElementId>(), null, null);
 
         var living = results.Single(r => r.Room.Number == "101");
-        // The south wall 4 × 3 m less the 1.5 × 1.5 m window, the west wall 5 × 3 m, the window, the 4 × 5 m slab of
-        // the first floor; K of the norms' defaults; Δt = 20 − (−26); orientation S 0 and W 0.05, a corner room facing
-        // no N/E side 0.1 more on its walls and window, none on the slab.
+        // The walls as «Размеры по ГОСТ» measures them on the facades, from the outer face of the corner to the axis of
+        // the inner wall: the south one 4.2 × 3 m less the 1.5 × 1.5 m window, the west one 5.2 × 3 m; the window; the
+        // 4 × 5 m slab of the first floor. K of the norms' defaults; Δt = 20 − (−26); orientation S 0 and W 0.05, a
+        // corner room facing no N/E side 0.1 more on its walls and window, none on the slab.
         Assert.Equal(
-            new[] { ("НС1", "Ю", 9.75, 0.36, 46.0, 0.0, 1.1), ("НС1", "З", 15.0, 0.36, 46.0, 0.05, 1.15), ("ОК", "Ю", 2.25, 2.22, 46.0, 0.0, 1.1), ("ПЕР", "", 20.0, 0.27, 46.0, 0.0, 1.0) },
+            new[] { ("НС1", "Ю", 10.35, 0.36, 46.0, 0.0, 1.1), ("НС1", "З", 15.6, 0.36, 46.0, 0.05, 1.15), ("ОК", "Ю", 2.25, 2.22, 46.0, 0.0, 1.1), ("ПЕР", "", 20.0, 0.27, 46.0, 0.0, 1.0) },
             living.EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation ?? "", i.AreaM2, i.K, i.DeltaT, i.AddByOrientation, Math.Round(i.AddTotalCoefficient, 2))));
-        double envelope = 0.36 * 9.75 * 46 * 1.1 + 0.36 * 15 * 46 * 1.15 + 2.22 * 2.25 * 46 * 1.1 + 0.27 * 20 * 46;
+        double envelope = 0.36 * 10.35 * 46 * 1.1 + 0.36 * 15.6 * 46 * 1.15 + 2.22 * 2.25 * 46 * 1.1 + 0.27 * 20 * 46;
         Assert.Equal(envelope, living.EnvelopeHeatLossW, 6);
         // Infiltration: 0.28 · 3 m³/h per m² of the 20 m² floor · ρ of −26 °C air · Δt; gains 10 W/m².
         double infiltration = 0.28 * 3 * 20 * (353.0 / 247) * 46;
@@ -186,6 +187,87 @@ public sealed class HeatLossCalculationTests : IDisposable
         Assert.Equal(new[] { ("НС1", "Ю", 9.75), ("НС1", "З", 15.0), ("ОК", "Ю", 2.25), ("ПЕР", "", 20.0) },
             results.Single(r => r.Room.Number == "101").EnvelopeItems.Select(i => (i.ConstructionCode, i.Orientation ?? "", i.AreaM2)));
         Assert.Equal(new[] { ("Ю", 9.0), ("В", 15.0), ("", 15.0) }, results.Single(r => r.Room.Number == "102").EnvelopeItems.Select(i => (i.Orientation ?? "", i.AreaM2)));
+    }
+
+    [Fact]
+    public void Facade_bays_and_openings_measured_in_the_model_replace_the_detected_walls_windows_and_doors_and_a_loggias_window_goes_to_the_room_behind_it()
+    {
+        // One floor 12 × 8 m: 101 in the south-west corner with a window; a loggia x 6–12 m, y 0–1.5 m on the south
+        // facade with 102 behind it, a window in the wall between them; 103 north-west with the entrance door; a
+        // bathroom 104 inside; a corridor 105 and a room 106 with a window along the north facade.
+        var model = new Application("2025").NewProjectDocument("");
+        var level = model.Add(new Level { Name = "Этаж 1" });
+        var outer = model.Add(new WallType { Name = "НС 400 газобетон" });
+        var inner = model.Add(new WallType { Name = "ВС 200 кирпич" });
+        Wall Wall(double width, double x0, double y0, double x1, double y1)
+        {
+            var wall = model.Add(new Wall
+            {
+                Width = width / 0.3048, LevelId = level.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Walls),
+                Location = new LocationCurve(Line.CreateBound(P(x0, y0, 0), P(x1, y1, 0)))
+            });
+            wall.ChangeTypeId((width > 0.3 ? outer : inner).Id);
+            return wall;
+        }
+        // A rectangle, its sides bottom, right, top and left bounded by the walls given, wound as Revit winds it.
+        Room Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
+        {
+            var room = model.Add(new Room
+            {
+                Name = name, Number = number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, 0)),
+                Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592,
+                BoundingBox = new BoundingBoxXYZ { Min = P(x0, y0, 0), Max = P(x1, y1, 3) }
+            });
+            var corners = new[] { P(x0, y0, 0), P(x1, y0, 0), P(x1, y1, 0), P(x0, y1, 0) };
+            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]), wall.Id)).ToList());
+            return room;
+        }
+        // A window (or door) width × height in its wall, centred at (x, y), its sill at 0.9 m (a door's at the floor).
+        FamilyInstance Opening(BuiltInCategory category, Wall host, double x, double y, double width, double height)
+        {
+            bool alongX = Math.Abs(((LocationCurve)host.Location).Curve.GetEndPoint(0).Y - ((LocationCurve)host.Location).Curve.GetEndPoint(1).Y) < 1e-9;
+            double sill = category == BuiltInCategory.OST_Doors ? 0 : 0.9, dx = alongX ? width / 2 : 0.2, dy = alongX ? 0.2 : width / 2;
+            return model.Add(new FamilyInstance
+            {
+                Host = host, LevelId = level.Id, Category = Category.GetCategory(model, category), Location = new LocationPoint(P(x, y, sill)),
+                BoundingBox = new BoundingBoxXYZ { Min = P(x - dx, y - dy, sill), Max = P(x + dx, y + dy, sill + height) }
+            });
+        }
+
+        Wall south = Wall(0.4, 0, 0, 12, 0), east = Wall(0.4, 12, 0, 12, 8), north = Wall(0.4, 12, 8, 0, 8), west = Wall(0.4, 0, 8, 0, 0);
+        Wall x6 = Wall(0.2, 6, 0, 6, 4), loggiaWall = Wall(0.25, 6, 1.5, 12, 1.5), hall = Wall(0.2, 0, 4, 12, 4);
+        Wall x5 = Wall(0.2, 5, 4, 5, 8), x7 = Wall(0.2, 7, 4, 7, 8), y6 = Wall(0.2, 5, 6, 7, 6);
+        Room("101", "Жилая комната", 0, 0, 6, 4, south, x6, hall, west);
+        var loggia = Room("Л1", "Лоджия", 6, 0, 12, 1.5, south, east, loggiaWall, x6);
+        var behind = Room("102", "Жилая комната", 6, 1.5, 12, 4, loggiaWall, east, hall, x6);
+        Room("103", "Прихожая", 0, 4, 5, 8, hall, x5, north, west);
+        Room("104", "Санузел", 5, 4, 7, 6, hall, x7, y6, x5);
+        Room("105", "Коридор", 5, 6, 7, 8, y6, x7, north, x5);
+        Room("106", "Жилая комната", 7, 4, 12, 8, hall, east, north, x7);
+        Opening(BuiltInCategory.OST_Windows, south, 3, 0, 1.5, 1.5);
+        var rear = Opening(BuiltInCategory.OST_Windows, loggiaWall, 9, 1.5, 1.2, 1.5);
+        rear.FromRoom = behind;
+        rear.ToRoom = loggia;
+        Opening(BuiltInCategory.OST_Doors, north, 2.5, 8, 1.0, 2.1);
+        Opening(BuiltInCategory.OST_Windows, north, 9.5, 8, 1.5, 1.5);
+        var settings = Settings();
+        settings.ResidentialLevelNames = new List<string> { "Этаж 1" };
+
+        var results = new HeatLossCalculationService().Calculate(model, settings, new HashSet<ElementId>(), null, null);
+
+        (string, string, double, double)[] Rows(string number) => results.Single(r => r.Room.Number == number).EnvelopeItems
+            .Select(i => (i.ConstructionCode, i.Orientation ?? "", i.WidthM, i.AreaM2)).ToArray();
+        // A facade bay runs from the outer face of the corner (0.2 m past the axis) to the axis of the next wall across,
+        // 3 m high, less the openings of its host. 101: south −0.2…6 m less the window, west −0.2…4 m; the wall to the
+        // loggia as deep as the loggia to the rear wall's far face, 1.5 + 0.125 m.
+        Assert.Equal(new[] { ("НС1", "Ю", 6.2, 16.35), ("НС1", "З", 4.2, 12.6), ("НС1", "Ю", 1.63, 4.89), ("ОК", "Ю", 1.5, 2.25), ("ПЕР", "", 24.0, 24.0) }, Rows("101"));
+        // 102: the south bay through the loggia 6…12.2 m, the east bay from the loggia 1.5…4 m, the rear wall 6 m less
+        // the window between the room and the loggia, which goes to this room.
+        Assert.Equal(new[] { ("НС1", "Ю", 6.2, 18.6), ("НС1", "В", 2.5, 7.5), ("НС1", "Ю", 6.0, 16.2), ("ОК", "Ю", 1.2, 1.8), ("ПЕР", "", 15.0, 15.0) }, Rows("102"));
+        // 103: north −0.2…5 m less the door, west 4…8.2 m, the door.
+        Assert.Equal(new[] { ("НС1", "С", 5.2, 13.5), ("НС1", "З", 4.2, 12.6), ("НД", "С", 1.0, 2.1), ("ПЕР", "", 20.0, 20.0) }, Rows("103"));
+        // The bathroom inside keeps what the detection found: its slab.
+        Assert.Equal(new[] { ("ПЕР", "", 4.0, 4.0) }, Rows("104"));
     }
 
     [Fact]

@@ -524,15 +524,18 @@ namespace RalteVio.Services
         private static EnvelopeItemDto FindTemplate(GostEnvelopeElementDto element, List<EnvelopeItemDto> original)
         {
             // The template is the original item with the same single source id if there is one.
-            // Otherwise it is the tallest original with the same code, or null.
+            // Otherwise it is the tallest original with the same code, of those that face the way
+            // a facade element faces (its orientation and wall are the template's), or null.
             if (element.SourceElementIds.Count == 1)
             {
                 int id = element.SourceElementIds[0];
                 var exact = original.FirstOrDefault(i => i.SourceElementId != null && RevitElementId.Int(i.SourceElementId) == id);
                 if (exact != null) return exact;
             }
+            string facing = element.Inward == null ? null : EnvelopeClassifier.OrientationFromVector(-element.Inward.X, -element.Inward.Y);
             return original.Where(i => string.Equals(i.ConstructionCode, element.Kind, StringComparison.OrdinalIgnoreCase))
-                .OrderByDescending(i => i.HeightM)
+                .OrderByDescending(i => facing != null && i.Orientation == facing)
+                .ThenByDescending(i => i.HeightM)
                 .FirstOrDefault();
         }
 

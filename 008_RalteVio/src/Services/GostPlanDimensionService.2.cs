@@ -113,6 +113,7 @@ public partial class GostPlanDimensionService
         // Walls are keyed by integer id. For duplicate ids the first one wins, so the later lookup
         // cannot throw.
         var wallsById = (walls ?? []).GroupBy(w => RevitElementId.Int(w.Id)).ToDictionary(g => g.Key, g => g.First());
+        var roomLabels = CollectRoomLabels(sourceDocument, sourceToHost);
         foreach (BuiltInCategory category in new[] { BuiltInCategory.OST_Windows, BuiltInCategory.OST_Doors })
         {
             foreach (FamilyInstance instance in new FilteredElementCollector(sourceDocument).OfCategory(category)
@@ -225,6 +226,7 @@ public partial class GostPlanDimensionService
                 };
                 opening.SourceElementIds.Add(RevitElementId.Int(instance.Id));
                 result.Add(opening);
+                EnsureLoggiaRearWallForOpening(heated, loggia, last, walls, roomLabels, result);
             }
         }
     }

@@ -82,9 +82,8 @@ public partial class GostPlanDimensionService
             var levels = new FilteredElementCollector(sourceDocument).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation);
             foreach (Level level in levels)
             {
-                var levelWalls = walls.Where(w => w.LevelName == level.Name).ToList();
-                var exteriorWalls = levelWalls.Where(w => w.Outward != null).ToList();
-                if (exteriorWalls.Count == 0)
+                var floor = PrepareFloor(level.Name, walls, openings, labels);
+                if (floor == null)
                     continue;
 
                 var view = GetOrCreatePlanView(hostDocument, sourceDocument, level.Name, RoomCollectorService.FloorIndex(level.Name), sourceToHost);
@@ -96,26 +95,15 @@ public partial class GostPlanDimensionService
                 if (viewIdsBefore.Contains(view.Id)) updated++; else created++;
                 ClearPreviousAnnotations(hostDocument, view);
 
-                var wallIds = levelWalls.Select(w => RevitElementId.Int(w.Id)).ToHashSet();
-                var levelLabels = labels.Where(l => l.LevelName == level.Name).ToList();
-                var ends = levelWalls.SelectMany(w => new[] { w.Line.GetEndPoint(0), w.Line.GetEndPoint(1) }).ToList();
-                double minX = ends.Min(p => p.X), minY = ends.Min(p => p.Y), maxX = ends.Max(p => p.X), maxY = ends.Max(p => p.Y);
-
-                // Openings behind a protruding wall, curtain walls and loggias leave unheated zones that bound the side chains.
-                var zones = new List<UnheatedZone>();
-                var floorOpenings = FilterShadowedOpenings(openings.Where(o => wallIds.Contains(RevitElementId.Int(o.HostId))), exteriorWalls, zones);
-                AddCurtainZones(exteriorWalls, levelWalls, zones);
-                zones.AddRange(BuildLoggiaRoomZones(levelLabels, levelWalls, minX, minY, maxX, maxY));
-
-                var segments = BuildFloorChains(exteriorWalls, levelWalls, floorOpenings, zones, grids, summary, level.Name);
-                segments.AddRange(BuildLocalOpeningDimensions(exteriorWalls, floorOpenings));
-                segments.AddRange(BuildRoomExtentDimensions(levelLabels.Where(l => !IsLoggiaRoom(l)).ToList(), levelWalls));
-                segments.AddRange(BuildLoggiaDepthDimensions(levelLabels, levelWalls, minX, minY, maxX, maxY));
+                var segments = BuildFloorChains(floor.ExteriorWalls, floor.Walls, floor.Openings, floor.Zones, grids, summary, level.Name);
+                segments.AddRange(BuildLocalOpeningDimensions(floor.ExteriorWalls, floor.Openings));
+                segments.AddRange(BuildRoomExtentDimensions(floor.Labels.Where(l => !IsLoggiaRoom(l)).ToList(), floor.Walls));
+                segments.AddRange(BuildLoggiaDepthDimensions(floor.Labels, floor.Walls, floor.MinX, floor.MinY, floor.MaxX, floor.MaxY));
                 foreach (var segment in segments)
                     DrawSegment(hostDocument, view, segment, contourStyle, axisStyle, textType);
-                foreach (var label in levelLabels)
+                foreach (var label in floor.Labels)
                     DrawLabel(hostDocument, view, label, textType);
-                summary.AppendLine($"  Вид «{view.Name}»: размеров {segments.Count}, помещений {levelLabels.Count}.");
+                summary.AppendLine($"  Вид «{view.Name}»: размеров {segments.Count}, помещений {floor.Labels.Count}.");
             }
 
             transaction.Commit();
@@ -123,6 +111,79 @@ public partial class GostPlanDimensionService
 
         summary.Append($"Видов создано: {created}, обновлено: {updated}.");
         return summary.ToString();
+    }
+
+    /// <summary>
+    /// The measured envelope that «Теплопотери» reconciles its own with, for the source (the AR model) in its own frame,
+    /// nothing drawn: per level the facade bays and opening blocks of the chains and each loggia's rear wall; then the
+    /// calculation rooms behind the bays, the openings between rooms and loggias, the loggias' sides and the basement
+    /// ПУИ; then one bay per room and side, no facade copy of a loggia side, two loggia sides a room at most.
+    /// </summary>
+    public List<GostEnvelopeElementDto> BuildEnvelope(Document sourceDocument, IReadOnlyCollection<ElementId> calculationRoomIds)
+    {
+        var sourceToHost = Transform.Identity;
+        var envelope = new List<GostEnvelopeElementDto>();
+        List<ExtWall> walls = CollectWalls(sourceDocument, sourceToHost);
+        List<OpeningInfo> openings = CollectOpenings(sourceDocument, sourceToHost, walls);
+        List<GridAxis> grids = CollectGrids(sourceDocument, sourceDocument, sourceToHost);
+        List<PlanLabel> labels = CollectRoomLabels(sourceDocument, sourceToHost);
+        foreach (Level level in new FilteredElementCollector(sourceDocument).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation))
+        {
+            var floor = PrepareFloor(level.Name, walls, openings, labels);
+            if (floor == null)
+                continue;
+            BuildFloorChains(floor.ExteriorWalls, floor.Walls, floor.Openings, floor.Zones, grids, new StringBuilder(), level.Name, envelope);
+            foreach (var loggia in floor.Labels.Where(IsLoggiaRoom))
+                if (TryExpandRoomBoxToWallAxes(loggia, floor.Walls, out XYZ min, out XYZ max))
+                    EmitLoggiaRearWall(sourceDocument, sourceToHost, loggia, floor.Walls, min, max, max.X - min.X >= max.Y - min.Y, envelope, calculationRoomIds);
+        }
+
+        AssignEnvelopeRooms(sourceDocument, envelope, calculationRoomIds);
+        EmitLoggiaRearOpenings(sourceDocument, sourceToHost, walls, envelope, calculationRoomIds);
+        EmitLoggiaAdjacentNs(sourceDocument, sourceToHost, walls, envelope, calculationRoomIds);
+        EmitBasementRoomEnvelope(sourceDocument, sourceToHost, walls, envelope);
+        DeduplicateFacadeBaysPerSide(envelope);
+        RemoveFacadeCopiesOfLoggiaSides(envelope);
+        LimitLoggiaSidesPerRoom(envelope);
+        return envelope;
+    }
+
+    /// <summary>One level of the source: its walls, the outer ones, its rooms, its openings but those behind a protruding wall.</summary>
+    private sealed class FloorSource
+    {
+        public List<ExtWall> Walls { get; init; } = [];
+        public List<ExtWall> ExteriorWalls { get; init; } = [];
+        public List<PlanLabel> Labels { get; init; } = [];
+        public List<OpeningInfo> Openings { get; init; } = [];
+        /// <summary>Behind a protruding wall, a curtain wall or a loggia: they bound the side chains.</summary>
+        public List<UnheatedZone> Zones { get; init; } = [];
+        public double MinX { get; init; }
+        public double MinY { get; init; }
+        public double MaxX { get; init; }
+        public double MaxY { get; init; }
+    }
+
+    /// <summary>The level's part of what was collected; null when the level has no outer wall.</summary>
+    private static FloorSource? PrepareFloor(string levelName, List<ExtWall> walls, List<OpeningInfo> openings, List<PlanLabel> labels)
+    {
+        var levelWalls = walls.Where(w => w.LevelName == levelName).ToList();
+        var exteriorWalls = levelWalls.Where(w => w.Outward != null).ToList();
+        if (exteriorWalls.Count == 0)
+            return null;
+
+        var wallIds = levelWalls.Select(w => RevitElementId.Int(w.Id)).ToHashSet();
+        var levelLabels = labels.Where(l => l.LevelName == levelName).ToList();
+        var ends = levelWalls.SelectMany(w => new[] { w.Line.GetEndPoint(0), w.Line.GetEndPoint(1) }).ToList();
+        double minX = ends.Min(p => p.X), minY = ends.Min(p => p.Y), maxX = ends.Max(p => p.X), maxY = ends.Max(p => p.Y);
+        var zones = new List<UnheatedZone>();
+        var floorOpenings = FilterShadowedOpenings(openings.Where(o => wallIds.Contains(RevitElementId.Int(o.HostId))), exteriorWalls, zones);
+        AddCurtainZones(exteriorWalls, levelWalls, zones);
+        zones.AddRange(BuildLoggiaRoomZones(levelLabels, levelWalls, minX, minY, maxX, maxY));
+        return new FloorSource
+        {
+            Walls = levelWalls, ExteriorWalls = exteriorWalls, Labels = levelLabels, Openings = floorOpenings, Zones = zones,
+            MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY
+        };
     }
 
     private static bool IsLoggiaName(string? name) => (name ?? string.Empty).ToLowerInvariant().Contains("лодж");

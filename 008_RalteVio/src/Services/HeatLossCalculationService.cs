@@ -67,9 +67,10 @@ public class HeatLossCalculationService
 
         var detection = new EnvelopeDetectionService();
         EnvelopeAnalysisResult analysis = detection.Analyze(document, calculationRooms, allRooms, roomById, excluded, settings, thermalClassByRoomId);
-        // The measured elements of «Размеры по ГОСТ» would come from GostPlanDimensionService's envelope pass:
-        // none are given yet, and the detected envelope stands as it is.
-        new GostEnvelopeReconciliationService().Apply(analysis, new List<GostEnvelopeElementDto>(), roomById);
+        // The facade bays and openings that «Размеры по ГОСТ» measures in the model replace the detected walls,
+        // windows and doors of the rooms they are assigned to.
+        var gostEnvelope = new GostPlanDimensionService().BuildEnvelope(document, calculationRooms.Select(r => r.Id).ToList());
+        new GostEnvelopeReconciliationService().Apply(analysis, gostEnvelope, roomById);
         // Floor of a basement, slab of the first floor, roof of the top floor: by floor index and the building's floors.
         var levelContext = new BuildingLevelContext { BuildingFloorsCount = settings.BuildingFloorsCount };
         foreach (var room in calculationRooms)
@@ -103,11 +104,15 @@ public class HeatLossCalculationService
         // СНиП 2.04.05-91* прил. 9 г: rooms over 4 m high but staircases, 2 % per metre above 4 m, at most 15 %.
         double heightAddition = room.HeightM > 4 && !DefaultSettingsFactory.IsStaircase(room.Name) ? Math.Min(0.02 * (room.HeightM - 4), 0.15) : 0;
 
+        // Measured bays can stand for one host wall several times: each opening is cut out of one row of its host,
+        // one on its own side of a loggia first.
+        EnvelopeItemDto HostRow(EnvelopeItemDto opening) =>
+            items.Where(w => IsWall(w) && w.SourceElementId == opening.HostElementId).OrderBy(w => w.IsFromLoggia != opening.IsFromLoggia).FirstOrDefault();
         foreach (var item in items)
         {
             if (IsWall(item))
             {
-                double openings = items.Where(o => !IsWall(o) && o.HostElementId != ElementId.InvalidElementId && o.HostElementId == item.SourceElementId)
+                double openings = items.Where(o => !IsWall(o) && o.HostElementId != ElementId.InvalidElementId && HostRow(o) == item)
                     .Sum(o => o.AreaM2 * o.Quantity);
                 item.AreaM2 = Math.Round(Math.Max(0, item.AreaM2 - openings), 2, MidpointRounding.AwayFromZero);
             }
