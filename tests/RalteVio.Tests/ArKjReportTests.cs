@@ -72,18 +72,22 @@ public sealed class ArKjReportTests : IDisposable
         return ArKjReportEngine.Run(_ar, ArKjAnalysisViewService.FindPreparedViews(_ar), ar, kj, settings, null);
     }
 
-    /// <summary>The issue rows of a report: (type, status, comment, screenshot, KJ unique id, Y in mm).</summary>
-    private static List<(string Type, string Status, string Comment, string Shot, string KjId, string Y)> Rows(string path)
+    /// <summary>The issue rows of a report: (type, status, comment, screenshot, KJ unique id, Y in mm, axes).</summary>
+    private static List<(string Type, string Status, string Comment, string Shot, string KjId, string Y, string Axes)> Rows(string path)
     {
         using var book = new XLWorkbook(path);
         return book.Worksheet("Замечания").RowsUsed().Skip(1)
-            .Select(r => (r.Cell(6).GetString(), r.Cell(12).GetString(), r.Cell(11).GetString(), r.Cell(10).GetString(), r.Cell(18).GetString(), r.Cell(14).GetString()))
+            .Select(r => (r.Cell(6).GetString(), r.Cell(12).GetString(), r.Cell(11).GetString(), r.Cell(10).GetString(), r.Cell(18).GetString(), r.Cell(14).GetString(), r.Cell(4).GetString()))
             .OrderBy(r => r.Item1).ToList();
     }
 
     [Fact]
-    public void The_report_finds_a_KJ_wall_missing_from_AR_and_an_AR_wall_off_its_KJ_wall()
+    public void The_report_finds_a_KJ_wall_missing_from_AR_and_an_AR_wall_off_its_KJ_wall_between_the_nearest_axes()
     {
+        // Axes along the walls, drawn left to right: 1 at y −20 ft, 2 at 5 ft, 3 at 15 ft.
+        foreach (var (name, y) in new[] { ("1", -20.0), ("2", 5.0), ("3", 15.0) })
+            _ar.Add(new Grid { Name = name, Curve = Line.CreateBound(new XYZ(-30, y, 0), new XYZ(30, y, 0)) });
+
         var result = Run("first");
 
         Assert.Equal(new[] { "Визуальный анализ АР-КЖ_Стены_Этаж 1" }, result.CheckedViews);
@@ -94,6 +98,7 @@ public sealed class ArKjReportTests : IDisposable
         // The AR wall sticks out 100 mm on one side (its centre at y 150 mm), the KJ wall on the other.
         Assert.Equal(new[] { "150", "-50" }, rows.Take(2).Select(r => r.Y));
         Assert.Equal(_kjMissing.UniqueId, rows[2].KjId);
+        Assert.Equal(new[] { "1–2", "1–2", "2–3" }, rows.Select(r => r.Axes));
         Assert.All(rows, r => Assert.True(File.Exists(Path.Combine(result.ScreenshotsFolder, r.Shot)), r.Shot));
         Assert.All(rows, r => Assert.Matches(@"^Issue_000[1-3]_Этаж_1_OST_Walls\.png$", r.Shot));
         // The temporary views of the screenshots are gone.

@@ -141,7 +141,7 @@ public sealed class TaskSubmissionTests : IDisposable
     }
 
     [Fact]
-    public void Without_a_connection_a_new_task_waits_in_pending_tasks_and_follows_the_next_one()
+    public void Without_a_connection_a_new_task_waits_in_pending_tasks_and_follows_the_next_one_and_a_refused_one_leaves_the_queue()
     {
         var pending = Path.Combine(PluginPaths.UserDataDirectory, "pending-tasks.json");
         var service = new TaskSubmissionService();
@@ -149,6 +149,8 @@ public sealed class TaskSubmissionTests : IDisposable
 
         var ex = Assert.ThrowsAny<Exception>(() => service.ListMyTasks());
         Assert.Equal("Нет связи с сервером задач. Проверьте подключение к сети.", ApiErrorText.From(ex));
+        // The server will refuse the untitled one.
+        Assert.Null(service.CreateTask(Request(SelectTwoWalls(out _, out _), "")));
         Assert.Null(service.CreateTask(Request(SelectTwoWalls(out _, out _), "Ждёт связи")));
         Assert.Contains("Ждёт связи", File.ReadAllText(pending));
 

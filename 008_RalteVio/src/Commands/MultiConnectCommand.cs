@@ -72,10 +72,10 @@ public sealed class MultiConnectCommand : IExternalCommand
         }
     }
 
-    /// <summary>Only equipment with a physical connector can be picked.</summary>
+    /// <summary>Only equipment that the service connects can be picked: that with two physical connectors or more.</summary>
     internal sealed class EquipmentSelectionFilter : ISelectionFilter
     {
-        public bool AllowElement(Element elem) => elem is FamilyInstance instance && MultiConnectService.PhysicalConnectorCount(instance) > 0;
+        public bool AllowElement(Element elem) => elem is FamilyInstance instance && MultiConnectService.PhysicalConnectorCount(instance) >= 2;
 
         public bool AllowReference(Reference reference, XYZ position) => true;
     }

@@ -62,7 +62,8 @@ namespace RalteVio.Services
         /// <summary>
         /// Sends a new task; null when there is no connection, and the task then waits in
         /// pending-tasks.json. Once the server has taken one, the waiting ones follow (the server keeps
-        /// one task per client_request_id, so a task sent twice stays one).
+        /// one task per client_request_id, so a task sent twice stays one); one the server refuses
+        /// leaves the queue, as it would be refused again.
         /// </summary>
         public TaskStatusItem? CreateTask(TaskCreateRequest request)
         {
@@ -85,6 +86,7 @@ namespace RalteVio.Services
             {
                 try { Post<TaskStatusItem>("api/tasks", pending); }
                 catch (Exception ex) when (IsNoConnection(ex)) { left.Add(pending); }
+                catch (TaskApiException) { }
             }
             SavePending(left);
             return created;

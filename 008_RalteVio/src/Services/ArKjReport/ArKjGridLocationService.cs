@@ -55,7 +55,7 @@ namespace RalteVio.Services.ArKjReport
                 .OrderBy(x => Math.Abs(x.Distance))
                 .ToList();
             if (ordered.Count == 0) return "";
-            var before = ordered.LastOrDefault(x => x.Distance < 0.0);
+            var before = ordered.FirstOrDefault(x => x.Distance < 0.0);
             var after = ordered.FirstOrDefault(x => x.Distance >= 0.0);
             if (before != null && after != null
                 && Math.Abs(before.Distance) < RevitUnitService.FromMeters(12.0)

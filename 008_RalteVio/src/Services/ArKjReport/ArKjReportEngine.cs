@@ -38,7 +38,6 @@ internal static class ArKjReportEngine
 
         progress?.Invoke("Сбор элементов...");
         int totalElements = 0;
-        int totalSkipped = 0;
         int screenshotIndex = 1;
         foreach (ArKjAnalysisViewInfo info in views.Where(v => v.IsSelected))
         {
@@ -78,7 +77,6 @@ internal static class ArKjReportEngine
                 kjRows,
                 settings.ToleranceMm,
                 warnings);
-            totalSkipped += warnings.Count;
 
             progress?.Invoke("Оси и скриншоты: " + sourceView.Name);
             foreach (ArKjIssue issue in viewIssues)
@@ -116,7 +114,8 @@ internal static class ArKjReportEngine
         string excelPath = Path.Combine(settings.OutputFolder, "АР-КЖ_Отчет_" + timestamp + ".xlsx");
 
         result.CheckedElementCount = totalElements;
-        result.SkippedElementCount = totalSkipped;
+        // Each warning stands for one skipped element or view.
+        result.SkippedElementCount = warnings.Count;
         // Warnings are de-duplicated and limited to the first 40.
         result.Warnings = warnings.Distinct().Take(40).ToList();
         // IssueCount counts open issues, meaning New plus no-fix-needed.
