@@ -30,9 +30,4 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentException(string message) : base(message) { }
     }
-
-    public class ArgumentOutOfRangeException : ArgumentException
-    {
-        public ArgumentOutOfRangeException(string message) : base(message) { }
-    }
 }

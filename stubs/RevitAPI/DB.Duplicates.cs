@@ -135,15 +135,11 @@ namespace Autodesk.Revit.DB.Structure
 
         public int NumberOfBarPositions => Bars.Count;
 
-        public bool DoesBarExistAtPosition(int barPosition) => Bar(barPosition) != null;
+        public bool DoesBarExistAtPosition(int barPosition) => Bars[barPosition] != null;
 
         /// <summary>The bar's centre lines; the stand-in's bars have no hooks or bends to leave out.</summary>
         public IList<Curve> GetTransformedCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
             MultiplanarOption multiplanarOption, int barPositionIndex) =>
-            Bar(barPositionIndex)?.ToList() ?? throw new Exceptions.ArgumentException("На позиции нет стержня.");
-
-        private IList<Curve> Bar(int position) => position >= 0 && position < Bars.Count
-            ? Bars[position]
-            : throw new Exceptions.ArgumentOutOfRangeException("Нет позиции стержня " + position + ".");
+            Bars[barPositionIndex]?.ToList() ?? throw new Exceptions.ArgumentException("На позиции нет стержня.");
     }
 }

@@ -148,20 +148,12 @@ public partial class GostPlanDimensionService
         return envelope;
     }
 
-    /// <summary>One level of the source: its walls, the outer ones, its rooms, its openings but those behind a protruding wall.</summary>
-    private sealed class FloorSource
-    {
-        public List<ExtWall> Walls { get; init; } = [];
-        public List<ExtWall> ExteriorWalls { get; init; } = [];
-        public List<PlanLabel> Labels { get; init; } = [];
-        public List<OpeningInfo> Openings { get; init; } = [];
-        /// <summary>Behind a protruding wall, a curtain wall or a loggia: they bound the side chains.</summary>
-        public List<UnheatedZone> Zones { get; init; } = [];
-        public double MinX { get; init; }
-        public double MinY { get; init; }
-        public double MaxX { get; init; }
-        public double MaxY { get; init; }
-    }
+    /// <summary>
+    /// One level of the source: its walls, the outer ones, its rooms, its openings but those behind a protruding wall, the
+    /// zones behind such a wall, a curtain wall or a loggia that bound the side chains, and the extent of its walls.
+    /// </summary>
+    private sealed record FloorSource(List<ExtWall> Walls, List<ExtWall> ExteriorWalls, List<PlanLabel> Labels, List<OpeningInfo> Openings,
+        List<UnheatedZone> Zones, double MinX, double MinY, double MaxX, double MaxY);
 
     /// <summary>The level's part of what was collected; null when the level has no outer wall.</summary>
     private static FloorSource? PrepareFloor(string levelName, List<ExtWall> walls, List<OpeningInfo> openings, List<PlanLabel> labels)
@@ -179,11 +171,7 @@ public partial class GostPlanDimensionService
         var floorOpenings = FilterShadowedOpenings(openings.Where(o => wallIds.Contains(RevitElementId.Int(o.HostId))), exteriorWalls, zones);
         AddCurtainZones(exteriorWalls, levelWalls, zones);
         zones.AddRange(BuildLoggiaRoomZones(levelLabels, levelWalls, minX, minY, maxX, maxY));
-        return new FloorSource
-        {
-            Walls = levelWalls, ExteriorWalls = exteriorWalls, Labels = levelLabels, Openings = floorOpenings, Zones = zones,
-            MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY
-        };
+        return new FloorSource(levelWalls, exteriorWalls, levelLabels, floorOpenings, zones, minX, minY, maxX, maxY);
     }
 
     private static bool IsLoggiaName(string? name) => (name ?? string.Empty).ToLowerInvariant().Contains("лодж");
