@@ -84,9 +84,9 @@ public sealed class ArKjReportTests : IDisposable
     [Fact]
     public void The_report_finds_a_KJ_wall_missing_from_AR_and_an_AR_wall_off_its_KJ_wall_between_the_nearest_axes()
     {
-        // Axes along the walls, drawn left to right: 1 at y −20 ft, 2 at 5 ft, 3 at 15 ft.
-        foreach (var (name, y) in new[] { ("1", -20.0), ("2", 5.0), ("3", 15.0) })
-            _ar.Add(new Grid { Name = name, Curve = Line.CreateBound(new XYZ(-30, y, 0), new XYZ(30, y, 0)) });
+        // Axes along the walls: 1 at y −20 ft, 2 at 5 ft, 3 at 15 ft; 1 and 3 drawn left to right, 2 the other way.
+        foreach (var (name, y, x) in new[] { ("1", -20.0, -30.0), ("2", 5.0, 30.0), ("3", 15.0, -30.0) })
+            _ar.Add(new Grid { Name = name, Curve = Line.CreateBound(new XYZ(x, y, 0), new XYZ(-x, y, 0)) });
 
         var result = Run("first");
 

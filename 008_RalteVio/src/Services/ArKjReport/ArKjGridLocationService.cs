@@ -50,7 +50,7 @@ namespace RalteVio.Services.ArKjReport
         private static string LabelsAround(System.Collections.Generic.List<Grid> grids, XYZ point)
         {
             var ordered = grids
-                .Select(g => new { Grid = g, Distance = DistanceTo(g, point) })
+                .Select(g => new { Grid = g, Distance = DistanceTo(g, point) * Math.Sign(Direction(g).DotProduct(Direction(grids[0]))) })
                 .Where(x => !double.IsNaN(x.Distance))
                 .OrderBy(x => Math.Abs(x.Distance))
                 .ToList();
@@ -75,7 +75,8 @@ namespace RalteVio.Services.ArKjReport
 
         /// <summary>
         /// Signed perpendicular distance in plan from the infinite line through the grid. The sign
-        /// depends on the grid's drawn direction, so "before" and "after" follow that direction.
+        /// depends on the grid's drawn direction; LabelsAround turns it for grids drawn against the
+        /// family's first grid, so "before" and "after" follow that first grid's direction.
         /// </summary>
         private static double DistanceTo(Grid grid, XYZ point)
         {
