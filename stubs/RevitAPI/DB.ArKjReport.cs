@@ -1,11 +1,11 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB) parts the AR/KJ report calls: boolean operations and transforms of box solids (solids made of boxes square to the axes), multi-category filters, section boxes of 3D views, view duplication and image export of a set of views.
 namespace Autodesk.Revit.DB
 {
-    public enum BooleanOperationsType { Union, Difference, Intersect }
+    public enum BooleanOperationsType { Union, Difference }
 
-    public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
+    public enum ViewDuplicateOption { Duplicate }
 
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ImageResolution { DPI_72 }
 
     public partial class Transform
     {
@@ -74,12 +74,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("Нет тела для булевой операции.");
             var a = solid0.Boxes();
             var b = solid1.Boxes();
-            return Solid.FromBoxes(booleanType switch
-            {
-                BooleanOperationsType.Intersect => a.SelectMany(x => b.Select(y => Intersect(x, y))).ToList(),
-                BooleanOperationsType.Difference => Subtract(a, b),
-                _ => a.Concat(Subtract(b, a)).ToList()
-            });
+            return Solid.FromBoxes(booleanType == BooleanOperationsType.Difference ? Subtract(a, b) : a.Concat(Subtract(b, a)).ToList());
         }
 
         private static (double[] Min, double[] Max) Intersect((double[] Min, double[] Max) x, (double[] Min, double[] Max) y) =>

@@ -2,9 +2,9 @@
 
 namespace Autodesk.Revit.DB
 {
-    public enum DisplayStyle { Undefined = -1, Wireframe = 0, HLR = 1, Shading = 2, ShadingWithEdges = 3, Rendering = 4, Realistic = 5, FlatColors = 6, RealisticWithEdges = 7 }
+    public enum DisplayStyle { HLR = 1, FlatColors = 6 }
 
-    public enum WorksetVisibility { Visible, Hidden, UseGlobalSetting }
+    public enum WorksetVisibility { Visible, Hidden }
 
     public sealed partial class ElementId
     {
@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
             if (boundingBox == null)
                 throw new Exceptions.ArgumentException("Нет бокса сечения.");
             if (!(boundingBox.Min.X < boundingBox.Max.X && boundingBox.Min.Y < boundingBox.Max.Y && boundingBox.Min.Z < boundingBox.Max.Z))
-                throw new Exceptions.ArgumentsInconsistentException("Бокс сечения пуст.");
+                throw new Exceptions.ArgumentException("Бокс сечения пуст.");
             _sectionBox = Copy(boundingBox);
             IsSectionBoxActive = true;
         }
@@ -136,22 +136,15 @@ namespace Autodesk.Revit.DB
     public partial class OverrideGraphicSettings
     {
         public Color SurfaceForegroundPatternColor { get; private set; }
-        public Color SurfaceBackgroundPatternColor { get; private set; }
-        public Color CutForegroundPatternColor { get; private set; }
-        public Color CutBackgroundPatternColor { get; private set; }
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
 
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) { CutBackgroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId fillPatternId) { SurfaceBackgroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId fillPatternId) { CutBackgroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) => this;
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) => this;
+        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) => this;
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId fillPatternId) => this;
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) => this;
+        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId fillPatternId) => this;
     }
 
     public partial class Element

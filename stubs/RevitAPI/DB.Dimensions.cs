@@ -106,7 +106,6 @@ namespace Autodesk.Revit.DB
     public partial class Dimension
     {
         public View View { get; internal set; }
-        public Curve Curve { get; internal set; }
         public ReferenceArray References { get; internal set; }
 
         /// <summary>As in Revit: empty for a dimension of one segment, whose measure is Value.</summary>
@@ -136,7 +135,6 @@ namespace Autodesk.Revit.Creation
             var dimension = new Dimension
             {
                 View = view,
-                Curve = line,
                 References = references,
                 Segments = new DimensionSegmentArray(segments.Count > 1 ? segments : new List<DimensionSegment>()),
                 Value = segments.Count == 1 ? segments[0].Value : null

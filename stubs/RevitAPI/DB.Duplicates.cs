@@ -19,11 +19,6 @@ namespace Autodesk.Revit.DB
     public class PointCloudInstance : Element { }
     public class ImageInstance : Element { }
 
-    public partial class FamilySymbol
-    {
-        public string FamilyName => Family?.Name ?? "";
-    }
-
     public partial class FamilyInstance
     {
         /// <summary>Stand-in: the instance this one is nested in, as the host sets it; null for an instance of its own.</summary>
@@ -118,7 +113,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
+    public enum MultiplanarOption { IncludeAllMultiplanarCurves }
 
     /// <summary>Stand-in: a rebar set of the Rebar category, its host and its bars' centre lines.</summary>
     public class Rebar : Element

@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB
 {
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public enum SpatialElementBoundaryLocation { Finish }
 
     public class SpatialElementBoundaryOptions
     {

@@ -142,8 +142,8 @@ namespace Autodesk.Revit.DB
         public void DeleteWarning(FailureMessageAccessor message) => _messages.Remove(message);
     }
 
-    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ExportRange { VisibleRegionOfCurrentView, SetOfViews }
+    public enum ImageFileType { PNG }
     public enum ZoomFitType { FitToPage, Zoom }
 
     public partial class ImageExportOptions

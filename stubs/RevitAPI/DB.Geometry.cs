@@ -96,7 +96,7 @@ namespace Autodesk.Revit.DB
         public static Line CreateBound(XYZ start, XYZ end)
         {
             if (start.DistanceTo(end) < 1e-9)
-                throw new Exceptions.ArgumentsInconsistentException("Точки совпадают: отрезок нулевой длины.");
+                throw new Exceptions.ArgumentException("Точки совпадают: отрезок нулевой длины.");
             return new Line(start, end);
         }
 
@@ -253,11 +253,6 @@ namespace Autodesk.Revit.Creation
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ArgumentsInconsistentException : ArgumentException
-    {
-        public ArgumentsInconsistentException(string message) : base(message) { }
-    }
-
     public class InvalidOperationException : ApplicationException
     {
         public InvalidOperationException(string message) : base(message) { }

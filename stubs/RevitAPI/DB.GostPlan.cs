@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
+    public enum WallKind { Basic = 0, Curtain = 1 }
 
     public partial class WallType
     {
@@ -57,15 +57,9 @@ namespace Autodesk.Revit.DB
         public TextNoteOptions() : this(ElementId.InvalidElementId) { }
     }
 
-    public partial class TextNote
-    {
-        /// <summary>The direction the text runs in; along X until the note is turned.</summary>
-        public XYZ BaseDirection { get; internal set; } = XYZ.BasisX;
-    }
-
     public static partial class ElementTransformUtils
     {
-        /// <summary>Stand-in: text notes only, about a vertical axis: its point and its direction turn by the angle (counter-clockwise seen from above the axis).</summary>
+        /// <summary>Stand-in: text notes only, about a vertical axis: its point turns by the angle (counter-clockwise seen from above the axis).</summary>
         public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
         {
             var note = document.GetElement(elementId) as TextNote
@@ -75,7 +69,6 @@ namespace Autodesk.Revit.DB
             angle *= Math.Sign(axis.Direction.Z);
             XYZ Turn(XYZ v) => new XYZ(v.X * Math.Cos(angle) - v.Y * Math.Sin(angle), v.X * Math.Sin(angle) + v.Y * Math.Cos(angle), v.Z);
             note.Coord = axis.Origin + Turn(note.Coord - axis.Origin);
-            note.BaseDirection = Turn(note.BaseDirection);
         }
     }
 

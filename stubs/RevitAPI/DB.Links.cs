@@ -165,10 +165,8 @@ namespace Autodesk.Revit.UI.Events
 {
     public partial class IdlingEventArgs
     {
-        /// <summary>Stand-in: whether the handler asked for the next Idling at once.</summary>
-        public bool RaisesWithoutDelay { get; private set; }
-
-        public void SetRaiseWithoutDelay() => RaisesWithoutDelay = true;
+        /// <summary>Stand-in: the host raises Idling as it will.</summary>
+        public void SetRaiseWithoutDelay() { }
     }
 }
 

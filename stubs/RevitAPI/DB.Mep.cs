@@ -247,7 +247,7 @@ namespace Autodesk.Revit.DB
             if (document.GetElement(levelId) is not Level)
                 throw new Exceptions.ArgumentException("Нет такого уровня: " + levelId);
             if (start.DistanceTo(end) <= document.Application.ShortCurveTolerance)
-                throw new Exceptions.ArgumentsInconsistentException("Участок короче допуска Revit.");
+                throw new Exceptions.ArgumentException("Участок короче допуска Revit.");
             curve.Category = Category.GetCategory(document, category);
             curve.Location = new LocationCurve(Line.CreateBound(start, end));
             curve.LevelId = levelId;
@@ -362,10 +362,9 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name) { Document = document; Name = name; }
         public Document Document { get; }
         public string Name { get; }
-        private TransactionStatus _status;
-        public TransactionStatus Start() => _status = TransactionStatus.Started;
-        public TransactionStatus Assimilate() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
+        public TransactionStatus Start() => TransactionStatus.Started;
+        public TransactionStatus Assimilate() => TransactionStatus.Committed;
+        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
     }
 
@@ -389,12 +388,9 @@ namespace Autodesk.Revit.DB
 
     public class FailureHandlingOptions
     {
-        public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
-        public bool ClearAfterRollback { get; private set; }
-        public bool ForcedModalHandling { get; private set; }
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { FailuresPreprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
-        public FailureHandlingOptions SetForcedModalHandling(bool forcedModal) { ForcedModalHandling = forcedModal; return this; }
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => this;
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
+        public FailureHandlingOptions SetForcedModalHandling(bool forcedModal) => this;
     }
 
     /// <summary>Stand-in: the model raises no failures, so the preprocessor is kept and never called.</summary>
@@ -441,7 +437,6 @@ namespace Autodesk.Revit.DB
         public List<ElementId> FailingElementIds { get; } = new List<ElementId>();
         public List<ElementId> AdditionalElementIds { get; } = new List<ElementId>();
         public List<FailureResolutionType> Resolutions { get; } = new List<FailureResolutionType>();
-        public FailureResolutionType CurrentResolutionType { get; private set; }
 
         public FailureDefinitionId GetFailureDefinitionId() => DefinitionId;
         public string GetDescriptionText() => DescriptionText;
@@ -453,7 +448,6 @@ namespace Autodesk.Revit.DB
         {
             if (!HasResolutionOfType(type))
                 throw new Exceptions.ArgumentException("У сбоя нет такого решения: " + type);
-            CurrentResolutionType = type;
         }
     }
 

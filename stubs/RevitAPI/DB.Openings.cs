@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural }
 }
 
 namespace Autodesk.Revit.DB
@@ -224,7 +224,7 @@ namespace Autodesk.Revit.DB
     }
 
     public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY }
-    public enum TagOrientation { Horizontal, Vertical }
+    public enum TagOrientation { Horizontal }
     public enum LeaderEndCondition { Attached, Free }
 
     public partial class IndependentTag
@@ -273,7 +273,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Field
     {
@@ -288,13 +288,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private readonly Guid _guid;
         private readonly List<(string Name, Type Type)> _fields = new List<(string, Type)>();
         private string _name = "";
-        private AccessLevel _read, _write;
 
         public SchemaBuilder(Guid guid) { _guid = guid; }
 
         public SchemaBuilder SetSchemaName(string schemaName) { _name = schemaName; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { _read = readAccessLevel; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { _write = writeAccessLevel; return this; }
+        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
 
         public void AddSimpleField(string fieldName, Type fieldType)
         {
@@ -303,7 +302,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             _fields.Add((fieldName, fieldType));
         }
 
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _read, _write, _fields));
+        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields));
     }
 
     /// <summary>Stand-in: schemas live for the session, as Revit keeps them in memory once built.</summary>
@@ -312,19 +311,15 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> Registered = new Dictionary<Guid, Schema>();
         private readonly Dictionary<string, Field> _fields;
 
-        internal Schema(Guid guid, string name, AccessLevel read, AccessLevel write, IEnumerable<(string Name, Type Type)> fields)
+        internal Schema(Guid guid, string name, IEnumerable<(string Name, Type Type)> fields)
         {
             GUID = guid;
             SchemaName = name;
-            ReadAccessLevel = read;
-            WriteAccessLevel = write;
             _fields = fields.ToDictionary(f => f.Name, f => new Field(this, f.Name, f.Type));
         }
 
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public AccessLevel ReadAccessLevel { get; }
-        public AccessLevel WriteAccessLevel { get; }
 
         public static Schema Lookup(Guid guid)
         {

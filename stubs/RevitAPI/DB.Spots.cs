@@ -7,7 +7,7 @@ using System.Globalization;
 
 namespace Autodesk.Revit.DB
 {
-    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, AlignmentStationLabel }
+    public enum DimensionStyleType { Linear, SpotElevation }
 
     public class DimensionType : ElementType
     {
@@ -162,12 +162,11 @@ namespace Autodesk.Revit.DB
     public partial class OverrideGraphicSettings
     {
         public bool Halftone { get; private set; }
-        public int ProjectionLineWeight { get; private set; } = -1;
         public Color ProjectionLineColor { get; private set; }
         public int Transparency { get; private set; }
 
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
-        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) => this;
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }

@@ -35,12 +35,10 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
 
-        public void RequestViewChange(View view) => Document.ActiveView = view;
+        public void RequestViewChange(View view) => ActiveView = view;
 
-        /// <summary>Stand-in: the elements last zoomed to, for the host to read.</summary>
-        public ICollection<ElementId> ShownElements { get; private set; } = new List<ElementId>();
-
-        public void ShowElements(ICollection<ElementId> elementIds) => ShownElements = elementIds.ToList();
+        /// <summary>Stand-in: no window to zoom.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds) { }
     }
 
     public enum ContextualHelpType { Url, ChmFile, ContextId }
@@ -311,7 +309,7 @@ namespace Autodesk.Revit.UI.Selection
 {
     using Autodesk.Revit.DB;
 
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+    public enum ObjectType { Element }
 
     public interface ISelectionFilter
     {

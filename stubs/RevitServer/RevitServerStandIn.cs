@@ -64,7 +64,7 @@ public sealed class RevitServerStandIn : IDisposable
             ModelLocksInProgress = OrNull((File.Exists(f + ".locks") ? File.ReadAllLines(f + ".locks") : [])
                 .Where(u => u.Trim().Length > 0).Select(u => new { UserName = u.Trim() }).ToList()),
         }).ToList();
-        return (200, new { Path = parts[3], Folders = OrNull(folders), Models = OrNull(models) });
+        return (200, new { Folders = OrNull(folders), Models = OrNull(models) });
     }
 
     private static List<T>? OrNull<T>(List<T> list) => list.Count == 0 ? null : list;

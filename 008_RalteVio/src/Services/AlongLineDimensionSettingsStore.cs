@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.Serialization.Json;
 using RalteVio.Model;
 
@@ -37,12 +36,11 @@ namespace RalteVio.Services
                 return new AlongLineDimensionSettings();
             }
 
-            settings.Profiles = (settings.Profiles ?? new List<AlongLineDimensionProfile>()).Where(p => p != null).ToList();
+            settings.Profiles ??= new List<AlongLineDimensionProfile>();
             if (settings.Profiles.Count == 0)
                 settings.Profiles.Add(AlongLineDimensionProfile.CreateDefault());
             foreach (var profile in settings.Profiles)
-                profile.Rules = (profile.Rules ?? new List<AlongLineDimensionRule>()).Where(r => r != null).ToList();
-            settings.LastProfile ??= settings.Profiles[0].Name;
+                profile.Rules ??= new List<AlongLineDimensionRule>();
             return settings;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using System.Reflection;
 
 namespace RalteVio.Services
 {
@@ -14,7 +13,6 @@ namespace RalteVio.Services
                 return "Сессия истекла или вход не выполнен: войдите в учётную запись снова.";
             return error switch
             {
-                TaskApiException api => api.Message,
                 TimeoutException or TaskCanceledException => "Сервер задач не ответил вовремя. Повторите попытку позже.",
                 HttpRequestException => "Нет связи с сервером задач. Проверьте подключение к сети.",
                 _ => error.Message
@@ -23,10 +21,10 @@ namespace RalteVio.Services
 
         public static bool IsSessionExpired(Exception ex) => Unwrap(ex) is TaskApiException { StatusCode: 401 };
 
-        /// <summary>Calls made through Task.Run or reflection arrive wrapped.</summary>
+        /// <summary>Calls waited on through a Task arrive wrapped.</summary>
         private static Exception Unwrap(Exception ex)
         {
-            while (ex is AggregateException { InnerException: not null } or TargetInvocationException { InnerException: not null })
+            while (ex is AggregateException { InnerException: not null })
                 ex = ex.InnerException!;
             return ex;
         }

@@ -16,27 +16,22 @@ internal static class LinkVisibilitySettingsStore
         "link-visibility-settings.json");
 
     /// <summary>
-    /// A missing, unreadable or malformed file gives empty settings. The serializer runs no
-    /// constructors, so a file without keys gets an empty list.
+    /// A missing, unreadable or malformed file gives empty settings.
     /// </summary>
     public static LinkVisibilitySettings Load()
     {
-        LinkVisibilitySettings settings;
         try
         {
             if (!File.Exists(FilePath))
                 return new LinkVisibilitySettings();
             using var stream = File.OpenRead(FilePath);
-            settings = (LinkVisibilitySettings?)new DataContractJsonSerializer(typeof(LinkVisibilitySettings)).ReadObject(stream)
+            return (LinkVisibilitySettings?)new DataContractJsonSerializer(typeof(LinkVisibilitySettings)).ReadObject(stream)
                 ?? new LinkVisibilitySettings();
         }
         catch
         {
             return new LinkVisibilitySettings();
         }
-
-        settings.CategoryKeys ??= new List<string>();
-        return settings;
     }
 
     /// <summary>Null saves defaults; the file is written through a temporary file, as the other stores do.</summary>

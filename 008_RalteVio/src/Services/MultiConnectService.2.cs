@@ -11,10 +11,6 @@ internal static partial class MultiConnectService
     /// </summary>
     private static ElementId LevelOf(Element element)
     {
-        if (element == null)
-        {
-            return ElementId.InvalidElementId;
-        }
         if (IsLevel(element.Document, element.LevelId))
         {
             return element.LevelId;

@@ -19,10 +19,9 @@ public partial class BuildingUseSelectionWindow : Window
         IEnumerable<string> residentialLevels, IEnumerable<string> commercialLevels)
     {
         InitializeComponent();
-        var residential = new HashSet<string>(residentialLevels ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-        var commercial = new HashSet<string>(commercialLevels ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-        _rows = (levels ?? Enumerable.Empty<LevelInfo>())
-            .OrderBy(level => level.Elevation)
+        var residential = new HashSet<string>(residentialLevels, StringComparer.OrdinalIgnoreCase);
+        var commercial = new HashSet<string>(commercialLevels, StringComparer.OrdinalIgnoreCase);
+        _rows = levels
             .Select(level => new BuildingLevelRow
             {
                 Name = level.Name,

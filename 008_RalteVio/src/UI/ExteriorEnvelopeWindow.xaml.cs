@@ -24,9 +24,7 @@ public partial class ExteriorEnvelopeWindow : Window
         InitializeComponent();
         _document = document;
         var sources = new List<SourceItem> { new SourceItem { DisplayName = "Текущая модель" } };
-        sources.AddRange((links ?? new List<RevitLinkInstance>())
-            .Where(link => link?.GetLinkDocument() != null)
-            .Select(link => new SourceItem { Link = link, DisplayName = "Связь: " + new LinkItem(link).DisplayName }));
+        sources.AddRange(links.Select(link => new SourceItem { Link = link, DisplayName = "Связь: " + new LinkItem(link).DisplayName }));
         SourceBox.ItemsSource = sources;
         SourceBox.SelectionChanged += (_, _) => ShowLevels();
         SourceBox.SelectedIndex = 0;

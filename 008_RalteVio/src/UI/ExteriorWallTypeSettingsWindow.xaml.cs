@@ -26,10 +26,7 @@ public partial class ExteriorWallTypeSettingsWindow : Window
         InitializeComponent();
         _service = service;
         _saved = service.Load();
-        var items = (links ?? Enumerable.Empty<RevitLinkInstance>())
-            .Where(link => link?.GetLinkDocument() != null)
-            .Select(link => new LinkItem(link))
-            .ToList();
+        var items = links.Select(link => new LinkItem(link)).ToList();
         LinkBox.ItemsSource = items;
         LinkBox.SelectedItem = items.FirstOrDefault(i => string.Equals(i.DisplayName, _saved.SelectedLinkName, StringComparison.OrdinalIgnoreCase))
             ?? items.FirstOrDefault();
@@ -52,7 +49,6 @@ public partial class ExteriorWallTypeSettingsWindow : Window
             .Select(group => new WallTypeInfo
             {
                 TypeName = group.Key,
-                TypeId = group.First().WallType.Id,
                 InstanceCount = group.Count(),
                 IsSelected = hasSaved
                     ? _saved.SelectedWallTypeNames.Contains(group.Key, StringComparer.OrdinalIgnoreCase)

@@ -24,7 +24,7 @@ internal static class ArKjExcelReportService
     {
         using var workbook = new XLWorkbook();
         WriteSummary(workbook.AddWorksheet("Сводка"), settings, result);
-        WriteIssues(workbook.AddWorksheet("Замечания"), issues ?? new List<ArKjIssue>());
+        WriteIssues(workbook.AddWorksheet("Замечания"), issues);
         workbook.SaveAs(path);
     }
 
