@@ -19,7 +19,7 @@ public sealed class DuplicateElementsTests
     public DuplicateElementsTests()
     {
         _plan = _document.Add(new ViewPlan { Name = "План 1 этажа" });
-        _wallType = _document.Add(new WallType { Name = "Стена 200", Width = 0.656 });
+        _wallType = _document.Add(new WallType { Name = "Стена 200" });
     }
 
     private Wall Wall(double x0, double y0, double x1, double y1)
@@ -30,9 +30,6 @@ public sealed class DuplicateElementsTests
             Location = new LocationCurve(Line.CreateBound(new XYZ(x0, y0, 0), new XYZ(x1, y1, 0)))
         });
         wall.ChangeTypeId(_wallType.Id);
-        var height = new Parameter { BuiltInParameter = BuiltInParameter.WALL_USER_HEIGHT_PARAM, StorageType = StorageType.Double };
-        height.Set(10.0);
-        wall.Parameters.Insert(height);
         return wall;
     }
 
@@ -47,20 +44,6 @@ public sealed class DuplicateElementsTests
     }
 
     private List<Model.DuplicateElementRow> Find() => new DuplicateElementService().Find(_document, _plan);
-
-    [Fact]
-    public void Three_walls_of_which_two_stand_in_one_place_give_one_row_with_the_later_as_the_duplicate()
-    {
-        var first = Wall(0, 0, 10, 0);
-        Wall(0, 5, 10, 5);
-        var copy = Wall(0, 0, 10, 0);
-
-        var row = Assert.Single(Find());
-        Assert.Equal(first.Id, row.OriginalId);
-        Assert.Equal(copy.Id, row.DuplicateId);
-        Assert.Equal("OST_Walls", row.Category);
-        Assert.Equal("Стена 200", row.FamilyAndType);
-    }
 
     [Fact]
     public void A_copy_shifted_by_a_millimetre_is_not_a_duplicate()
@@ -134,6 +117,11 @@ public sealed class DuplicateElementsTests
         var copies = new[] { Wall(0, 0, 10, 0), Wall(0, 5, 10, 5), Wall(0, 0, 10, 0) }.Select(w => w.Id).ToList();
         var rows = Find();
         Assert.Equal(copies.Order(), rows.Select(r => r.DuplicateId).Order());
+        // The first copy's row names the wall it stands on, the earlier one, as its original.
+        var row = rows.Single(r => r.DuplicateId == copies[0]);
+        Assert.Equal(first.Id, row.OriginalId);
+        Assert.Equal("OST_Walls", row.Category);
+        Assert.Equal("Стена 200", row.FamilyAndType);
 
         var uiDocument = new UIDocument(_document);
         Assert.Equal(3, DuplicateElementsCommand.SelectLaterCopies(uiDocument, rows));

@@ -30,6 +30,37 @@ public sealed class HeatLossCalculationTests : IDisposable
 
     private static XYZ P(double x, double y, double z) => new XYZ(x / 0.3048, y / 0.3048, z / 0.3048);
 
+    /// <summary>A wall of the type given, width metres thick, on the level, from (x0, y0) to (x1, y1) at height z, drawn dx metres back along x.</summary>
+    private static Wall Wall(Document model, Level level, WallType type, double width, double x0, double y0, double x1, double y1, double z = 0, double dx = 0)
+    {
+        var wall = model.Add(new Wall
+        {
+            Width = width / 0.3048, LevelId = level.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Walls),
+            Location = new LocationCurve(Line.CreateBound(P(x0 - dx, y0, z), P(x1 - dx, y1, z)))
+        });
+        wall.ChangeTypeId(type.Id);
+        return wall;
+    }
+
+    /// <summary>
+    /// A rectangle of the plan on the level at height z, 3 m high, its sides bottom, right, top and left bounded by the walls given
+    /// (walls of the link given, if any), wound counter-clockwise as Revit winds it; boxed, it has its bounding box.
+    /// </summary>
+    private static Room Room(Document rooms, Level level, string number, string name, double x0, double y0, double x1, double y1, Wall[] sides,
+        double z = 0, RevitLinkInstance? link = null, bool boxed = false)
+    {
+        var room = rooms.Add(new Room
+        {
+            Name = name, Number = number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, z)),
+            Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592,
+            BoundingBox = boxed ? new BoundingBoxXYZ { Min = P(x0, y0, z), Max = P(x1, y1, z + 3) } : null
+        });
+        var corners = new[] { P(x0, y0, z), P(x1, y0, z), P(x1, y1, z), P(x0, y1, z) };
+        room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]),
+            link?.Id ?? wall.Id, link == null ? null : wall.Id)).ToList());
+        return room;
+    }
+
     /// <summary>
     /// One floor of the plan, its rooms in the document given; its walls and window there too, or in the model of the
     /// link given, placed dx metres along x, where a floor slab on the level outlines the plan.
@@ -42,34 +73,13 @@ public sealed class HeatLossCalculationTests : IDisposable
         var wallLevel = link == null ? level : model.Add(new Level { Name = level.Name, Elevation = level.Elevation });
         var outer = model.Add(new WallType { Name = "НС 400 газобетон" });
         var inner = model.Add(new WallType { Name = "ВС 200 кирпич" });
-        Wall Wall(WallType type, double x0, double y0, double x1, double y1)
-        {
-            var wall = model.Add(new Wall
-            {
-                Width = (type == outer ? 0.4 : 0.2) / 0.3048, LevelId = wallLevel.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Walls),
-                Location = new LocationCurve(Line.CreateBound(P(x0 - dx, y0, z), P(x1 - dx, y1, z)))
-            });
-            wall.ChangeTypeId(type.Id);
-            return wall;
-        }
-        // A rectangle of the plan, its sides bottom, right, top and left bounded by the walls given, wound counter-clockwise.
-        void Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
-        {
-            var room = rooms.Add(new Room
-            {
-                Name = name, Number = floor + number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, z)),
-                Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592
-            });
-            var corners = new[] { P(x0, y0, z), P(x1, y0, z), P(x1, y1, z), P(x0, y1, z) };
-            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]),
-                link?.Id ?? wall.Id, link == null ? null : wall.Id)).ToList());
-        }
 
-        Wall south = Wall(outer, 0, 0, 7, 0), east = Wall(outer, 7, 0, 7, 7), north = Wall(outer, 7, 7, 0, 7), west = Wall(outer, 0, 7, 0, 0);
-        Wall middle = Wall(inner, 4, 0, 4, 5), hall = Wall(inner, 0, 5, 7, 5);
-        Room("01", "Жилая комната", 0, 0, 4, 5, south, middle, hall, west);
-        Room("02", "Кухня", 4, 0, 7, 5, south, east, hall, middle);
-        Room("03", "Коридор", 0, 5, 7, 7, hall, east, north, west);
+        Wall south = Wall(model, wallLevel, outer, 0.4, 0, 0, 7, 0, z, dx), east = Wall(model, wallLevel, outer, 0.4, 7, 0, 7, 7, z, dx);
+        Wall north = Wall(model, wallLevel, outer, 0.4, 7, 7, 0, 7, z, dx), west = Wall(model, wallLevel, outer, 0.4, 0, 7, 0, 0, z, dx);
+        Wall middle = Wall(model, wallLevel, inner, 0.2, 4, 0, 4, 5, z, dx), hall = Wall(model, wallLevel, inner, 0.2, 0, 5, 7, 5, z, dx);
+        Room(rooms, level, floor + "01", "Жилая комната", 0, 0, 4, 5, [south, middle, hall, west], z, link);
+        Room(rooms, level, floor + "02", "Кухня", 4, 0, 7, 5, [south, east, hall, middle], z, link);
+        Room(rooms, level, floor + "03", "Коридор", 0, 5, 7, 7, [hall, east, north, west], z, link);
         model.Add(new FamilyInstance
         {
             Symbol = model.Add(new FamilySymbol { Name = "1500×1500", Family = model.Add(new Family { Name = "Окно ПВХ" }) }),
@@ -160,12 +170,13 @@ public sealed class HeatLossCalculationTests : IDisposable
         Assert.Equal(0.24 * 14 * (corridor.Room.TemperatureInside + 26), HeatLossCalculationService.ItemHeatLossW(roof), 6);
         Assert.DoesNotContain(results.Where(r => r.Room.Number.StartsWith('2')).SelectMany(r => r.EnvelopeItems), i => i.ConstructionCode is "ПЕР" or "ПОКР");
 
-        // The report's rows of the slab and the roof.
+        // The report's rows of the slab and the roof, to 0.1 W: the slab 0.27 · 20 m² · 46 = 248.4 W, the roof
+        // 0.24 · 14 m² · (18 − (−26)) = 147.84 W.
         using var book = new XLWorkbook(settings.ExcelOutputPath);
         var rows = book.Worksheet(HeatLossExcelReportService.SheetName).RowsUsed().ToList();
-        foreach (var item in new[] { living.EnvelopeItems.Last(), roof })
+        foreach (var (item, heatLossW) in new[] { (living.EnvelopeItems.Last(), 248.4), (roof, 147.8) })
             Assert.Contains(rows, r => r.Cell(4).GetString() == item.ConstructionCode + " " + item.ConstructionName
-                && r.Cell(HeatLossExcelReportService.HeatLossColumn).GetDouble() == Math.Round(HeatLossCalculationService.ItemHeatLossW(item), 1));
+                && r.Cell(HeatLossExcelReportService.HeatLossColumn).GetDouble() == heatLossW);
         Assert.EndsWith("Отчёт Excel: " + settings.ExcelOutputPath, message);
     }
 
@@ -199,29 +210,6 @@ public sealed class HeatLossCalculationTests : IDisposable
         var level = model.Add(new Level { Name = "Этаж 1" });
         var outer = model.Add(new WallType { Name = "НС 400 газобетон" });
         var inner = model.Add(new WallType { Name = "ВС 200 кирпич" });
-        Wall Wall(double width, double x0, double y0, double x1, double y1)
-        {
-            var wall = model.Add(new Wall
-            {
-                Width = width / 0.3048, LevelId = level.Id, Category = Category.GetCategory(model, BuiltInCategory.OST_Walls),
-                Location = new LocationCurve(Line.CreateBound(P(x0, y0, 0), P(x1, y1, 0)))
-            });
-            wall.ChangeTypeId((width > 0.3 ? outer : inner).Id);
-            return wall;
-        }
-        // A rectangle, its sides bottom, right, top and left bounded by the walls given, wound as Revit winds it.
-        Room Room(string number, string name, double x0, double y0, double x1, double y1, params Wall[] sides)
-        {
-            var room = model.Add(new Room
-            {
-                Name = name, Number = number, LevelId = level.Id, Location = new LocationPoint(P((x0 + x1) / 2, (y0 + y1) / 2, 0)),
-                Area = (x1 - x0) * (y1 - y0) / 0.09290304, Volume = (x1 - x0) * (y1 - y0) * 3 / 0.028316846592,
-                BoundingBox = new BoundingBoxXYZ { Min = P(x0, y0, 0), Max = P(x1, y1, 3) }
-            });
-            var corners = new[] { P(x0, y0, 0), P(x1, y0, 0), P(x1, y1, 0), P(x0, y1, 0) };
-            room.Boundary.Add(sides.Select((wall, i) => new BoundarySegment(Line.CreateBound(corners[i], corners[(i + 1) % 4]), wall.Id)).ToList());
-            return room;
-        }
         // A window (or door) width × height in its wall, centred at (x, y), its sill at 0.9 m (a door's at the floor).
         FamilyInstance Opening(BuiltInCategory category, Wall host, double x, double y, double width, double height)
         {
@@ -234,16 +222,17 @@ public sealed class HeatLossCalculationTests : IDisposable
             });
         }
 
-        Wall south = Wall(0.4, 0, 0, 12, 0), east = Wall(0.4, 12, 0, 12, 8), north = Wall(0.4, 12, 8, 0, 8), west = Wall(0.4, 0, 8, 0, 0);
-        Wall x6 = Wall(0.2, 6, 0, 6, 4), loggiaWall = Wall(0.25, 6, 1.5, 12, 1.5), hall = Wall(0.2, 0, 4, 12, 4);
-        Wall x5 = Wall(0.2, 5, 4, 5, 8), x7 = Wall(0.2, 7, 4, 7, 8), y6 = Wall(0.2, 5, 6, 7, 6);
-        Room("101", "Жилая комната", 0, 0, 6, 4, south, x6, hall, west);
-        var loggia = Room("Л1", "Лоджия", 6, 0, 12, 1.5, south, east, loggiaWall, x6);
-        var behind = Room("102", "Жилая комната", 6, 1.5, 12, 4, loggiaWall, east, hall, x6);
-        Room("103", "Прихожая", 0, 4, 5, 8, hall, x5, north, west);
-        Room("104", "Санузел", 5, 4, 7, 6, hall, x7, y6, x5);
-        Room("105", "Коридор", 5, 6, 7, 8, y6, x7, north, x5);
-        Room("106", "Жилая комната", 7, 4, 12, 8, hall, east, north, x7);
+        Wall south = Wall(model, level, outer, 0.4, 0, 0, 12, 0), east = Wall(model, level, outer, 0.4, 12, 0, 12, 8);
+        Wall north = Wall(model, level, outer, 0.4, 12, 8, 0, 8), west = Wall(model, level, outer, 0.4, 0, 8, 0, 0);
+        Wall x6 = Wall(model, level, inner, 0.2, 6, 0, 6, 4), loggiaWall = Wall(model, level, inner, 0.25, 6, 1.5, 12, 1.5), hall = Wall(model, level, inner, 0.2, 0, 4, 12, 4);
+        Wall x5 = Wall(model, level, inner, 0.2, 5, 4, 5, 8), x7 = Wall(model, level, inner, 0.2, 7, 4, 7, 8), y6 = Wall(model, level, inner, 0.2, 5, 6, 7, 6);
+        Room(model, level, "101", "Жилая комната", 0, 0, 6, 4, [south, x6, hall, west], boxed: true);
+        var loggia = Room(model, level, "Л1", "Лоджия", 6, 0, 12, 1.5, [south, east, loggiaWall, x6], boxed: true);
+        var behind = Room(model, level, "102", "Жилая комната", 6, 1.5, 12, 4, [loggiaWall, east, hall, x6], boxed: true);
+        Room(model, level, "103", "Прихожая", 0, 4, 5, 8, [hall, x5, north, west], boxed: true);
+        Room(model, level, "104", "Санузел", 5, 4, 7, 6, [hall, x7, y6, x5], boxed: true);
+        Room(model, level, "105", "Коридор", 5, 6, 7, 8, [y6, x7, north, x5], boxed: true);
+        Room(model, level, "106", "Жилая комната", 7, 4, 12, 8, [hall, east, north, x7], boxed: true);
         Opening(BuiltInCategory.OST_Windows, south, 3, 0, 1.5, 1.5);
         var rear = Opening(BuiltInCategory.OST_Windows, loggiaWall, 9, 1.5, 1.2, 1.5);
         rear.FromRoom = behind;

@@ -10,7 +10,7 @@ namespace RalteVio.Tests;
 
 // «Теплопотери» up to the settings, below the settings window: the rooms and levels of a loaded AR link as the
 // window collects them, the exclusions, typical floors and thermal classes its dialogs keep (in the user's
-// folders: XDG_CONFIG_HOME in a temporary folder), and the rooms the command calculates.
+// folders: the test run's XDG_CONFIG_HOME, a temporary folder), and the rooms the command calculates.
 public sealed class HeatLossTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("raltevio-heatloss-").FullName;
@@ -19,7 +19,11 @@ public sealed class HeatLossTests : IDisposable
 
     public HeatLossTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+        // The stores keep their files in HeatLossPlugin of the run's folder, which each test starts without.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", UserFolders.ConfigHome);
+        var stores = Path.Combine(UserFolders.ConfigHome, "HeatLossPlugin");
+        if (Directory.Exists(stores))
+            Directory.Delete(stores, true);
         _linked.IsLinked = true;
         var basement = Level("B1", -3.0);
         var first = Level("Этаж 1", 0);

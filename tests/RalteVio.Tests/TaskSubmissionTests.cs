@@ -149,13 +149,14 @@ public sealed class TaskSubmissionTests : IDisposable
 
         var ex = Assert.ThrowsAny<Exception>(() => service.ListMyTasks());
         Assert.Equal("Нет связи с сервером задач. Проверьте подключение к сети.", ApiErrorText.From(ex));
+        var walls = SelectTwoWalls(out _, out _);
         // The server will refuse the untitled one.
-        Assert.Null(service.CreateTask(Request(SelectTwoWalls(out _, out _), "")));
-        Assert.Null(service.CreateTask(Request(SelectTwoWalls(out _, out _), "Ждёт связи")));
+        Assert.Null(service.CreateTask(Request(walls, "")));
+        Assert.Null(service.CreateTask(Request(walls, "Ждёт связи")));
         Assert.Contains("Ждёт связи", File.ReadAllText(pending));
 
         SignIn("token-ivanov", "Иванов И.");
-        Assert.NotNull(service.CreateTask(Request(SelectTwoWalls(out _, out _), "Следующая")));
+        Assert.NotNull(service.CreateTask(Request(walls, "Следующая")));
         Assert.False(File.Exists(pending));
         Assert.Equal(new[] { "Следующая", "Ждёт связи" }, service.ListMyTasks().Select(t => t.Title));
     }

@@ -66,8 +66,8 @@ public sealed class UpdateServiceTests : IDisposable
     {
         var baseUrl = StartServer();
         PointUpdaterAt(baseUrl, "stable");
-        // RALTEVIO.dll is built as the product's 1.0.20.
-        var installed = "1.0.20";
+        // The product's version RALTEVIO.dll is built as (its <Version>, three numbers as a manifest writes them).
+        var installed = typeof(UpdateService).Assembly.GetName().Version!.ToString(3);
         Write("server/stable/manifest.json", $$$"""
             {"version":"{{{installed}}}","changelog":[{"version":"0.9"},{"version":"{{{installed}}}","notes":{"improvements":["Быстрее"]}}]}
             """);

@@ -9,11 +9,11 @@ namespace RalteVio.Services
 {
     public class ElementTypeExclusionSettingsService
     {
-        private static string SettingsDirectory => Path.Combine(
+        private static readonly string SettingsDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "HeatLossPlugin");
 
-        private static string SettingsPath => Path.Combine(
+        private static readonly string SettingsPath = Path.Combine(
             SettingsDirectory,
             "element_type_exclusion_settings.json");
 

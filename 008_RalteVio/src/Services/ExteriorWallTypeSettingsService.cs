@@ -9,10 +9,10 @@ namespace RalteVio.Services
 {
     public class ExteriorWallTypeSettingsService
     {
-        private static string SettingsDirectory => Path.Combine(
+        private static readonly string SettingsDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "HeatLossPlugin");
-        private static string SettingsPath => Path.Combine(
+        private static readonly string SettingsPath = Path.Combine(
             SettingsDirectory,
             "exterior_wall_type_settings.json");
 

@@ -14,12 +14,12 @@ namespace RalteVio.Services
     /// </summary>
     public class HeatLossUiSettingsService
     {
-        private static string SettingsDirectory =>
+        private static readonly string SettingsDirectory =
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "HeatLossPlugin");
 
-        private static string SettingsPath =>
+        private static readonly string SettingsPath =
             Path.Combine(SettingsDirectory, "heat_loss_ui_settings.json");
 
         /// <summary>

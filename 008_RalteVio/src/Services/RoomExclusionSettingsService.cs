@@ -9,10 +9,10 @@ namespace RalteVio.Services;
 /// </summary>
 public class RoomExclusionSettingsService
 {
-    private static string SettingsDirectory =>
+    private static readonly string SettingsDirectory =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HeatLossPlugin");
 
-    private static string SettingsPath => Path.Combine(SettingsDirectory, "room_exclusion_settings.json");
+    private static readonly string SettingsPath = Path.Combine(SettingsDirectory, "room_exclusion_settings.json");
 
     /// <summary>
     /// Missing, unreadable or malformed files all yield default settings instead of an error.
