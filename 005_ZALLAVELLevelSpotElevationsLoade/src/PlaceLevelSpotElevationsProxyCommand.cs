@@ -88,6 +88,11 @@ namespace ZALLAVEL.LevelSpotElevations.Loader
             if (loaded.Length == 0)
                 return null;
 
+            var current = _plugin;
+            if (current != null && loaded.Contains(current)
+                && (requested.Version == null || current.GetName().Version == requested.Version))
+                return current;
+
             if (requested.Version != null)
             {
                 var exact = loaded.FirstOrDefault(a => a.GetName().Version == requested.Version);
