@@ -256,6 +256,7 @@ namespace ObsaNia
                         stage.Restart();
                         ReportProgress(job, "Фильтрация связей");
                         RemoveExcludedExternalLinks(document, job, result);
+                        RemoveCleanupExternalReferences(document, job, result);
                         AddTiming(result, "Фильтрация связей", stage);
                     }
                 }
@@ -1189,6 +1190,7 @@ namespace ObsaNia
             string file = Path.GetFileNameWithoutExtension(job.NwcDestination);
             ReportProgress(job, "Экспорт NWC · вид «" + view.Name + "»");
             int tick = 0;
+            string viewName = view.Name;
             bool stopHeartbeat = false;
             // Export blocks the API thread, so this background thread writes a progress line every
             // 15 seconds, for example "(30 с)" on the second tick, to show that the job is still
@@ -1202,7 +1204,7 @@ namespace ObsaNia
                     {
                         break;
                     }
-                    ReportProgress(job, "Экспорт NWC · вид «" + view.Name + "» (" + ((++tick) * 15) + " с)");
+                    ReportProgress(job, "Экспорт NWC · вид «" + viewName + "» (" + ((++tick) * 15) + " с)");
                 }
             })
             {

@@ -86,8 +86,8 @@ static IList<Element> SampleModel(Application session)
     model.Add(new Room { Name = "Кухня", Area = 12 });
     model.Add(new Room { Name = "Не размещено" });
     model.Add(new ImportInstance { Name = "Подоснова" });
-    model.Add(new CADLinkType { Name = "Подоснова.dwg" });
-    model.Add(new RevitLinkType { Name = "КЖ.rvt" });
+    model.Add(new CADLinkType { Name = "Подоснова.dwg", ExternalFileReference = new ExternalFileReference(ExternalFileReferenceType.CADLink, "/Подоснова.dwg") });
+    model.Add(new RevitLinkType { Name = "КЖ.rvt", ExternalFileReference = new ExternalFileReference(ExternalFileReferenceType.RevitLink, "/КЖ.rvt") });
     model.Add(new RevitLinkInstance { Name = "КЖ" });
     return new FilteredElementCollector(model).ToList();
 }

@@ -81,7 +81,7 @@ public sealed class ExportProcessorTests : IDisposable
         model.Add(new ImportInstance { Name = "Подоснова" });
         model.Add(new CADLinkType { Name = "Подоснова.dwg" });
         model.Add(new Element { Name = "Скан", ExternalFileReference = new ExternalFileReference(ExternalFileReferenceType.CADLink, "/scan.dwg") });
-        model.Add(new RevitLinkType { Name = "КЖ.rvt" });
+        model.Add(new RevitLinkType { Name = "КЖ.rvt", ExternalFileReference = new ExternalFileReference(ExternalFileReferenceType.RevitLink, "/КЖ.rvt") });
         model.Add(new RevitLinkInstance { Name = "КЖ" });
         Application.Models[Path.Combine(_dir, "model.rvt")] = new FilteredElementCollector(model).ToList();
         var ui = new UIApplication(new Application("2025"));
@@ -92,6 +92,12 @@ public sealed class ExportProcessorTests : IDisposable
         Assert.Equal(7, ReadResult().GetProperty("DeletedElements").GetInt32());
         var copy = ui.Application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(Path.Combine(_dir, "out", "copy.rvt")), new OpenOptions());
         Assert.Equal(new HashSet<string> { "План 1", "Лист 1", "Шаблон", "3D", "Кухня" }, new FilteredElementCollector(copy).Select(e => e.Name).ToHashSet());
+
+        // Without Clean, the removal flags still strip the links from the RVT copy.
+        ExportProcessorApplication.ProcessJobInCurrentSession(ui, Job(
+            """{"Source":"DIR/model.rvt","RvtDestination":"DIR/out/links.rvt","ResultPath":"DIR/out/result.json","IncludeRevitLinks":true,"IncludeCadLinks":true,"RemoveDwg":true,"RemoveLinks":true}"""));
+        var links = ui.Application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(Path.Combine(_dir, "out", "links.rvt")), new OpenOptions());
+        Assert.DoesNotContain(new FilteredElementCollector(links), e => e.Name is "КЖ.rvt" or "Скан");
     }
 
     [Fact]
