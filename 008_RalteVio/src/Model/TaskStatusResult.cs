@@ -346,11 +346,14 @@ namespace RalteVio.Model
         }
 
         /// <summary>
-        /// Invariant culture with round-trip kind is tried first so ISO timestamps keep their
-        /// offset kind; current culture is the fallback for locally formatted dates.
+        /// Day-first dotted dates are matched exactly first; invariant culture with round-trip kind
+        /// follows so ISO timestamps keep their offset kind; current culture is the fallback for
+        /// other locally formatted dates.
         /// </summary>
         private static bool TryParseWhen(string value, out DateTime result)
         {
+            if (DateTime.TryParseExact((value ?? "").Trim(), new[] { "d.M.yyyy", "d.M.yyyy H:mm", "d.M.yyyy H:mm:ss", "d.M.yyyy, H:mm", "d.M.yyyy, H:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+                return true;
             if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result))
                 return true;
             if (DateTime.TryParse(value, out result))
