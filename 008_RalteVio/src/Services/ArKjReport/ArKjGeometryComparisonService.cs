@@ -27,7 +27,7 @@ namespace RalteVio.Services.ArKjReport
             Dictionary<string, List<ArKjElementGeometry>> kjIndex = BuildIndex(kjElements, cell);
             // KJ elements that matched at least one AR element, so the second pass does not report
             // them as missing AR.
-            HashSet<long> matchedKj = new HashSet<long>();
+            HashSet<ArKjElementGeometry> matchedKj = new HashSet<ArKjElementGeometry>();
 
             foreach (ArKjElementGeometry ar in arElements ?? Array.Empty<ArKjElementGeometry>())
             {
@@ -42,7 +42,7 @@ namespace RalteVio.Services.ArKjReport
                 // Matches are recorded before the union is attempted, so a failed merge still
                 // keeps these KJ elements out of the MissingAR pass.
                 foreach (ArKjElementGeometry item in matches)
-                    matchedKj.Add(item.ElementId);
+                    matchedKj.Add(item);
 
                 // All matching KJ solids are united so that an AR element covered by several KJ
                 // pieces is not reported as protruding at each seam.
@@ -67,7 +67,7 @@ namespace RalteVio.Services.ArKjReport
 
             foreach (ArKjElementGeometry kj in kjElements ?? Array.Empty<ArKjElementGeometry>())
             {
-                if (matchedKj.Contains(kj.ElementId))
+                if (matchedKj.Contains(kj))
                     continue;
                 // A KJ element skipped by the AR pass is still not reported if some compatible AR
                 // element overlaps it within tolerance.
@@ -211,7 +211,7 @@ namespace RalteVio.Services.ArKjReport
         /// </summary>
         private static IEnumerable<ArKjElementGeometry> Query(Dictionary<string, List<ArKjElementGeometry>> index, BoundingBoxXYZ box, double cell, double pad)
         {
-            HashSet<long> seen = new HashSet<long>();
+            HashSet<ArKjElementGeometry> seen = new HashSet<ArKjElementGeometry>();
             List<ArKjElementGeometry> result = new List<ArKjElementGeometry>();
             foreach (string key in CellKeys(box, cell, pad))
             {
@@ -219,7 +219,7 @@ namespace RalteVio.Services.ArKjReport
                     continue;
                 foreach (ArKjElementGeometry row in rows)
                 {
-                    if (seen.Add(row.ElementId) && ArKjVisibleElementService.BoxesOverlap(box, row.BoundingBox, pad))
+                    if (seen.Add(row) && ArKjVisibleElementService.BoxesOverlap(box, row.BoundingBox, pad))
                         result.Add(row);
                 }
             }
