@@ -171,19 +171,8 @@ namespace RalteVio.Services.ArKjReport
                 if (modelTransform != null && !modelTransform.IsIdentity)
                 {
                     var inv = modelTransform.Inverse;
-                    var min = inv.OfPoint(hostBox.Min);
-                    var max = inv.OfPoint(hostBox.Max);
-                    // Re-sorted per axis because a rotation in the inverse can leave the mapped
-                    // "min" larger than the mapped "max".
-                    var min2 = new XYZ(
-                        Math.Min(min.X, max.X),
-                        Math.Min(min.Y, max.Y),
-                        Math.Min(min.Z, max.Z));
-                    var max2 = new XYZ(
-                        Math.Max(min.X, max.X),
-                        Math.Max(min.Y, max.Y),
-                        Math.Max(min.Z, max.Z));
-                    outline = new Outline(min2, max2);
+                    var mapped = TransformBox(hostBox, inv);
+                    outline = new Outline(mapped.Min, mapped.Max);
                 }
                 return outline;
             }
