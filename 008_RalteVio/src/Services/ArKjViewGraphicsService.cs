@@ -453,13 +453,12 @@ namespace RalteVio.Services
                     return null;
                 }
 
-                // The section box's corners are moved to model space and sorted per axis. After a
-                // rotation, Min and Max can swap components, and Outline requires min ≤ max.
-                var t = box.Transform ?? Transform.Identity;
-                var p1 = t.OfPoint(box.Min);
-                var p2 = t.OfPoint(box.Max);
-                var min = new XYZ(Math.Min(p1.X, p2.X), Math.Min(p1.Y, p2.Y), Math.Min(p1.Z, p2.Z));
-                var max = new XYZ(Math.Max(p1.X, p2.X), Math.Max(p1.Y, p2.Y), Math.Max(p1.Z, p2.Z));
+                // All eight corners of the section box are moved to model space and the extremes
+                // are taken per axis. After a rotation, Min and Max alone do not bound the box,
+                // and Outline requires min ≤ max.
+                var modelBox = ArKjReport.ArKjVisibleElementService.TransformBox(box, null);
+                var min = modelBox.Min;
+                var max = modelBox.Max;
                 // The outline is padded by 50 mm on every side, so elements that only touch the
                 // box edge still count as inside.
                 var pad = RevitUnitService.FromMillimeters(50);
