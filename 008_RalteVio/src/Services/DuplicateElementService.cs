@@ -524,13 +524,13 @@ public sealed class DuplicateElementService
 
     private static int ComparePoints(XYZ a, XYZ b)
     {
-        int x = a.X.CompareTo(b.X);
+        int x = Math.Round(a.X / CoordinateTolerance).CompareTo(Math.Round(b.X / CoordinateTolerance));
         if (x != 0)
             return x;
-        int y = a.Y.CompareTo(b.Y);
+        int y = Math.Round(a.Y / CoordinateTolerance).CompareTo(Math.Round(b.Y / CoordinateTolerance));
         if (y != 0)
             return y;
-        return a.Z.CompareTo(b.Z);
+        return Math.Round(a.Z / CoordinateTolerance).CompareTo(Math.Round(b.Z / CoordinateTolerance));
     }
 
     private static double GetDouble(Element element, BuiltInParameter parameter)
@@ -570,10 +570,11 @@ public sealed class DuplicateElementService
 
     /// <summary>
     /// Example: 0.00050 / 0.000328 ≈ 1.52 rounds to 2, giving 0.000656. The "R" format with
-    /// invariant culture keeps the text identical across locales.
+    /// invariant culture keeps the text identical across locales; adding 0.0 turns a negative zero
+    /// into zero, so -0 and 0 give the same text.
     /// </summary>
     private static string NumberToken(double value) =>
-        (Math.Round(value / CoordinateTolerance) * CoordinateTolerance)
+        (Math.Round(value / CoordinateTolerance) * CoordinateTolerance + 0.0)
         .ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 
     private sealed class Candidate
