@@ -277,16 +277,28 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class Field
     {
-        internal Field(Schema schema, string fieldName, Type valueType) { Schema = schema; FieldName = fieldName; ValueType = valueType; }
+        internal Field(Schema schema, FieldBuilder builder) { Schema = schema; FieldName = builder.Name; ValueType = builder.Type; Spec = builder.Spec; }
         public Schema Schema { get; }
         public string FieldName { get; }
         public Type ValueType { get; }
+        internal ForgeTypeId Spec { get; }
+    }
+
+    /// <summary>As in Revit, a double field needs a spec before the schema is finished.</summary>
+    public class FieldBuilder
+    {
+        internal FieldBuilder(string name, Type type) { Name = name; Type = type; }
+        internal string Name { get; }
+        internal Type Type { get; }
+        internal ForgeTypeId Spec { get; private set; }
+
+        public FieldBuilder SetSpec(ForgeTypeId specTypeId) { Spec = specTypeId; return this; }
     }
 
     public class SchemaBuilder
     {
         private readonly Guid _guid;
-        private readonly List<(string Name, Type Type)> _fields = new List<(string, Type)>();
+        private readonly List<FieldBuilder> _fields = new List<FieldBuilder>();
         private string _name = "";
 
         public SchemaBuilder(Guid guid) { _guid = guid; }
@@ -295,14 +307,22 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
 
-        public void AddSimpleField(string fieldName, Type fieldType)
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
             if (_fields.Any(f => f.Name == fieldName))
                 throw new Exceptions.ArgumentException("Поле уже есть: " + fieldName);
-            _fields.Add((fieldName, fieldType));
+            var field = new FieldBuilder(fieldName, fieldType);
+            _fields.Add(field);
+            return field;
         }
 
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields));
+        public Schema Finish()
+        {
+            var noSpec = _fields.FirstOrDefault(f => f.Type == typeof(double) && f.Spec == null);
+            if (noSpec != null)
+                throw new Exceptions.InvalidOperationException("У поля с плавающей точкой нет спецификации: " + noSpec.Name);
+            return Schema.Register(new Schema(_guid, _name, _fields));
+        }
     }
 
     /// <summary>Stand-in: schemas live for the session, as Revit keeps them in memory once built.</summary>
@@ -311,11 +331,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> Registered = new Dictionary<Guid, Schema>();
         private readonly Dictionary<string, Field> _fields;
 
-        internal Schema(Guid guid, string name, IEnumerable<(string Name, Type Type)> fields)
+        internal Schema(Guid guid, string name, IEnumerable<FieldBuilder> fields)
         {
             GUID = guid;
             SchemaName = name;
-            _fields = fields.ToDictionary(f => f.Name, f => new Field(this, f.Name, f.Type));
+            _fields = fields.ToDictionary(f => f.Name, f => new Field(this, f));
         }
 
         public Guid GUID { get; }
@@ -352,12 +372,20 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public bool IsValid() => Schema != null;
 
-        public void Set<FieldType>(Field field, FieldType value) => _values[Check<FieldType>(field)] = value;
+        public void Set<FieldType>(Field field, FieldType value) => _values[Check<FieldType>(field, null)] = value;
+
+        /// <summary>A field with a spec takes its value in the given unit and keeps it in internal units.</summary>
+        public void Set(Field field, double value, ForgeTypeId unitTypeId) =>
+            _values[Check<double>(field, unitTypeId)] = UnitUtils.ConvertToInternalUnits(value, unitTypeId);
 
         /// <summary>As in Revit, a string field never set reads as "".</summary>
         public FieldType Get<FieldType>(Field field) =>
-            _values.TryGetValue(Check<FieldType>(field), out var value) ? (FieldType)value
+            _values.TryGetValue(Check<FieldType>(field, null), out var value) ? (FieldType)value
             : typeof(FieldType) == typeof(string) ? (FieldType)(object)string.Empty : default;
+
+        public FieldType Get<FieldType>(Field field, ForgeTypeId unitTypeId) =>
+            (FieldType)(object)UnitUtils.ConvertFromInternalUnits(
+                _values.TryGetValue(Check<FieldType>(field, unitTypeId), out var value) ? (double)value : 0, unitTypeId);
 
         internal Entity Copy()
         {
@@ -367,10 +395,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return copy;
         }
 
-        private string Check<FieldType>(Field field)
+        /// <summary>A field with a spec is read and written only with a unit, a field without one only without.</summary>
+        private string Check<FieldType>(Field field, ForgeTypeId unitTypeId)
         {
-            if (!IsValid() || field == null || field.Schema != Schema || field.ValueType != typeof(FieldType))
-                throw new Exceptions.ArgumentException("Поле не из схемы записи или другого типа: " + field?.FieldName);
+            if (!IsValid() || field == null || field.Schema != Schema || field.ValueType != typeof(FieldType)
+                || (field.Spec == null) != (unitTypeId == null))
+                throw new Exceptions.ArgumentException("Поле не из схемы записи, другого типа или единиц: " + field?.FieldName);
             return field.FieldName;
         }
     }

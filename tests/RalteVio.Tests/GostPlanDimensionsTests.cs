@@ -64,7 +64,7 @@ public sealed class GostPlanDimensionsTests
         var schema = Schema.Lookup(new Guid("E3B6A4BB-7B58-4B72-9DB7-5B373B7FC78A"));
         return new FilteredElementCollector(_host, view.Id).OfType<TextNote>().Select(n => n.GetEntity(schema)).Where(e => e.IsValid())
             .GroupBy(e => e.Get<int>(schema.GetField("Chain")))
-            .ToDictionary(g => g.Key, g => g.Select(e => Math.Round(e.Get<double>(schema.GetField("WidthM")), 3)).OrderBy(w => w).ToArray());
+            .ToDictionary(g => g.Key, g => g.Select(e => Math.Round(e.Get<double>(schema.GetField("WidthM"), UnitTypeId.Meters), 3)).OrderBy(w => w).ToArray());
     }
 
     [Fact]

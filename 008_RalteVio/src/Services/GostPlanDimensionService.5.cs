@@ -267,7 +267,7 @@ public partial class GostPlanDimensionService
                 builder.SetWriteAccessLevel(AccessLevel.Public);
                 builder.AddSimpleField("StableId", typeof(string));
                 builder.AddSimpleField("ViewName", typeof(string));
-                builder.AddSimpleField("WidthM", typeof(double));
+                builder.AddSimpleField("WidthM", typeof(double)).SetSpec(SpecTypeId.Length);
                 builder.AddSimpleField("Chain", typeof(int));
                 schema = builder.Finish();
             }
@@ -278,7 +278,7 @@ public partial class GostPlanDimensionService
             var entity = new Entity(schema);
             entity.Set(schema.GetField("StableId"), stableId);
             entity.Set(schema.GetField("ViewName"), view?.Name ?? string.Empty);
-            entity.Set(schema.GetField("WidthM"), widthM);
+            entity.Set(schema.GetField("WidthM"), widthM, UnitTypeId.Meters);
             entity.Set(schema.GetField("Chain"), segment.Chain);
             element.SetEntity(entity);
         }
