@@ -328,16 +328,18 @@ namespace RalteVio.Services
                     if (adjacentRoom == null || adjacentRoom.RoomId == ElementId.InvalidElementId)
                         continue;
 
-                    // The wall starts at the probe point, not on the wall axis, and extends by the
-                    // depth in the positive direction only.
-                    XYZ wallEnd = probe + (emitWestEast ? XYZ.BasisY : XYZ.BasisX) * RevitUnitService.FromMeters(dominantM);
+                    // The wall is centred on the probe point, not on the wall axis, and extends by
+                    // half the depth in each direction.
+                    XYZ halfDepth = (emitWestEast ? XYZ.BasisY : XYZ.BasisX) * RevitUnitService.FromMeters(dominantM / 2.0);
+                    XYZ wallStart = probe - halfDepth;
+                    XYZ wallEnd = probe + halfDepth;
                     result.Add(new GostEnvelopeElementDto
                     {
                         LevelName = loggia.LevelName,
                         FloorIndex = floorIndex,
                         Kind = EnvelopeClassifier.OuterWallCode,
                         Origin = "LOGGIA",
-                        Start = probe,
+                        Start = wallStart,
                         End = wallEnd,
                         WidthM = dominantM,
                         HeightM = adjacentRoom.HeightM > GridWallProximityM ? adjacentRoom.HeightM : 0.0,
