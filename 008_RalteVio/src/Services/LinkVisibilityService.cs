@@ -406,10 +406,10 @@ internal static class LinkVisibilityService
             return true;
 
         string name = (category.Title ?? string.Empty).ToLowerInvariant();
-        // Name matching accepts Russian and English grid names, so a title containing one of these
-        // fragments counts as a grid category.
-        return name.Contains("оси") || name.Contains("ось") || name.Contains("осей") ||
-               name.Contains("обозначен") || name.Contains("grid");
+        // Name matching accepts Russian and English grid names, so a title equal to one of these
+        // names counts as a grid category.
+        return name.Trim() is "оси" or "ось" or "обозначения осей" or
+               "grid" or "grids" or "grid heads";
     }
 
     private static string ResolveBrowserPath(BrowserOrganization organization, ElementId viewId, string fallback)
