@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB, .Plumbing, .Mechanical) parts of MEP connections: connectors that really connect, MEP curves (pipes, ducts, their types and systems) created and broken, fittings made between connectors, family instances' connector managers; transaction groups, sub-transactions, failure handling options and worksets.
+// Stand-in for the Revit API (Autodesk.Revit.DB, .Plumbing, .Mechanical) parts of MEP connections: connectors that really connect, MEP curves (pipes, ducts, their types and systems) created and broken, fittings made between connectors, family instances' connector managers; transaction groups, sub-transactions whose rollback undoes what was done in them, failure handling options and worksets.
 using System.Collections;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
@@ -130,6 +130,19 @@ namespace Autodesk.Revit.DB
             if (connector == null || !_refs.Remove(connector))
                 throw new Exceptions.InvalidOperationException("Коннекторы не соединены.");
             connector._refs.Remove(this);
+        }
+
+        /// <summary>Stand-in: puts back, when called, the connector's owner and connections as they are now.</summary>
+        internal Action Record()
+        {
+            var owner = Owner;
+            var refs = _refs.ToList();
+            return () =>
+            {
+                Owner = owner;
+                _refs.Clear();
+                _refs.AddRange(refs);
+            };
         }
     }
 
@@ -368,17 +381,104 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    /// <summary>Stand-in: as TransactionGroup, it only tracks its state.</summary>
+    /// <summary>
+    /// As in Revit, a rollback (also a Dispose while started) puts the document back as it was at Start: the elements
+    /// added since are gone, the deleted ones back, and each element stands, is pinned, typed, sized and connected as then.
+    /// </summary>
     public class SubTransaction : IDisposable
     {
         private TransactionStatus _status;
+        private Action _undo;
         public SubTransaction(Document document) { Document = document; }
         public Document Document { get; }
-        public TransactionStatus Start() => _status = TransactionStatus.Started;
-        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
+
+        public TransactionStatus Start()
+        {
+            if (_status == TransactionStatus.Started)
+                throw new Exceptions.InvalidOperationException("Подтранзакция уже начата.");
+            _undo = Document.Record();
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit()
+        {
+            Started();
+            _undo = null;
+            return _status = TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack()
+        {
+            Started();
+            _undo();
+            _undo = null;
+            return _status = TransactionStatus.RolledBack;
+        }
+
         public TransactionStatus GetStatus() => _status;
-        public void Dispose() { }
+
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started)
+                RollBack();
+        }
+
+        private void Started()
+        {
+            if (_status != TransactionStatus.Started)
+                throw new Exceptions.InvalidOperationException("Подтранзакция не начата.");
+        }
+    }
+
+    public sealed partial class Document
+    {
+        /// <summary>Stand-in: undoes, when called, what changes after now in the elements held and in each of them.</summary>
+        internal Action Record()
+        {
+            var held = _elements.ToList();
+            var restores = held.Select(pair => pair.Value.Record()).ToList();
+            return () =>
+            {
+                _elements.Clear();
+                foreach (var pair in held)
+                    _elements.Add(pair.Key, pair.Value);
+                restores.ForEach(restore => restore());
+            };
+        }
+    }
+
+    public partial class Element
+    {
+        /// <summary>Stand-in: puts back, when called, the element's location, pin, type, parameter values and connectors as they are now.</summary>
+        internal Action Record()
+        {
+            var location = Location;
+            var curve = (location as LocationCurve)?.Curve;
+            var point = (location as LocationPoint)?.Point;
+            var pinned = Pinned;
+            var typeId = _typeId;
+            var values = Parameters.OfType<Parameter>().Select(parameter => (parameter, parameter.Value)).ToList();
+            var manager = this is MEPCurve mepCurve ? mepCurve.ConnectorManager : (this as FamilyInstance)?.MEPModel.ConnectorManager;
+            var connectors = manager?.Items.ToList() ?? new List<Connector>();
+            var joins = connectors.Select(connector => connector.Record()).ToList();
+            return () =>
+            {
+                Location = location;
+                if (location is LocationCurve locationCurve)
+                    locationCurve.Curve = curve;
+                else if (location is LocationPoint locationPoint)
+                    locationPoint.Point = point;
+                Pinned = pinned;
+                _typeId = typeId;
+                values.ForEach(value => value.parameter.Value = value.Value);
+                if (manager != null)
+                {
+                    manager.Items.Clear();
+                    manager.Items.AddRange(connectors);
+                }
+                joins.ForEach(join => join());
+            };
+        }
     }
 
     public interface IFailuresPreprocessor

@@ -28,10 +28,10 @@ public sealed class MultiConnectTests
         _pump = _doc.Add(new FamilySymbol { Name = "Н-1", Family = family });
     }
 
-    /// <summary>A 50 mm supply main along X at y, from x = -5 to 25 ft.</summary>
-    private Pipe Main(double y, Level level)
+    /// <summary>A 50 mm supply main along X at y, from x = from to x = to (-5 to 25 ft unless given).</summary>
+    private Pipe Main(double y, Level level, double from = -5, double to = 25)
     {
-        var main = Pipe.Create(_doc, _supply.Id, _steel.Id, level.Id, new XYZ(-5, y, 1), new XYZ(25, y, 1));
+        var main = Pipe.Create(_doc, _supply.Id, _steel.Id, level.Id, new XYZ(from, y, 1), new XYZ(to, y, 1));
         main.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(50 * Mm);
         return main;
     }
@@ -113,6 +113,28 @@ public sealed class MultiConnectTests
         // Not the main's own level (the first floor), nor the level nearest the pump's height (the first floor too).
         Assert.Equal(third.Id, Chain(Outlet(hosted), north)[0].LevelId);
         Assert.Equal(second.Id, Chain(Outlet(free), south)[0].LevelId);
+    }
+
+    [Fact]
+    public void A_failed_tee_with_a_collinear_pipe_beyond_the_mains_tip_leaves_both_as_they_were_and_the_tip_takes_an_elbow()
+    {
+        // The main's tip stands opposite the outlet; a free pipe on its axis ends 0.8 ft short of it. A tee at their
+        // midpoint would take the branch in along the axis and fails, so the moved ends and the extra legs are undone.
+        var main = Main(3, _first, 0);
+        var beyond = Main(3, _first, -3, -0.8);
+        var pump = Pump(0, 1, _first);
+
+        var result = MultiConnectService.Run(_doc, new List<MEPCurve> { main }, new List<FamilyInstance> { pump });
+
+        Assert.Equal(1, result.Connected);
+        Assert.Empty(result.Failures);
+        var chain = Chain(Outlet(pump), main);
+        Assert.Equal(3, chain.Count);
+        Assert.Equal("Отвод", chain[1].Name);
+        Assert.Equal(new XYZ(0, 3, 1).ToString(), ((LocationCurve)main.Location).Curve.GetEndPoint(0).ToString());
+        Assert.Equal(new XYZ(-0.8, 3, 1).ToString(), ((LocationCurve)beyond.Location).Curve.GetEndPoint(1).ToString());
+        Assert.All(beyond.ConnectorManager.Connectors, c => Assert.False(c.IsConnected));
+        Assert.Equal(3, new FilteredElementCollector(_doc).OfClass(typeof(Pipe)).Count());
     }
 
     [Fact]

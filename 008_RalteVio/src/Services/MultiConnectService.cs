@@ -1749,14 +1749,15 @@ internal static partial class MultiConnectService
 
     /// <summary>
     /// Tee at the main's tip with a collinear free neighbour: both free ends are moved to their
-    /// midpoint, and the branch is brought in from the side. Unlike the continuation case, no
-    /// SubTransaction is used, so end moves made before a false return stay in the enclosing
-    /// transaction.
+    /// midpoint, and the branch is brought in from the side. End moves and extensions happen in a
+    /// SubTransaction, so a failed attempt leaves no trace.
     /// </summary>
     private static bool TryCollinearTeeJoin(Document doc, MEPCurve branch, MEPCurve part, XYZ tip,
         Connector sizeSample, ElementId typeId, ElementId systemTypeId, ElementId levelId,
         ElementId phaseId, double minLength, List<ElementId> created)
     {
+        int baseline = created.Count;
+        SubTransaction shift = new SubTransaction(doc);
         try
         {
             if (JunctionOf(doc, part) == JunctionType.Tap)
@@ -1780,6 +1781,7 @@ internal static partial class MultiConnectService
                 return false;
             }
             XYZ partAxis = (partLine.GetEndPoint(1) - partLine.GetEndPoint(0)).Normalize();
+            shift.Start();
             if (mainEnd.Origin.DistanceTo(common) > doc.Application.ShortCurveTolerance)
             {
                 SetFreeEndTo(part, mainEnd.Origin, common, minLength);
@@ -1823,11 +1825,24 @@ internal static partial class MultiConnectService
             FamilyInstance teeJunction = doc.Create.NewTeeFitting(mainEnd, neighborEnd, tipEnd);
             ApplyPhase(teeJunction, phaseId);
             ApplyWorkset(doc, teeJunction);
+            shift.Commit();
             return true;
         }
         catch (Exception)
         {
             return false;
+        }
+        finally
+        {
+            if (shift.GetStatus() == TransactionStatus.Started)
+            {
+                shift.RollBack();
+                if (created.Count > baseline)
+                {
+                    created.RemoveRange(baseline, created.Count - baseline);
+                }
+            }
+            shift.Dispose();
         }
     }
 
@@ -1956,12 +1971,15 @@ internal static partial class MultiConnectService
     /// Splits the main at the projection of the target, clamped to at least gap from each end, and
     /// places a tee. Mains too short to leave gap on both sides plus minLength are rejected. For
     /// example, with gap 0.13 ft and minLength 0.066 ft the main must be longer than 0.33 ft. The
-    /// new piece's id is returned through otherId.
+    /// new piece's id is returned through otherId. The split and the tee happen in a SubTransaction,
+    /// so a failed attempt leaves the main whole and otherId null.
     /// </summary>
     private static bool TryTeeJoin(Document doc, MEPCurve branch, MEPCurve part, Line line, XYZ target,
         ElementId phaseId, double minLength, List<ElementId> created, out ElementId otherId)
     {
         otherId = null;
+        int baseline = created.Count;
+        SubTransaction shift = new SubTransaction(doc);
         try
         {
             if (JunctionOf(doc, part) == JunctionType.Tap)
@@ -1985,6 +2003,7 @@ internal static partial class MultiConnectService
             double along = (projection.XYZPoint - a).DotProduct(axis);
             along = System.Math.Max(gap, System.Math.Min(length - gap, along));
             XYZ cut = a + axis * along;
+            shift.Start();
             otherId = part is Pipe
                 ? PlumbingUtils.BreakCurve(doc, part.Id, cut)
                 : MechanicalUtils.BreakCurve(doc, part.Id, cut);
@@ -2020,6 +2039,7 @@ internal static partial class MultiConnectService
             FamilyInstance tee = doc.Create.NewTeeFitting(partEnd, otherEnd, branchEnd);
             ApplyPhase(tee, phaseId);
             ApplyWorkset(doc, tee);
+            shift.Commit();
             return true;
         }
         catch (Exception)
@@ -2028,6 +2048,19 @@ internal static partial class MultiConnectService
             // BreakCurve already succeeded.
             otherId = null;
             return false;
+        }
+        finally
+        {
+            if (shift.GetStatus() == TransactionStatus.Started)
+            {
+                shift.RollBack();
+                otherId = null;
+                if (created.Count > baseline)
+                {
+                    created.RemoveRange(baseline, created.Count - baseline);
+                }
+            }
+            shift.Dispose();
         }
     }
 
