@@ -93,9 +93,9 @@ namespace RalteVio.Services
             if (hostWallId != ElementId.InvalidElementId)
             {
                 // Ids are compared through RevitElementId.Int rather than as ElementId values. If
-                // the host wall has no segments, all segments are searched.
+                // the host wall has no segments, no segment is matched.
                 var hostOnly = segments.Where(s => s.SourceWallId != null && RevitElementId.Int(s.SourceWallId!) == RevitElementId.Int(hostWallId)).ToList();
-                if (hostOnly.Count > 0) all = hostOnly;
+                all = hostOnly;
             }
 
             // Only segments closer than 3.0 plan units are accepted; the units are those of the
