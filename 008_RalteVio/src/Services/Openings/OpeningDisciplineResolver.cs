@@ -27,14 +27,30 @@ internal static class OpeningDisciplineResolver
         // containing both "OV" and "EL" resolves to ОВ.
         foreach (var pair in Codes)
         {
-            // This is a plain substring match, so a short code like "EL" also matches inside
-            // longer words of the link name.
-            if (upper.IndexOf(pair.Code.ToUpperInvariant(), StringComparison.Ordinal) >= 0)
+            // The code must begin a word, so a short code like "EL" does not match inside longer
+            // words of the link name (MODEL), while ОВиК or ELECTRICAL still count.
+            if (ContainsWordStart(upper, pair.Code.ToUpperInvariant()))
             {
                 return pair.Discipline;
             }
         }
 
         return string.Empty;
+    }
+
+    private static bool ContainsWordStart(string text, string code)
+    {
+        var index = text.IndexOf(code, StringComparison.Ordinal);
+        while (index >= 0)
+        {
+            if (index == 0 || !char.IsLetter(text[index - 1]))
+            {
+                return true;
+            }
+
+            index = text.IndexOf(code, index + 1, StringComparison.Ordinal);
+        }
+
+        return false;
     }
 }
