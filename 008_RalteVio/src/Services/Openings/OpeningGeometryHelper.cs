@@ -79,16 +79,9 @@ internal static class OpeningGeometryHelper
             return null;
         }
 
-        var transform = linkTransform ?? Transform.Identity;
-        // Only the two corners are transformed, then min/max are re-taken, because a rotated link
+        // All eight corners are transformed, then min/max are re-taken, because a rotated link
         // can swap the coordinates.
-        var a = transform.OfPoint(box.Min);
-        var b = transform.OfPoint(box.Max);
-        return new BoundingBoxXYZ
-        {
-            Min = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)),
-            Max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z))
-        };
+        return ArKjReport.ArKjVisibleElementService.TransformBox(box, linkTransform);
     }
 
     private static double? FindLength(Element element, IEnumerable<string> names)
