@@ -196,9 +196,9 @@ public class RoomBoundaryAnalyzer
         var t1 = (b.End - a.Start).DotProduct(d1);
         var tMin = Math.Min(t0, t1);
         var tMax = Math.Max(t0, t1);
-        // Projects b onto a's line as [tMin, tMax] and checks intersection with [0, aLen],
-        // allowing a 0.5 ft gap.
-        return Math.Max(0.0, tMin) <= Math.Min(aLen, tMax) + 0.5;
+        // Projects b onto a's line as [tMin, tMax] and requires a real overlap with [0, aLen];
+        // segments that only touch end to end or lie apart do not count.
+        return Math.Min(aLen, tMax) - Math.Max(0.0, tMin) > 0.01;
     }
 
     private static double DistancePointToLine2D(XYZ p, XYZ origin, XYZ dir)
