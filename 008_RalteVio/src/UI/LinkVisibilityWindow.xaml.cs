@@ -211,10 +211,11 @@ namespace RalteVio.UI
         private void ApplyLinkFilter()
         {
             var query = SearchQuery(LinkSearchBox);
-            // When searching, a new filtered list is bound each time. Refreshing the view alone
-            // would not pick it up because LinksList does not use a CollectionViewSource.
+            // A new list is bound each time, filtered when searching. Rebinding the same list or
+            // refreshing the view would not pick up rebuilt links because LinksList does not use a
+            // CollectionViewSource.
             LinksList.ItemsSource = string.IsNullOrEmpty(query)
-                ? _links
+                ? _links.ToList()
                 : _links.Where(item => Matches(item, query)).ToList();
         }
 
