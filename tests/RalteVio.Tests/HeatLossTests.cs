@@ -131,6 +131,10 @@ public sealed class HeatLossTests : IDisposable
         // The building use set on the row is the one the calculation resolves for those rooms.
         Assert.Equal(RoomBuildingUse.Rental, RoomBuildingUse.Resolve("Жилая комната", "План 1 этажа",
             RoomInfo.BuildInstanceKey("101", "Жилая комната", "План 1 этажа"), saved.BuildingUseAssignments, null));
+
+        // A selection saved with nothing ticked stays empty: the typical exclusions come only when nothing was saved.
+        new RoomExclusionSettingsService().Save(new RoomExclusionViewModel(rooms, new RoomExclusionSettings()).ToSettings());
+        Assert.Empty(new RoomExclusionViewModel(rooms, new RoomExclusionSettingsService().Load()).GetExcludedRoomIds());
     }
 
     [Fact]

@@ -15,15 +15,16 @@ public class RoomExclusionSettingsService
     private static readonly string SettingsPath = Path.Combine(SettingsDirectory, "room_exclusion_settings.json");
 
     /// <summary>
-    /// Missing, unreadable or malformed files all yield default settings instead of an error.
+    /// Nothing saved yields null; unreadable or malformed files yield default settings instead of an
+    /// error.
     /// </summary>
-    public RoomExclusionSettings Load()
+    public RoomExclusionSettings? Load()
     {
         try
         {
             if (!File.Exists(SettingsPath))
             {
-                return new RoomExclusionSettings();
+                return null;
             }
 
             using var stream = File.OpenRead(SettingsPath);

@@ -97,6 +97,7 @@ namespace RalteVio.UI
         public RoomExclusionViewModel(IEnumerable<RoomInfo> rooms, RoomExclusionSettings settings)
         {
             _rooms = (rooms ?? Enumerable.Empty<RoomInfo>()).ToList();
+            bool nothingSaved = settings == null;
             settings = settings ?? new RoomExclusionSettings();
             foreach (string roomType in settings.ExcludedRoomTypes ?? new List<string>())
             {
@@ -126,10 +127,9 @@ namespace RalteVio.UI
                     _buildingUseByKey[assignment.Key.Trim()] = RoomBuildingUse.Normalize(assignment.BuildingUse);
                 }
             }
-            // Typical exclusions are seeded only when nothing was saved in any of the three sets,
-            // so a saved selection with everything cleared brings the defaults back on the next
-            // load.
-            if (_excludedRoomTypes.Count == 0 && _excludedPairs.Count == 0 && _excludedInstances.Count == 0)
+            // Typical exclusions are seeded only when no settings were saved, so a saved selection
+            // with everything cleared stays empty on the next load.
+            if (nothingSaved)
             {
                 foreach (string type in TypicalExclusions)
                 {
@@ -335,13 +335,8 @@ namespace RalteVio.UI
         {
             foreach (RoomGroupItem group in Groups)
             {
-                // Rows with a blank room type are skipped and never saved; Normalize would
-                // otherwise store them under the placeholder name.
-                if (string.IsNullOrWhiteSpace(group.RoomType))
-                {
-                    continue;
-                }
-
+                // Rows with a blank room type are stored under the placeholder name from
+                // Normalize, which is the key unnamed rooms are looked up by.
                 // The row shape decides which set is written: an instance key means per-room mode,
                 // no level means by-name mode, otherwise by-name-and-level mode.
                 if (!string.IsNullOrWhiteSpace(group.InstanceKey))
