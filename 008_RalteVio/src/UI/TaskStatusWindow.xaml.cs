@@ -335,6 +335,7 @@ namespace RalteVio.UI
                 {
                     // История/вложения — досборка переписки; сами фейлы не мешают посмотреть комментарии.
                 }
+                if (_selected == null || _selected.Id != taskId) return;
                 BindTimeline(comments, attachments, history);
                 ShowInfo("");
             }
@@ -387,12 +388,13 @@ namespace RalteVio.UI
             {
                 ShowInfo("Загружаем файлы…");
                 var paths = dialog.FileNames;
+                int taskId = _selected.Id;
                 await global::System.Threading.Tasks.Task.Run(() =>
                 {
                     // Files are uploaded one by one. If one fails, the ones before it stay
                     // uploaded and the rest are skipped, and the error is shown without a refresh.
                     foreach (string path in paths)
-                        _service.UploadAttachment(_selected.Id, path);
+                        _service.UploadAttachment(taskId, path);
                 });
                 await RefreshSelectedAsync("Файлы добавлены.");
             }
