@@ -101,7 +101,6 @@ public partial class SettingsPage : UserControl
         {
             s.CheckIntervalHours = interval;
             s.Theme = theme.ToString();
-            s.Channel = "stable";
             s.LaunchWithWindows = autostart;
             s.AutoDownload = AutoDownloadCheck.IsChecked == true;
             s.AutoInstallAfterRevitClose = AutoInstallCheck.IsChecked == true;
