@@ -498,6 +498,9 @@ public partial class UpdatesPage : System.Windows.Controls.UserControl
             return;
         }
 
+        if (_busyUi)
+            return;
+
         _busyUi = true;
         ActionButton.IsEnabled = false;
         LaterButton.Visibility = System.Windows.Visibility.Collapsed;
