@@ -199,6 +199,28 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task Update_with_a_package_per_year_stages_the_shared_one_for_a_year_the_manifest_does_not_name()
+    {
+        foreach (var year in new[] { "2024", Year, "2026" })
+        {
+            Write(@"C:\Program Files/Autodesk/Revit " + year + "/Revit.exe");
+            File.Copy(typeof(PluginPaths).Assembly.Location, Path.Combine(Directory.CreateDirectory(AppPaths.PluginDir(year)).FullName, "RALTEVIO.dll"));
+        }
+        var url = StartServer();
+        Publish(url, "1.0.21");
+        var zip = Path.Combine(_dir, "server", "packages", $"RALTEVIO-{Year}.zip");
+        // One zip under two URLs is two packages; 2024 gets the first, 2025's.
+        object Package(string year) => new { url = $"{url}/packages/RALTEVIO-{Year}.zip?{year}", sha256 = PluginInstallEngine.ComputeSha256(zip) };
+        Write("server/stable/manifest.json", JsonSerializer.Serialize(new { version = "1.0.21", packages = new Dictionary<string, object> { [Year] = Package(Year), ["2026"] = Package("2026") } }));
+        var (orch, _) = Orchestrator(url);
+        await orch.CheckForUpdatesAsync(true, None);
+
+        await orch.PrepareUpdateAsync(null, None);
+        Assert.Equal(new[] { "2024", Year, "2026" }, orch.Pending!.PreparedYears.Keys.Order());
+        Assert.Equal("new loader", File.ReadAllText(Path.Combine(orch.Pending.PreparedYears["2024"], "RALTEVIO.Loader.dll")));
+    }
+
+    [Fact]
     public void Pending_update_is_resumed_after_a_restart_and_a_failed_install_is_restored_from_its_backup()
     {
         InstallOld();

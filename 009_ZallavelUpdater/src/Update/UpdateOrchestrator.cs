@@ -284,11 +284,17 @@ public sealed class UpdateOrchestrator
                 // staging.
                 PackageIntegrity.EnsureMatches(zipPath, package.Sha256);
 
-                // A single package extracts straight into staging; several go to _pkg/<first year>
-                // each so their contents do not collide. PrepareYearFolders relies on this layout.
-                var extractTo = unique.Count == 1 ? stagingRoot : Path.Combine(stagingRoot, "_pkg", groupYears[0]);
-                Directory.CreateDirectory(extractTo);
-                ZipFile.ExtractToDirectory(zipPath, extractTo);
+                // A single package extracts straight into staging; several go to _pkg/<year> for
+                // every year of their group so their contents do not collide. PrepareYearFolders
+                // relies on this layout.
+                var extractDirs = unique.Count == 1
+                    ? new List<string> { stagingRoot }
+                    : groupYears.Select(y => Path.Combine(stagingRoot, "_pkg", y)).ToList();
+                foreach (var extractTo in extractDirs)
+                {
+                    Directory.CreateDirectory(extractTo);
+                    ZipFile.ExtractToDirectory(zipPath, extractTo);
+                }
             }
 
             var manifestPath = Path.Combine(updateDir, "manifest.json");
