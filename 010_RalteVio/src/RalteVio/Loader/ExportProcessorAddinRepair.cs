@@ -80,7 +80,7 @@ namespace RalteVio.Loader
                 "<RevitAddIns>" + Environment.NewLine +
                 "  <AddIn Type=\"Application\">" + Environment.NewLine +
                 "    <Name>ZALLAVEL BIM Export Processor</Name>" + Environment.NewLine +
-                "    <Assembly>" + hashedPath + "</Assembly>" + Environment.NewLine +
+                "    <Assembly>" + hashedPath.Replace("&", "&amp;") + "</Assembly>" + Environment.NewLine +
                 "    <AddInId>FD9378C6-843F-4804-B287-1B7544918E72</AddInId>" + Environment.NewLine +
                 "    <FullClassName>ObsaNia.ExportProcessorApplication</FullClassName>" + Environment.NewLine +
                 "    <VendorId>DALRIFEN</VendorId>" + Environment.NewLine +
@@ -104,7 +104,7 @@ namespace RalteVio.Loader
             {
                 return false;
             }
-            var assembly = match.Groups[1].Value.Trim();
+            var assembly = match.Groups[1].Value.Trim().Replace("&amp;", "&");
             // Only an absolute, existing path counts here. Relative values fail File.Exists and
             // trigger a rewrite.
             return assembly.Length > 0 && File.Exists(assembly);

@@ -270,7 +270,7 @@ namespace Zallavel.Install
                     return null;
                 }
                 start += "<Assembly>".Length;
-                return xml.Substring(start, end - start).Trim();
+                return xml.Substring(start, end - start).Trim().Replace("&amp;", "&");
             }
             catch
             {
@@ -773,11 +773,11 @@ namespace Zallavel.Install
             {
                 // "__ASSEMBLY__" in the template is replaced with the absolute path of the hashed
                 // DLL.
-                xml = File.ReadAllText(template, System.Text.Encoding.UTF8).Replace("__ASSEMBLY__", hashedPath);
+                xml = File.ReadAllText(template, System.Text.Encoding.UTF8).Replace("__ASSEMBLY__", hashedPath.Replace("&", "&amp;"));
             }
             else
             {
-                xml = DefaultProcessorAddin(hashedPath);
+                xml = DefaultProcessorAddin(hashedPath.Replace("&", "&amp;"));
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(addinPath));
