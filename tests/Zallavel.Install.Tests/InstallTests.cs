@@ -130,6 +130,18 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
+    public void Install_keeps_payload_tools_without_an_export_processor()
+    {
+        var staging = Payload("staging");
+        Write("staging/ExternalTools/Other/tool.txt", "tool");
+
+        PluginInstallEngine.InstallPreparedYear(staging, Year);
+
+        Assert.Equal("tool", File.ReadAllText(Path.Combine(PluginPaths.PluginDir(Year), "ExternalTools", "Other", "tool.txt")));
+        Assert.False(File.Exists(PluginPaths.ExportProcessorAddinPath(Year)));
+    }
+
+    [Fact]
     public void Reinstall_replaces_the_old_tree_and_stale_loader_copies()
     {
         PluginInstallEngine.InstallPreparedYear(Payload("v1"), Year);

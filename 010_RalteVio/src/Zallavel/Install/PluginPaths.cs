@@ -645,8 +645,13 @@ namespace Zallavel.Install
             }
             // The staging copy is searched first, then searchRoot. The first folder found is
             // copied in whole.
-            var found = PluginLayout.FindExternalTools(pluginDir)
-                ?? PluginLayout.FindExternalTools(searchRoot);
+            var found = PluginLayout.FindExternalTools(pluginDir);
+            if (found != null && string.Equals(Path.GetFullPath(found),
+                Path.GetFullPath(Path.Combine(pluginDir, "ExternalTools")), StringComparison.OrdinalIgnoreCase))
+            {
+                found = null;
+            }
+            found = found ?? PluginLayout.FindExternalTools(searchRoot);
             if (string.IsNullOrEmpty(found))
             {
                 return;
