@@ -99,7 +99,7 @@ public sealed class SelfUpdateService
         var targetDir = AppContext.BaseDirectory.TrimEnd('\\', '/');
         var restartExe = Path.Combine(targetDir, "ZALLAVEL.UPDATER.exe");
         // The bootstrapper receives this process id.
-        var psi = $"--source \"{extractDir}\" --target \"{targetDir}\" --restart \"{restartExe}\" --pid {Environment.ProcessId}";
+        var arguments = $"--source \"{extractDir}\" --target \"{targetDir}\" --restart \"{restartExe}\" --pid {Environment.ProcessId}";
 
         _log.Info("Launching bootstrapper for self-update.");
 
@@ -108,7 +108,7 @@ public sealed class SelfUpdateService
         Process.Start(new ProcessStartInfo
         {
             FileName = bootstrapper,
-            Arguments = psi,
+            Arguments = arguments,
             UseShellExecute = false,
             CreateNoWindow = true
         });
