@@ -143,14 +143,14 @@ public partial class TrayFlyoutWindow
         var left = cursorX - width + 28;
         var top = cursorY - height + 10;
         // Holds the working area's left edge.
-        var right = bounds.Left / scale;
+        var leftLimit = bounds.Left / scale;
         var topLimit = bounds.Top / scale;
         var rightLimit = bounds.Right / scale;
         var bottomLimit = bounds.Bottom / scale;
         // The right edge is clamped before the left, so when the area is narrower than the window
         // the left margin wins.
         if (left + width > rightLimit - 8) left = rightLimit - width - 8;
-        if (left < right + 8) left = right + 8;
+        if (left < leftLimit + 8) left = leftLimit + 8;
         if (top + height > bottomLimit - 8) top = bottomLimit - height - 8;
         // If the window would go above the area, it flips below the cursor, still kept above the
         // bottom limit.
@@ -183,9 +183,9 @@ public partial class TrayFlyoutWindow
         var orchestrator = _services.Orchestrator;
         // Read before Dismiss. When nothing is pending or available, the button runs a check
         // instead.
-        var busy = orchestrator.HasUpdateAvailable() || orchestrator.Pending?.Ready == true;
+        var hasUpdate = orchestrator.HasUpdateAvailable() || orchestrator.Pending?.Ready == true;
         Dismiss();
-        if (busy)
+        if (hasUpdate)
         {
             MainWindowHost.ShowMain("updates");
         }
