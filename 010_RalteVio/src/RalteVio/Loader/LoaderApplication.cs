@@ -264,8 +264,7 @@ public class LoaderApplication : IExternalApplication
     {
         // Four tooltip lines: brand with version, supported Revit range, license status, update
         // status.
-        var tooltip = $"ZALLAVEL.BIM {version}\nRevit 2021–2026\n{license}\n{update}";
-        button.ToolTip = tooltip;
+        button.ToolTip = $"ZALLAVEL.BIM {version}\nRevit 2021–2026\n{license}\n{update}";
         // Cleared so that only the tooltip text above is shown.
         button.LongDescription = "";
         button.Image = CreateIcon(IconKind.About, updateAvailable, 16);
