@@ -69,17 +69,17 @@ namespace DortaTec
                     {
                         flat.ReadDwgFile(item.FlatPath, FileOpenMode.OpenForReadAndAllShare, true, null);
                         flat.CloseInput(true);
-                        using (var sourceDocument = new Database(false, true))
+                        using (var sourceDatabase = new Database(false, true))
                         {
-                            sourceDocument.ReadDwgFile(item.SourcePath, FileOpenMode.OpenForReadAndAllShare, true, null);
-                            sourceDocument.CloseInput(true);
-                            var paperSize = ReadPaperSize(sourceDocument);
+                            sourceDatabase.ReadDwgFile(item.SourcePath, FileOpenMode.OpenForReadAndAllShare, true, null);
+                            sourceDatabase.CloseInput(true);
+                            var paperSize = ReadPaperSize(sourceDatabase);
                             // This advances nextOffset by the fitted sheet size, so each sheet
                             // starts where the previous one ended.
                             placement = CloneModel(flat, targetDatabase, ref nextOffset, vertical, paperSize.X, paperSize.Y);
                             // The layout reuses the sheet block that CloneModel just created,
                             // found through placement.BlockId, so it must run after CloneModel.
-                            CreateLayoutFromFlat(flat, sourceDocument, targetDatabase, item.Name, sheetIndex, placement);
+                            CreateLayoutFromFlat(flat, sourceDatabase, targetDatabase, item.Name, sheetIndex, placement);
                         }
                     }
                     placements.Add(placement);
@@ -210,12 +210,12 @@ namespace DortaTec
             var modelTop = corners.Max(point => point.Y);
             // The margin is 2% of each side, but at least 1 unit. For example, a 300-wide box gets
             // 6 on each side, and a 20-wide box gets 1.
-            var tolerance = Math.Max(1.0, (modelRight - modelLeft) * 0.02);
-            var modelHeight = Math.Max(1.0, (modelTop - modelBottom) * 0.02);
-            modelLeft -= tolerance;
-            modelRight += tolerance;
-            modelBottom -= modelHeight;
-            modelTop += modelHeight;
+            var toleranceX = Math.Max(1.0, (modelRight - modelLeft) * 0.02);
+            var toleranceY = Math.Max(1.0, (modelTop - modelBottom) * 0.02);
+            modelLeft -= toleranceX;
+            modelRight += toleranceX;
+            modelBottom -= toleranceY;
+            modelTop += toleranceY;
 
             using (var transaction = source.TransactionManager.StartTransaction())
             {
@@ -775,11 +775,11 @@ namespace DortaTec
             ObjectId paperSpaceId;
             using (var transaction = target.TransactionManager.StartTransaction())
             {
-                var target_layout = (Layout)transaction.GetObject(layoutId, OpenMode.ForWrite);
-                try { target_layout.CopyFrom(layout.PlotSettings); } catch { }
-                target_layout.TabOrder = sheetIndex;
+                var targetLayout = (Layout)transaction.GetObject(layoutId, OpenMode.ForWrite);
+                try { targetLayout.CopyFrom(layout.PlotSettings); } catch { }
+                targetLayout.TabOrder = sheetIndex;
 
-                var paperSpace = (BlockTableRecord)transaction.GetObject(target_layout.BlockTableRecordId, OpenMode.ForWrite);
+                var paperSpace = (BlockTableRecord)transaction.GetObject(targetLayout.BlockTableRecordId, OpenMode.ForWrite);
                 foreach (ObjectId id in paperSpace)
                 {
                     var entity = transaction.GetObject(id, OpenMode.ForWrite, false) as Entity;
@@ -792,7 +792,7 @@ namespace DortaTec
                 // block at the layout origin.
                 paperWidth = paperSize.X > 0 ? paperSize.X : placement.Width;
                 paperHeight = paperSize.Y > 0 ? paperSize.Y : placement.Height;
-                paperSpaceId = target_layout.BlockTableRecordId;
+                paperSpaceId = targetLayout.BlockTableRecordId;
                 transaction.Commit();
             }
             InsertClippedSheetBlock(
@@ -893,10 +893,10 @@ namespace DortaTec
                 ObjectId paperSpaceId;
                 using (var transaction = target.TransactionManager.StartTransaction())
                 {
-                    var target_layout = (Layout)transaction.GetObject(layoutId, OpenMode.ForWrite);
-                    try { target_layout.CopyFrom(layout.PlotSettings); } catch { }
-                    target_layout.TabOrder = sheetIndex;
-                    paperSpaceId = target_layout.BlockTableRecordId;
+                    var targetLayout = (Layout)transaction.GetObject(layoutId, OpenMode.ForWrite);
+                    try { targetLayout.CopyFrom(layout.PlotSettings); } catch { }
+                    targetLayout.TabOrder = sheetIndex;
+                    paperSpaceId = targetLayout.BlockTableRecordId;
                     transaction.Commit();
                 }
                 var map = new IdMapping();
@@ -920,8 +920,8 @@ namespace DortaTec
                     if (!(transaction.GetObject(entry.Value, OpenMode.ForRead) is Layout layout) || layout.ModelType) continue;
                     var ids = new ObjectIdCollection();
                     var viewports = new System.Collections.Generic.List<ViewportInfo>();
-                    var bt = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
-                    foreach (ObjectId id in bt)
+                    var paperSpace = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
+                    foreach (ObjectId id in paperSpace)
                     {
                         var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
                         if (entity != null && !(entity is Viewport)) ids.Add(id);
@@ -944,7 +944,7 @@ namespace DortaTec
                     }
                     if (viewports.Count == 0)
                     {
-                        foreach (ObjectId vid in bt)
+                        foreach (ObjectId vid in paperSpace)
                         {
                             var viewport = transaction.GetObject(vid, OpenMode.ForRead, false) as Viewport;
                             if (viewport == null || viewport.Number <= 1 || viewport.Width <= 0 || viewport.Height <= 0) continue;
