@@ -1027,10 +1027,8 @@ namespace DortaTec
         {
             if (string.IsNullOrWhiteSpace(value)) return "Лист";
             var builder = new System.Text.StringBuilder();
-            var decoded = value.Normalize();
-            foreach (var receivedChar in decoded)
+            foreach (var ch in value.Normalize())
             {
-                var ch = receivedChar;
                 if (char.IsControl(ch) || "<>/\\\":;?*|=,`".IndexOf(ch) >= 0) builder.Append('_');
                 else builder.Append(ch);
             }
