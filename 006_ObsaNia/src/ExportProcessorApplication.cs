@@ -1099,8 +1099,7 @@ namespace ObsaNia
             // workshared document any other way.
             if (document.IsWorkshared)
             {
-                WorksharingSaveAsOptions worksharing = new WorksharingSaveAsOptions { SaveAsCentral = true };
-                options.SetWorksharingOptions(worksharing);
+                options.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
             }
             document.SaveAs(destination, options);
         }
@@ -1111,8 +1110,7 @@ namespace ObsaNia
             SaveAsOptions options = new SaveAsOptions { Compact = false, MaximumBackups = 1, OverwriteExistingFile = true };
             if (document.IsWorkshared)
             {
-                WorksharingSaveAsOptions worksharing = new WorksharingSaveAsOptions { SaveAsCentral = true };
-                options.SetWorksharingOptions(worksharing);
+                options.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
             }
             document.SaveAs(job.RvtDestination, options);
         }
@@ -1262,8 +1260,7 @@ namespace ObsaNia
             {
                 return "Неизвестная ошибка Revit.";
             }
-            string summary = SummarizeException(error);
-            var parts = new List<string> { summary };
+            var parts = new List<string> { SummarizeException(error) };
             if (!string.IsNullOrWhiteSpace(_lastStage))
             {
                 parts.Add("Этап: " + _lastStage + ".");
