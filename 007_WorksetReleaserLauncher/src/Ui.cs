@@ -467,7 +467,7 @@ internal static class Ui
 
     internal static Button SegmentButton(string text)
     {
-        var button = new Button
+        return new Button
         {
             Content = text,
             Height = 32,
@@ -483,7 +483,6 @@ internal static class Ui
             VerticalAlignment = VerticalAlignment.Center,
             Template = SegmentButtonTemplate()
         };
-        return button;
     }
 
     /// <summary>
