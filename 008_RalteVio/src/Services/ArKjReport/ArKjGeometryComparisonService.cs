@@ -71,7 +71,7 @@ namespace RalteVio.Services.ArKjReport
                     continue;
                 // A KJ element skipped by the AR pass is still not reported if some compatible AR
                 // element overlaps it within tolerance.
-                bool hasCompatibleAr = (arElements ?? Array.Empty<ArKjElementGeometry>()).Any(arKjElementGeometry => Compatible(arKjElementGeometry, kj) && ArKjVisibleElementService.BoxesOverlap(arKjElementGeometry.BoundingBox, kj.BoundingBox, tol));
+                bool hasCompatibleAr = (arElements ?? Array.Empty<ArKjElementGeometry>()).Any(ar => Compatible(ar, kj) && ArKjVisibleElementService.BoxesOverlap(ar.BoundingBox, kj.BoundingBox, tol));
                 if (!hasCompatibleAr)
                     issues.Add(CreateIssue(view, viewInfo, null, kj, "MissingAR", "Нет соответствующего элемента АР", null, kj.BoundingBox, kj.Solid));
             }
