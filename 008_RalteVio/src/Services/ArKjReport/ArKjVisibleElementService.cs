@@ -210,21 +210,21 @@ namespace RalteVio.Services.ArKjReport
                     pts[i] = transform.OfPoint(pts[i]);
             }
 
-            var min2 = pts[0];
-            var max2 = pts[0];
+            var resultMin = pts[0];
+            var resultMax = pts[0];
             for (var i = 1; i < pts.Length; i++)
             {
-                min2 = new XYZ(
-                    Math.Min(min2.X, pts[i].X),
-                    Math.Min(min2.Y, pts[i].Y),
-                    Math.Min(min2.Z, pts[i].Z));
-                max2 = new XYZ(
-                    Math.Max(max2.X, pts[i].X),
-                    Math.Max(max2.Y, pts[i].Y),
-                    Math.Max(max2.Z, pts[i].Z));
+                resultMin = new XYZ(
+                    Math.Min(resultMin.X, pts[i].X),
+                    Math.Min(resultMin.Y, pts[i].Y),
+                    Math.Min(resultMin.Z, pts[i].Z));
+                resultMax = new XYZ(
+                    Math.Max(resultMax.X, pts[i].X),
+                    Math.Max(resultMax.Y, pts[i].Y),
+                    Math.Max(resultMax.Z, pts[i].Z));
             }
 
-            return new BoundingBoxXYZ { Min = min2, Max = max2 };
+            return new BoundingBoxXYZ { Min = resultMin, Max = resultMax };
         }
 
         internal static bool BoxesOverlap(BoundingBoxXYZ box, Outline outline)
