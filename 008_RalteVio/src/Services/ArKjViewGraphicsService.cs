@@ -674,7 +674,7 @@ namespace RalteVio.Services
                 var nonControlled = new HashSet<ElementId>(
                     template.GetNonControlledTemplateParameterIds() ?? Array.Empty<ElementId>());
 
-                foreach (Parameter parameter in ((Element)template).Parameters)
+                foreach (Parameter parameter in template.Parameters)
                 {
                     if (parameter?.Definition == null || parameter.Id == null)
                     {
@@ -767,7 +767,7 @@ namespace RalteVio.Services
             {
                 foreach (var filterId in view.GetFilters().ToList())
                 {
-                    var element = ((Element)view).Document.GetElement(filterId);
+                    var element = view.Document.GetElement(filterId);
                     if (element is not ParameterFilterElement filter)
                     {
                         continue;
@@ -1556,7 +1556,7 @@ namespace RalteVio.Services
                 if (RevitEnum.TryGet<BuiltInParameter>(RevitElementId.Long(parameterId), out var bip))
                 {
                     try { return LabelUtils.GetLabelFor(bip); }
-                    catch { return ((BuiltInParameter)bip).ToString(); }
+                    catch { return bip.ToString(); }
                 }
 
                 var element = document.GetElement(parameterId);
