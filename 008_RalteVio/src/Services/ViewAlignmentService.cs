@@ -46,8 +46,7 @@ namespace RalteVio.Services
             if (document == null) throw new ArgumentNullException("document");
             if (source == null) throw new ArgumentNullException("source");
 
-            Element sourceSheetElement = document.GetElement(source.SheetId);
-            ViewSheet sheet = sourceSheetElement as ViewSheet;
+            ViewSheet sheet = document.GetElement(source.SheetId) as ViewSheet;
             Element sourcePlacement = document.GetElement(source.ViewportId);
             Viewport sourceViewport = sourcePlacement as Viewport;
             ScheduleSheetInstance sourceScheduleInstance = sourcePlacement as ScheduleSheetInstance;
@@ -128,10 +127,8 @@ namespace RalteVio.Services
                         continue;
                     }
 
-                    Element targetElement = document.GetElement(target.ViewportId);
-                    Viewport viewport = targetElement as Viewport;
-                    Element targetSheetElement = document.GetElement(target.SheetId);
-                    ViewSheet targetSheet = targetSheetElement as ViewSheet;
+                    Viewport viewport = document.GetElement(target.ViewportId) as Viewport;
+                    ViewSheet targetSheet = document.GetElement(target.SheetId) as ViewSheet;
                     if (viewport == null || targetSheet == null)
                     {
                         result.SkippedCount++;
@@ -236,10 +233,8 @@ namespace RalteVio.Services
 
         private static bool TryMoveSchedule(Document document, ViewAlignmentItem target, XYZ sourcePlacementOffset)
         {
-            Element targetElement = document.GetElement(target.ViewportId);
-            ScheduleSheetInstance instance = targetElement as ScheduleSheetInstance;
-            Element targetSheetElement = document.GetElement(target.SheetId);
-            ViewSheet targetSheet = targetSheetElement as ViewSheet;
+            ScheduleSheetInstance instance = document.GetElement(target.ViewportId) as ScheduleSheetInstance;
+            ViewSheet targetSheet = document.GetElement(target.SheetId) as ViewSheet;
             // A null offset, a missing instance or a sheet that is gone gives false so the caller
             // counts a skip.
             if (instance == null || targetSheet == null || sourcePlacementOffset == null) return false;
@@ -268,8 +263,7 @@ namespace RalteVio.Services
             Viewport viewport,
             GridReferencePoint preferred)
         {
-            Element viewElement = document.GetElement(viewport.ViewId);
-            View view = viewElement as View;
+            View view = document.GetElement(viewport.ViewId) as View;
             if (view == null)
             {
                 return null;
@@ -348,8 +342,7 @@ namespace RalteVio.Services
 
         private static GridLine CreateGridLine(View view, Grid grid)
         {
-            Curve curve = grid.Curve;
-            Line line = curve as Line;
+            Line line = grid.Curve as Line;
             if (line == null)
             {
                 return null;
@@ -620,10 +613,8 @@ namespace RalteVio.Services
 
         private static ViewAlignmentItem CreateItem(Document document, Viewport viewport)
         {
-            Element sheetElement = document.GetElement(viewport.SheetId);
-            ViewSheet sheet = sheetElement as ViewSheet;
-            Element viewElement = document.GetElement(viewport.ViewId);
-            View view = viewElement as View;
+            ViewSheet sheet = document.GetElement(viewport.SheetId) as ViewSheet;
+            View view = document.GetElement(viewport.ViewId) as View;
             // Placeholder sheets and elements whose sheet or view no longer resolves are left out
             // of the list.
             if (sheet == null || view == null || sheet.IsPlaceholder)
@@ -646,10 +637,8 @@ namespace RalteVio.Services
         private static ViewAlignmentItem CreateItem(Document document, ScheduleSheetInstance instance)
         {
             // OwnerViewId is the sheet the schedule instance sits on.
-            Element sheetElement = document.GetElement(instance.OwnerViewId);
-            ViewSheet sheet = sheetElement as ViewSheet;
-            Element viewElement = document.GetElement(instance.ScheduleId);
-            View view = viewElement as View;
+            ViewSheet sheet = document.GetElement(instance.OwnerViewId) as ViewSheet;
+            View view = document.GetElement(instance.ScheduleId) as View;
             if (sheet == null || view == null || sheet.IsPlaceholder) return null;
             return new ViewAlignmentItem
             {
