@@ -146,8 +146,7 @@ internal static class OpeningsStorage
         {
             var schema = Schema.Lookup(SchemaId);
             if (schema == null || element == null) return null;
-            var entity = element.GetEntity(schema);
-            return entity;
+            return element.GetEntity(schema);
         }
         catch
         {
