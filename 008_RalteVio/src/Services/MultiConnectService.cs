@@ -2150,7 +2150,7 @@ internal static partial class MultiConnectService
             joinAtEnd = true;
             return;
         }
-        if (lineParameter < -1e-4 || lineParameter > length + PointEpsilon)
+        if (lineParameter < -PointEpsilon || lineParameter > length + PointEpsilon)
         {
             if (TryNearestFreeEnd(part, origin, out target))
             {
