@@ -373,9 +373,7 @@ public partial class ExteriorEnvelopeAnalysisService
                 continue;
             }
 
-            FamilyInstance familyInstance = openingElement as FamilyInstance;
-            Element host = familyInstance?.Host;
-            Wall wall = host as Wall;
+            Wall wall = (openingElement as FamilyInstance)?.Host as Wall;
             bool hostIsBoundaryWall = wall != null && boundaryElementIds.Contains(RevitElementId.Int(wall.Id));
             XYZ openingCenter = GetElementCenter(openingElement, sourceToHost);
             bool isOnSharedBoundary = IsPointOnSharedBoundaryProjection(openingCenter, targetBoundary.HostCurve, loggiaBoundary.HostCurve, sharedBoundaryTolerance);
@@ -435,9 +433,7 @@ public partial class ExteriorEnvelopeAnalysisService
         int addedCount = 0;
         foreach (Element openingElement in openingElements)
         {
-            FamilyInstance familyInstance = openingElement as FamilyInstance;
-            Element host = familyInstance?.Host;
-            Wall wall = host as Wall;
+            Wall wall = (openingElement as FamilyInstance)?.Host as Wall;
             // Only a category id equal to this value is treated as a door. Any other category, or
             // a missing one, is treated as a window.
             BuiltInCategory openingCategory = openingElement.Category != null && RevitElementId.Int(openingElement.Category.Id) == -2000023
