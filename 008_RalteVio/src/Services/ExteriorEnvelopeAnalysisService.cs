@@ -37,7 +37,7 @@ public partial class ExteriorEnvelopeAnalysisService
         }
 
         XYZ direction = targetLine.GetEndPoint(1) - targetLine.GetEndPoint(0);
-        if (direction.GetLength() < 1E-06)
+        if (direction.GetLength() < Epsilon)
         {
             return 0;
         }
@@ -192,7 +192,7 @@ public partial class ExteriorEnvelopeAnalysisService
         }
 
         XYZ cutterDirection = cutterLine.GetEndPoint(1) - cutterLine.GetEndPoint(0);
-        if (cutterDirection.GetLength() < 1E-06)
+        if (cutterDirection.GetLength() < Epsilon)
         {
             return 0;
         }
@@ -279,7 +279,7 @@ public partial class ExteriorEnvelopeAnalysisService
             }
 
             XYZ direction = boundaryLine.GetEndPoint(1) - boundaryLine.GetEndPoint(0);
-            if (direction.GetLength() < 1E-06)
+            if (direction.GetLength() < Epsilon)
             {
                 continue;
             }
@@ -601,7 +601,7 @@ public partial class ExteriorEnvelopeAnalysisService
             {
                 XYZ firstDirection = firstLine.GetEndPoint(1) - firstLine.GetEndPoint(0);
                 XYZ secondDirection = secondLine.GetEndPoint(1) - secondLine.GetEndPoint(0);
-                if (firstDirection.GetLength() < 1E-06 || secondDirection.GetLength() < 1E-06)
+                if (firstDirection.GetLength() < Epsilon || secondDirection.GetLength() < Epsilon)
                 {
                     continue;
                 }
