@@ -10,8 +10,7 @@ using System.Windows.Media.Imaging;
 using RalteVio.Model;
 using RalteVio.Services;
 using Microsoft.Win32;
-using RevitTask = System.Threading.Tasks.Task;
-using Files = System.IO.File;
+using System.Threading.Tasks;
 
 namespace RalteVio.UI
 {
@@ -40,7 +39,7 @@ namespace RalteVio.UI
             await ReloadAsync();
         }
 
-        private async RevitTask ReloadAsync()
+        private async Task ReloadAsync()
         {
             ShowInfo("Загружаем заявки…");
             try
@@ -95,7 +94,7 @@ namespace RalteVio.UI
             ApplyFilters();
         }
 
-        private async RevitTask LoadCatalogProjectsAsync()
+        private async Task LoadCatalogProjectsAsync()
         {
             try
             {
@@ -312,7 +311,7 @@ namespace RalteVio.UI
             await LoadTimelineAsync();
         }
 
-        private async RevitTask LoadTimelineAsync()
+        private async Task LoadTimelineAsync()
         {
             // The task id is captured before the first await, so a selection change during the
             // load does not change which task is queried.
@@ -434,7 +433,7 @@ namespace RalteVio.UI
             }
         }
 
-        private async RevitTask RefreshSelectedAsync(string successMessage)
+        private async Task RefreshSelectedAsync(string successMessage)
         {
             // The timeline is reloaded first and then the task itself. If GetTask returns null,
             // the list and header keep their old data but the success message is still shown.
@@ -717,7 +716,7 @@ namespace RalteVio.UI
                 // The temp file name depends only on the attachment id, so opening the same
                 // attachment again overwrites the earlier copy.
                 string path = Path.Combine(Path.GetTempPath(), "zallavel-task-" + item.AttachmentId + ext);
-                Files.WriteAllBytes(path, bytes);
+                File.WriteAllBytes(path, bytes);
                 // Listed extensions open in their default application. Any other file is only
                 // highlighted in Explorer.
                 if (ViewerExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase))
@@ -812,7 +811,7 @@ namespace RalteVio.UI
             return brush;
         }
 
-        private async RevitTask HandleLoadErrorAsync(Exception ex)
+        private async Task HandleLoadErrorAsync(Exception ex)
         {
             // On a load error the lists are emptied, so stale tasks are not shown next to the
             // error, and the filters are reset to just their "all" entries.
@@ -828,7 +827,7 @@ namespace RalteVio.UI
             await PromptReloginAsync();
         }
 
-        private async RevitTask PromptReloginAsync()
+        private async Task PromptReloginAsync()
         {
             var activation = new ActivationService();
             var window = new ActivationWindow(activation, true);
