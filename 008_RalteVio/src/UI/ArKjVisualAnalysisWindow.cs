@@ -37,12 +37,12 @@ public partial class ArKjVisualAnalysisWindow : Window
         {
             // GetLinkDocument returns null for an unloaded link. Such a link is still listed, with
             // a suffix added, so the user can see it.
-            var ext = link.GetLinkDocument();
+            var linkDocument = link.GetLinkDocument();
             var path = TryLinkPath(link);
             var item = new LinkItem
             {
                 Instance = link,
-                Display = link.Name + (ext == null ? " (не загружена)" : ""),
+                Display = link.Name + (linkDocument == null ? " (не загружена)" : ""),
                 Guess = ArKjVisualAnalysisService.GuessRole(link.Name + " " + path)
             };
             _links.Add(item);
@@ -193,18 +193,18 @@ public partial class ArKjVisualAnalysisWindow : Window
         var selectedLevels = LevelsList.SelectedItems.Count;
         // Each selected level gets one view per checked element type. For example, 3 levels with
         // walls and floors checked gives 6 views.
-        var kind = 0;
+        var viewCount = 0;
         if (WallsBox.IsChecked == true)
         {
-            kind += selectedLevels;
+            viewCount += selectedLevels;
         }
 
         if (FloorsBox.IsChecked == true)
         {
-            kind += selectedLevels;
+            viewCount += selectedLevels;
         }
 
-        StatusText.Text = $"Будет создано / обновлено видов: {kind}";
+        StatusText.Text = $"Будет создано / обновлено видов: {viewCount}";
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)
