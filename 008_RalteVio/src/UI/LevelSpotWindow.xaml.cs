@@ -56,14 +56,14 @@ namespace RalteVio.UI
             // Shipped defaults are written first, and saved settings then overwrite them. This way
             // any field missing from the saved settings still shows a value, and a null from Load
             // leaves the defaults in place.
-            var t = DialogSettings.CreateShippedDefaults();
-            WithLeaderRadio.IsChecked = t.UseLeader;
-            NoLeaderRadio.IsChecked = !t.UseLeader;
-            SetSelectedVariant(t.SymbolToRight, t.HookUp);
-            PlaceFloorNamesCheckBox.IsChecked = t.PlaceLevelNames;
-            WriteOffsets(t.NumberOffsets, NumLeftUpDxBox, NumLeftUpDyBox, NumLeftDownDxBox, NumLeftDownDyBox,
+            var defaults = DialogSettings.CreateShippedDefaults();
+            WithLeaderRadio.IsChecked = defaults.UseLeader;
+            NoLeaderRadio.IsChecked = !defaults.UseLeader;
+            SetSelectedVariant(defaults.SymbolToRight, defaults.HookUp);
+            PlaceFloorNamesCheckBox.IsChecked = defaults.PlaceLevelNames;
+            WriteOffsets(defaults.NumberOffsets, NumLeftUpDxBox, NumLeftUpDyBox, NumLeftDownDxBox, NumLeftDownDyBox,
                 NumRightUpDxBox, NumRightUpDyBox, NumRightDownDxBox, NumRightDownDyBox);
-            WriteOffsets(t.NameOffsets, LeftUpDxBox, LeftUpDyBox, LeftDownDxBox, LeftDownDyBox,
+            WriteOffsets(defaults.NameOffsets, LeftUpDxBox, LeftUpDyBox, LeftDownDxBox, LeftDownDyBox,
                 RightUpDxBox, RightUpDyBox, RightDownDxBox, RightDownDyBox);
 
             ApplySavedSettings(DialogSettingsStore.Load());
