@@ -21,11 +21,11 @@ public partial class TypicalFloorGroupEditorWindow : Window
         // still ticks a level named "l1".
         var selected = new HashSet<string>(source?.LevelNames ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
         _choices = levels.Select(l => new LevelChoice { Name = l.Name, IsSelected = selected.Contains(l.Name) }).ToList();
-        foreach (var e in _choices)
+        foreach (var choice in _choices)
         {
             // Every tick or untick recounts the multiplier label, so it always equals the number
             // of checked levels.
-            e.PropertyChanged += (_, _) => UpdateMultiplier();
+            choice.PropertyChanged += (_, _) => UpdateMultiplier();
         }
 
         LevelsList.ItemsSource = _choices;
