@@ -123,7 +123,7 @@ namespace RalteVio.UI
             _updating = true;
             // This set holds every link listed before the refresh, ticked or not. Line 272 uses it
             // to tell links the user has already seen apart from new ones.
-            var linkSelected = new HashSet<long>(_links.Select(item => RevitElementId.Long(item.LinkTypeId)));
+            var listedLinks = new HashSet<long>(_links.Select(item => RevitElementId.Long(item.LinkTypeId)));
             var savedLinks = new HashSet<long>(
                 _links.Where(item => item.IsSelected).Select(item => RevitElementId.Long(item.LinkTypeId)));
 
@@ -138,7 +138,7 @@ namespace RalteVio.UI
                 // A link already in the list keeps its previous tick, and a link that was not
                 // listed before comes in ticked. So narrowing and widening the view selection
                 // never unticks a link the user left on, and newly reachable links start selected.
-                link.IsSelected = savedLinks.Contains(id) || !linkSelected.Contains(id);
+                link.IsSelected = savedLinks.Contains(id) || !listedLinks.Contains(id);
                 link.PropertyChanged += OnLinkChanged;
             }
 
