@@ -1002,16 +1002,16 @@ namespace RalteVio.UI
             {
                 // The source side is looked up with the final flag set to true and the target with
                 // false, matching the source coming from a linked model.
-                string s1 = OpeningMappingResolver.StatusFor(doc, SourceSymbolUniqueId, SourceFamilyName, SourceTypeName, BuiltInCategory.OST_GenericModel, true);
-                string s2 = OpeningMappingResolver.StatusFor(doc, TargetSymbolUniqueId, TargetFamilyName, TargetTypeName, BuiltInCategory.OST_GenericModel, false);
+                string sourceStatus = OpeningMappingResolver.StatusFor(doc, SourceSymbolUniqueId, SourceFamilyName, SourceTypeName, BuiltInCategory.OST_GenericModel, true);
+                string targetStatus = OpeningMappingResolver.StatusFor(doc, TargetSymbolUniqueId, TargetFamilyName, TargetTypeName, BuiltInCategory.OST_GenericModel, false);
                 // "ОК" needs both sides resolved; a missing side wins over a name-only match, so
                 // the row shows "По имени" only when nothing is missing and at least one side
                 // matched by name.
-                if (s1 == "ОК" && s2 == "ОК")
+                if (sourceStatus == "ОК" && targetStatus == "ОК")
                 {
                     Status = "ОК";
                 }
-                else if (s1 == "Не найден" || s2 == "Не найден")
+                else if (sourceStatus == "Не найден" || targetStatus == "Не найден")
                 {
                     Status = "Не найден";
                 }
@@ -1027,20 +1027,20 @@ namespace RalteVio.UI
             /// </summary>
             public void Heal(Document doc)
             {
-                var s1 = OpeningMappingResolver.ResolveSymbol(doc, SourceSymbolUniqueId, SourceFamilyName, SourceTypeName, BuiltInCategory.OST_GenericModel, true, out _);
-                if (s1 != null)
+                var sourceSymbol = OpeningMappingResolver.ResolveSymbol(doc, SourceSymbolUniqueId, SourceFamilyName, SourceTypeName, BuiltInCategory.OST_GenericModel, true, out _);
+                if (sourceSymbol != null)
                 {
-                    SourceSymbolUniqueId = s1.UniqueId;
+                    SourceSymbolUniqueId = sourceSymbol.UniqueId;
                     // The old family name is kept when the resolved symbol has no family.
-                    SourceFamilyName = s1.Family?.Name ?? SourceFamilyName;
-                    SourceTypeName = s1.Name;
+                    SourceFamilyName = sourceSymbol.Family?.Name ?? SourceFamilyName;
+                    SourceTypeName = sourceSymbol.Name;
                 }
-                var s2 = OpeningMappingResolver.ResolveSymbol(doc, TargetSymbolUniqueId, TargetFamilyName, TargetTypeName, BuiltInCategory.OST_GenericModel, false, out _);
-                if (s2 != null)
+                var targetSymbol = OpeningMappingResolver.ResolveSymbol(doc, TargetSymbolUniqueId, TargetFamilyName, TargetTypeName, BuiltInCategory.OST_GenericModel, false, out _);
+                if (targetSymbol != null)
                 {
-                    TargetSymbolUniqueId = s2.UniqueId;
-                    TargetFamilyName = s2.Family?.Name ?? TargetFamilyName;
-                    TargetTypeName = s2.Name;
+                    TargetSymbolUniqueId = targetSymbol.UniqueId;
+                    TargetFamilyName = targetSymbol.Family?.Name ?? TargetFamilyName;
+                    TargetTypeName = targetSymbol.Name;
                 }
                 RefreshStatus(doc);
             }
@@ -1096,15 +1096,15 @@ namespace RalteVio.UI
 
             public void RefreshStatus(Document doc)
             {
-                string s1 = OpeningMappingResolver.StatusFor(doc, OpeningSymbolUniqueId, OpeningFamilyName, OpeningTypeName, BuiltInCategory.OST_GenericModel, false);
+                string openingStatus = OpeningMappingResolver.StatusFor(doc, OpeningSymbolUniqueId, OpeningFamilyName, OpeningTypeName, BuiltInCategory.OST_GenericModel, false);
                 // The tag side is looked up with no category restriction, since tag types come
                 // from several categories.
-                string s2 = OpeningMappingResolver.StatusFor(doc, TagSymbolUniqueId, TagFamilyName, TagTypeName, null, false);
-                if (s1 == "ОК" && s2 == "ОК")
+                string tagStatus = OpeningMappingResolver.StatusFor(doc, TagSymbolUniqueId, TagFamilyName, TagTypeName, null, false);
+                if (openingStatus == "ОК" && tagStatus == "ОК")
                 {
                     Status = "ОК";
                 }
-                else if (s1 == "Не найден" || s2 == "Не найден")
+                else if (openingStatus == "Не найден" || tagStatus == "Не найден")
                 {
                     Status = "Не найден";
                 }
@@ -1116,19 +1116,19 @@ namespace RalteVio.UI
 
             public void Heal(Document doc)
             {
-                var s1 = OpeningMappingResolver.ResolveSymbol(doc, OpeningSymbolUniqueId, OpeningFamilyName, OpeningTypeName, BuiltInCategory.OST_GenericModel, false, out _);
-                if (s1 != null)
+                var openingSymbol = OpeningMappingResolver.ResolveSymbol(doc, OpeningSymbolUniqueId, OpeningFamilyName, OpeningTypeName, BuiltInCategory.OST_GenericModel, false, out _);
+                if (openingSymbol != null)
                 {
-                    OpeningSymbolUniqueId = s1.UniqueId;
-                    OpeningFamilyName = s1.Family?.Name ?? OpeningFamilyName;
-                    OpeningTypeName = s1.Name;
+                    OpeningSymbolUniqueId = openingSymbol.UniqueId;
+                    OpeningFamilyName = openingSymbol.Family?.Name ?? OpeningFamilyName;
+                    OpeningTypeName = openingSymbol.Name;
                 }
-                var s2 = OpeningMappingResolver.ResolveSymbol(doc, TagSymbolUniqueId, TagFamilyName, TagTypeName, null, false, out _);
-                if (s2 != null)
+                var tagSymbol = OpeningMappingResolver.ResolveSymbol(doc, TagSymbolUniqueId, TagFamilyName, TagTypeName, null, false, out _);
+                if (tagSymbol != null)
                 {
-                    TagSymbolUniqueId = s2.UniqueId;
-                    TagFamilyName = s2.Family?.Name ?? TagFamilyName;
-                    TagTypeName = s2.Name;
+                    TagSymbolUniqueId = tagSymbol.UniqueId;
+                    TagFamilyName = tagSymbol.Family?.Name ?? TagFamilyName;
+                    TagTypeName = tagSymbol.Name;
                 }
                 RefreshStatus(doc);
             }
