@@ -49,20 +49,20 @@ namespace RalteVio.UI
 
         public bool IsRoomNameGrouping
         {
-            get { return GroupingMode == "RoomName"; }
-            set { if (value) GroupingMode = "RoomName"; }
+            get { return GroupingMode == RoomExclusionGroupingModes.RoomName; }
+            set { if (value) GroupingMode = RoomExclusionGroupingModes.RoomName; }
         }
 
         public bool IsRoomNameLevelGrouping
         {
-            get { return GroupingMode == "RoomNameLevel"; }
-            set { if (value) GroupingMode = "RoomNameLevel"; }
+            get { return GroupingMode == RoomExclusionGroupingModes.RoomNameLevel; }
+            set { if (value) GroupingMode = RoomExclusionGroupingModes.RoomNameLevel; }
         }
 
         public bool IsRoomInstanceGrouping
         {
-            get { return GroupingMode == "RoomInstance"; }
-            set { if (value) GroupingMode = "RoomInstance"; }
+            get { return GroupingMode == RoomExclusionGroupingModes.RoomInstance; }
+            set { if (value) GroupingMode = RoomExclusionGroupingModes.RoomInstance; }
         }
 
         public string FilterText
@@ -139,7 +139,7 @@ namespace RalteVio.UI
             // Falls back to by-name grouping when no mode was saved; unknown mode strings also
             // group by name, since RebuildGroups treats anything else as by-name.
             _groupingMode = string.IsNullOrWhiteSpace(settings.GroupingMode)
-                ? "RoomName" : settings.GroupingMode;
+                ? RoomExclusionGroupingModes.RoomName : settings.GroupingMode;
             RebuildGroups();
         }
 
@@ -232,13 +232,13 @@ namespace RalteVio.UI
             Groups.Clear();
             IEnumerable<IGrouping<string, RoomInfo>> grouped;
 
-            if (GroupingMode == "RoomInstance")
+            if (GroupingMode == RoomExclusionGroupingModes.RoomInstance)
             {
                 grouped = _rooms.GroupBy(
                     r => RoomInfo.BuildInstanceKey(r.Number, r.Name, r.LevelName),
                     StringComparer.OrdinalIgnoreCase);
             }
-            else if (GroupingMode == "RoomNameLevel")
+            else if (GroupingMode == RoomExclusionGroupingModes.RoomNameLevel)
             {
                 grouped = _rooms.GroupBy(
                     r => PairKey(r.Name, r.LevelName),
@@ -269,11 +269,11 @@ namespace RalteVio.UI
             // All rooms in a group share the grouping key, so the first room is used for the name,
             // level and number the row shows.
             string roomType = rooms[0].Name;
-            string levelName = GroupingMode == "RoomNameLevel"
+            string levelName = GroupingMode == RoomExclusionGroupingModes.RoomNameLevel
                 ? rooms[0].LevelName : null;
-            string roomNumber = GroupingMode == "RoomInstance"
+            string roomNumber = GroupingMode == RoomExclusionGroupingModes.RoomInstance
                 ? rooms[0].Number : null;
-            string instanceKey = GroupingMode == "RoomInstance"
+            string instanceKey = GroupingMode == RoomExclusionGroupingModes.RoomInstance
                 ? RoomInfo.BuildInstanceKey(
                     rooms[0].Number, rooms[0].Name, rooms[0].LevelName)
                 : null;
@@ -311,7 +311,7 @@ namespace RalteVio.UI
             // Groups with no saved building use show "Жилье"; the value is kept in the map keyed
             // by the row's group key on the next capture.
             item.BuildingUse = _buildingUseByKey.TryGetValue(item.GroupKey, out string buildingUse)
-                ? buildingUse : "Жилье";
+                ? buildingUse : RoomBuildingUse.Housing;
             // Only the set matching this group's shape is consulted alongside the name set; a
             // name-level row with a checked name still shows as excluded even when the pair set is
             // empty.
