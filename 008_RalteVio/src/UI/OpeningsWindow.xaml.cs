@@ -46,8 +46,7 @@ namespace RalteVio.UI
             ProfileCombo.ItemsSource = null;
             ProfileCombo.ItemsSource = _config.Profiles;
 
-            var active = _config.GetActiveProfile();
-            ProfileCombo.SelectedItem = active;
+            ProfileCombo.SelectedItem = _config.GetActiveProfile();
         }
 
         private void LoadLinks()

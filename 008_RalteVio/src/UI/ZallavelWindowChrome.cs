@@ -127,13 +127,12 @@ namespace RalteVio.UI
 
             grid.Children.Add(content);
 
-            var env = window;
             var frame = new Border
             {
                 Uid = RootUid,
-                BorderBrush = TryBrush(env, "Brush.Border", "#D8DFDC"),
+                BorderBrush = TryBrush(window, "Brush.Border", "#D8DFDC"),
                 BorderThickness = new Thickness(1),
-                Background = TryBrush(env, "Brush.WindowBg", "#F4F6F5"),
+                Background = TryBrush(window, "Brush.WindowBg", "#F4F6F5"),
                 SnapsToDevicePixels = true,
                 Child = grid
             };
