@@ -67,8 +67,7 @@ public class HeatLossApplication : IExternalApplication
         data.Image = RibbonIconLoader.Load(icon, 16);
         data.LargeImage = RibbonIconLoader.Load(icon, 32);
         data.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url, "https://plugin-vendor.example/"));
-        var item = panel.AddItem(data);
-        return item as PushButton;
+        return panel.AddItem(data) as PushButton;
     }
 
     private static void StartAboutStatusRefresh(PushButton? button)
