@@ -121,8 +121,8 @@ namespace RalteVio.UI
             // While _updating is true, OnLinkChanged ignores the IsSelected writes below. Without
             // it, each write would rebuild the categories once per link.
             _updating = true;
-            // This set holds every link listed before the refresh, ticked or not. Line 272 uses it
-            // to tell links the user has already seen apart from new ones.
+            // This set holds every link listed before the refresh, ticked or not. The loop below
+            // uses it to tell links the user has already seen apart from new ones.
             var listedLinks = new HashSet<long>(_links.Select(item => RevitElementId.Long(item.LinkTypeId)));
             var savedLinks = new HashSet<long>(
                 _links.Where(item => item.IsSelected).Select(item => RevitElementId.Long(item.LinkTypeId)));
