@@ -46,12 +46,20 @@ public sealed class DuplicateElementsTests
     private List<Model.DuplicateElementRow> Find() => new DuplicateElementService().Find(_document, _plan);
 
     [Fact]
-    public void A_copy_shifted_by_a_millimetre_is_not_a_duplicate()
+    public void A_copy_shifted_by_a_millimetre_is_not_a_duplicate_and_copies_apart_by_rounding_noise_are()
     {
         Wall(0, 0, 10, 0);
         Wall(0, 0.00328, 10, 0.00328);
 
         Assert.Empty(Find());
+
+        // Noise either side of an axis: the ends of both copies order alike, and -0 reads as 0.
+        var up = Wall(1e-9, 20, 0, 30);
+        var upCopy = Wall(0, 20, 1e-9, 30);
+        var along = Wall(20, -1e-9, 30, -1e-9);
+        var alongCopy = Wall(20, 1e-9, 30, 1e-9);
+
+        Assert.Equal(new[] { (up.Id, upCopy.Id), (along.Id, alongCopy.Id) }, Find().Select(r => (r.OriginalId, r.DuplicateId)).OrderBy(p => p.Item1.Value));
     }
 
     [Fact]
