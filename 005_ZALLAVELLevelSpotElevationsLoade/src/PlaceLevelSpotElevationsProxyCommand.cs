@@ -88,10 +88,9 @@ namespace ZALLAVEL.LevelSpotElevations.Loader
             if (loaded.Length == 0)
                 return null;
 
-            var current = _plugin;
-            if (current != null && loaded.Contains(current)
-                && (requested.Version == null || current.GetName().Version == requested.Version))
-                return current;
+            // The copy loaded last is the current one.
+            if (_plugin != null && (requested.Version == null || _plugin.GetName().Version == requested.Version))
+                return _plugin;
 
             if (requested.Version != null)
             {

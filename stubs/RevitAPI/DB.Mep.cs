@@ -383,7 +383,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// As in Revit, a rollback (also a Dispose while started) puts the document back as it was at Start: the elements
-    /// added since are gone, the deleted ones back, and each element stands, is pinned, typed, sized and connected as then.
+    /// added since are gone, the deleted ones back, and each element stands, is sized and connected as then.
     /// </summary>
     public class SubTransaction : IDisposable
     {
@@ -449,14 +449,11 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        /// <summary>Stand-in: puts back, when called, the element's location, pin, type, parameter values and connectors as they are now.</summary>
+        /// <summary>Stand-in: puts back, when called, the element's location curve, parameter values and connectors as they are now.</summary>
         internal Action Record()
         {
             var location = Location;
             var curve = (location as LocationCurve)?.Curve;
-            var point = (location as LocationPoint)?.Point;
-            var pinned = Pinned;
-            var typeId = _typeId;
             var values = Parameters.OfType<Parameter>().Select(parameter => (parameter, parameter.Value)).ToList();
             var manager = this is MEPCurve mepCurve ? mepCurve.ConnectorManager : (this as FamilyInstance)?.MEPModel.ConnectorManager;
             var connectors = manager?.Items.ToList() ?? new List<Connector>();
@@ -466,10 +463,6 @@ namespace Autodesk.Revit.DB
                 Location = location;
                 if (location is LocationCurve locationCurve)
                     locationCurve.Curve = curve;
-                else if (location is LocationPoint locationPoint)
-                    locationPoint.Point = point;
-                Pinned = pinned;
-                _typeId = typeId;
                 values.ForEach(value => value.parameter.Value = value.Value);
                 if (manager != null)
                 {

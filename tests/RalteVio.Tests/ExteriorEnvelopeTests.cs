@@ -64,7 +64,7 @@ public sealed class ExteriorEnvelopeTests : IDisposable
 
     private static ExteriorEnvelopeAnalysisResult Analyze(Document document, Action<ExteriorEnvelopeOptions>? configure = null)
     {
-        var options = new ExteriorEnvelopeOptions { SourceDocument = document, HostDocument = document };
+        var options = new ExteriorEnvelopeOptions { SourceDocument = document };
         configure?.Invoke(options);
         return new ExteriorEnvelopeAnalysisService().Analyze(options);
     }

@@ -297,7 +297,7 @@ public partial class GostPlanDimensionService
     /// The name matches if it contains the substring in any letter case.
     /// </summary>
     private static bool IsLoggiaRoom(PlanLabel? room)
-        => (room?.RoomName ?? string.Empty).ToLowerInvariant().Contains("лодж");
+        => IsLoggiaName(room?.RoomName);
 
     // ---------- лоджии ----------
 

@@ -59,7 +59,7 @@ public class HeatLossCalculationService
                 string level = normalizer.NormalizeLevelName(room.Level?.Name);
                 string thermalClass = classes.TryGetValue(room.Id, out var value) ? value : null;
                 return !excluded.Contains(room.Id) && levels.Contains(level) && !representedLevels.Contains(level) &&
-                       !string.Equals(thermalClass, "Cold", StringComparison.OrdinalIgnoreCase) && !string.Equals(thermalClass, "Ignore", StringComparison.OrdinalIgnoreCase);
+                       !string.Equals(thermalClass, ThermalZoneClassificationService.Cold, StringComparison.OrdinalIgnoreCase) && !string.Equals(thermalClass, ThermalZoneClassificationService.Ignore, StringComparison.OrdinalIgnoreCase);
             })
             .ToList();
         List<RoomDto> rooms = collector.ToDtos(calculationRooms, settings);

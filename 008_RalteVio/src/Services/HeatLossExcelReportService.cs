@@ -90,7 +90,7 @@ public static class HeatLossExcelReportService
 
     private static int WriteRoom(IXLWorksheet sheet, int row, RoomCalculationResultDto result, CalculationSettingsDto settings)
     {
-        sheet.Cell(row, 1).Value = result.Room.Number;
+        sheet.Cell(row, NumberColumn).Value = result.Room.Number;
         sheet.Cell(row, 2).Value = result.Room.Name;
         sheet.Cell(row, 3).Value = result.Room.TemperatureInside;
         sheet.Cell(row, HeatLossColumn).Value = result.TotalHeatLossRoundedW;

@@ -1647,11 +1647,7 @@ internal static partial class MultiConnectService
                         || tipEnd.Origin.DistanceTo(freeEnd) > tolerance
                         || neighborEnd.Origin.DistanceTo(freeEnd) > tolerance)
                     {
-                        shift.RollBack();
-                        if (created.Count > baseline)
-                        {
-                            created.RemoveRange(baseline, created.Count - baseline);
-                        }
+                        RollBackAttempt(shift, created, baseline);
                         return false;
                     }
                     // The tee's through-run takes the neighbour's size, so the branch is resized
@@ -1672,14 +1668,7 @@ internal static partial class MultiConnectService
                 }
                 catch (Exception)
                 {
-                    if (shift.GetStatus() == TransactionStatus.Started)
-                    {
-                        shift.RollBack();
-                    }
-                    if (created.Count > baseline)
-                    {
-                        created.RemoveRange(baseline, created.Count - baseline);
-                    }
+                    RollBackAttempt(shift, created, baseline);
                     return false;
                 }
             }
@@ -1757,7 +1746,7 @@ internal static partial class MultiConnectService
         ElementId phaseId, double minLength, List<ElementId> created)
     {
         int baseline = created.Count;
-        SubTransaction shift = new SubTransaction(doc);
+        using var shift = new SubTransaction(doc);
         try
         {
             if (JunctionOf(doc, part) == JunctionType.Tap)
@@ -1836,13 +1825,8 @@ internal static partial class MultiConnectService
         {
             if (shift.GetStatus() == TransactionStatus.Started)
             {
-                shift.RollBack();
-                if (created.Count > baseline)
-                {
-                    created.RemoveRange(baseline, created.Count - baseline);
-                }
+                RollBackAttempt(shift, created, baseline);
             }
-            shift.Dispose();
         }
     }
 
@@ -1979,7 +1963,7 @@ internal static partial class MultiConnectService
     {
         otherId = null;
         int baseline = created.Count;
-        SubTransaction shift = new SubTransaction(doc);
+        using var shift = new SubTransaction(doc);
         try
         {
             if (JunctionOf(doc, part) == JunctionType.Tap)
@@ -2053,14 +2037,22 @@ internal static partial class MultiConnectService
         {
             if (shift.GetStatus() == TransactionStatus.Started)
             {
-                shift.RollBack();
+                RollBackAttempt(shift, created, baseline);
                 otherId = null;
-                if (created.Count > baseline)
-                {
-                    created.RemoveRange(baseline, created.Count - baseline);
-                }
             }
-            shift.Dispose();
+        }
+    }
+
+    /// <summary>Rolls back an attempt's SubTransaction if it is still open and forgets the ids the attempt created.</summary>
+    private static void RollBackAttempt(SubTransaction shift, List<ElementId> created, int baseline)
+    {
+        if (shift.GetStatus() == TransactionStatus.Started)
+        {
+            shift.RollBack();
+        }
+        if (created.Count > baseline)
+        {
+            created.RemoveRange(baseline, created.Count - baseline);
         }
     }
 

@@ -51,9 +51,7 @@ namespace RalteVio.Services
             }
 
             // Lists stored for another document are dropped with it.
-            if (!ReferenceEquals(_document, document)) Invalidate();
-            _document = document;
-            _pathKey = PathKey(document);
+            TouchDocument(document);
             // The count is taken at store time; adding or deleting a sheet afterwards changes the
             // live count and voids every cached list.
             _sheetCount = CountSheets(document);

@@ -15,8 +15,8 @@ namespace RalteVio.Services
     public class ThermalZoneClassificationService
     {
         private const string Heated = "Heated";
-        private const string Cold = "Cold";
-        private const string Ignore = "Ignore";
+        internal const string Cold = "Cold";
+        internal const string Ignore = "Ignore";
         private const string StaircaseAllFloors = "StaircaseAllFloors";
 
         private static readonly string[] ColdRoomWords = { "Лоджия", "Лодж.", "Балкон", "Холод" };

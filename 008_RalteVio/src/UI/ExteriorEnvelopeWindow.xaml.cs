@@ -72,8 +72,6 @@ public partial class ExteriorEnvelopeWindow : Window
         var options = new ExteriorEnvelopeOptions
         {
             SourceDocument = SourceDocument,
-            HostDocument = _document,
-            SourceLink = link,
             SourceToHost = link?.GetTotalTransform() ?? Transform.Identity,
             IncludeWalls = WallsBox.IsChecked == true,
             IncludeWindows = WindowsBox.IsChecked == true,

@@ -210,13 +210,10 @@ namespace RalteVio.UI
 
         private void ApplyLinkFilter()
         {
-            var query = SearchQuery(LinkSearchBox);
             // A new list is bound each time, filtered when searching. Rebinding the same list or
             // refreshing the view would not pick up rebuilt links because LinksList does not use a
             // CollectionViewSource.
-            LinksList.ItemsSource = string.IsNullOrEmpty(query)
-                ? _links.ToList()
-                : _links.Where(item => Matches(item, query)).ToList();
+            LinksList.ItemsSource = VisibleLinks().ToList();
         }
 
         private void OnViewFilter(object sender, FilterEventArgs e)

@@ -29,9 +29,9 @@ namespace RalteVio.UI
         public PdfDwgExportWindow(UIDocument uiDocument, ExportProfile profile)
         {
             InitializeComponent();
-            _uiDocument = uiDocument ?? throw new ArgumentNullException(nameof(uiDocument));
+            _uiDocument = uiDocument;
             _document = uiDocument.Document;
-            _profile = profile ?? throw new ArgumentNullException(nameof(profile));
+            _profile = profile;
 
             PrintSetBox.ItemsSource = _selection.GetPrintSetNames(_document);
             PrintSetBox.SelectedIndex = 0;
