@@ -86,6 +86,11 @@ public sealed class ViewAlignmentTests
         AssertAt(1, 0.5, source.GetBoxCenter());
         // The titles' centres too: (1.25, 0.4) is (−0.75, 0.4) from the source's anchor.
         AssertAt(6.25, 5.4, Centre(target.GetLabelOutline()));
+
+        // A target turned on its sheet gets its title there too: its offset is moved in the viewport's own axes.
+        target.Rotation = ViewportRotation.Clockwise;
+        _service.Align(_document, items[0], new[] { items[1] });
+        AssertAt(6.25, 5.4, Centre(target.GetLabelOutline()));
     }
 
     [Fact]

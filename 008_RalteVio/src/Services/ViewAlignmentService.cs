@@ -546,13 +546,13 @@ namespace RalteVio.Services
         private static XYZ SheetDeltaToLabelOffsetDelta(Viewport viewport, XYZ sheetDelta)
         {
             // LabelOffset is measured in the viewport's own axes, so a sheet delta is rotated back
-            // the same way. Example: Clockwise with sheet delta (1,0) gives offset delta (0,-1).
+            // (ModelPointToSheet's turn undone). Example: Clockwise with sheet delta (1,0) gives (0,1).
             switch (viewport.Rotation)
             {
                 case ViewportRotation.Clockwise:
-                    return new XYZ(sheetDelta.Y, -sheetDelta.X, 0);
-                case ViewportRotation.Counterclockwise:
                     return new XYZ(-sheetDelta.Y, sheetDelta.X, 0);
+                case ViewportRotation.Counterclockwise:
+                    return new XYZ(sheetDelta.Y, -sheetDelta.X, 0);
                 default:
                     return new XYZ(sheetDelta.X, sheetDelta.Y, 0);
             }
