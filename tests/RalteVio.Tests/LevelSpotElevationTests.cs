@@ -82,7 +82,9 @@ public sealed class LevelSpotElevationTests : IDisposable
         Assert.Equal(leaderType.Id, spot.GetTypeId());
         Assert.True(spot.HasLeader);
         Assert.True(spot.Origin.IsAlmostEqualTo(new XYZ(2, 0, level.Elevation), 1e-9));
-        Assert.True(spot.LeaderEndPosition.IsAlmostEqualTo(new XYZ(10, 0, level.Elevation), 1e-9));
+        // The leader rises 5 mm to its shoulder, the hook chosen up, and the shelf runs level from there to the column.
+        Assert.True(spot.LeaderShoulderPosition.IsAlmostEqualTo(spot.Origin + new XYZ(0, 0, 5 * Mm), 1e-9));
+        Assert.True(spot.LeaderEndPosition.IsAlmostEqualTo(new XYZ(10, 0, level.Elevation + 5 * Mm), 1e-9));
         // The text stands at the shelf end, drawn back by 13.5 mm of paper as the command nudges a mark that looks right.
         Assert.True(spot.TextPosition.IsAlmostEqualTo(spot.LeaderEndPosition - new XYZ(13.5 * 100 * Mm, 0, 0), 1e-9));
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(TextNote)));
