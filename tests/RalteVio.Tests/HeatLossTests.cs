@@ -132,6 +132,17 @@ public sealed class HeatLossTests : IDisposable
         Assert.Equal(RoomBuildingUse.Rental, RoomBuildingUse.Resolve("Жилая комната", "План 1 этажа",
             RoomInfo.BuildInstanceKey("101", "Жилая комната", "План 1 этажа"), saved.BuildingUseAssignments, null));
 
+        // A row unticked in a finer mode frees its rooms of their name's tick; the name's other rooms stay excluded,
+        // shown or hidden by the filter.
+        var byName = new RoomExclusionViewModel(rooms, new RoomExclusionSettings
+        {
+            ExcludedRoomTypes = { "Кухня" },
+            GroupingMode = RoomExclusionGroupingModes.RoomInstance
+        });
+        byName.FilterText = "202";
+        byName.Groups.Single().IsExcluded = false;
+        Assert.Equal(new[] { "102", "302" }, Numbers(byName.GetExcludedRoomIds()));
+
         // A selection saved with nothing ticked stays empty: the typical exclusions come only when nothing was saved.
         new RoomExclusionSettingsService().Save(new RoomExclusionViewModel(rooms, new RoomExclusionSettings()).ToSettings());
         Assert.Empty(new RoomExclusionViewModel(rooms, new RoomExclusionSettingsService().Load()).GetExcludedRoomIds());

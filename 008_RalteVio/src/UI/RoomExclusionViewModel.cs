@@ -351,6 +351,23 @@ namespace RalteVio.UI
                 {
                     Set(_excludedPairs, PairKey(group.RoomType, group.LevelName), group.IsExcluded);
                 }
+                // An unticked row of a finer mode takes its name out of the by-name set too, which
+                // would keep its rooms excluded; the name's other rooms stay excluded in this mode's set.
+                if (!group.IsExcluded && !string.IsNullOrWhiteSpace(group.InstanceKey ?? group.LevelName)
+                    && _excludedRoomTypes.Remove(Normalize(group.RoomType)))
+                {
+                    foreach (RoomInfo room in _rooms.Where(r => RoomTypeEquals(Normalize(r.Name), Normalize(group.RoomType)) && !group.Rooms.Contains(r)))
+                    {
+                        if (string.IsNullOrWhiteSpace(group.InstanceKey))
+                        {
+                            _excludedPairs.Add(PairKey(room.Name, room.LevelName));
+                        }
+                        else
+                        {
+                            _excludedInstances.Add(RoomInfo.BuildInstanceKey(room.Number, room.Name, room.LevelName));
+                        }
+                    }
+                }
                 _buildingUseByKey[group.GroupKey] =
                     RoomBuildingUse.Normalize(group.BuildingUse);
             }
