@@ -353,10 +353,11 @@ namespace RalteVio.UI
                 }
                 // An unticked row of a finer mode takes its name out of the by-name set too, which
                 // would keep its rooms excluded; the name's other rooms stay excluded in this mode's set.
+                string name = Normalize(group.RoomType);
                 if (!group.IsExcluded && !string.IsNullOrWhiteSpace(group.InstanceKey ?? group.LevelName)
-                    && _excludedRoomTypes.Remove(Normalize(group.RoomType)))
+                    && _excludedRoomTypes.Remove(name))
                 {
-                    foreach (RoomInfo room in _rooms.Where(r => RoomTypeEquals(Normalize(r.Name), Normalize(group.RoomType)) && !group.Rooms.Contains(r)))
+                    foreach (RoomInfo room in _rooms.Where(r => RoomTypeEquals(Normalize(r.Name), name) && !group.Rooms.Contains(r)))
                     {
                         if (string.IsNullOrWhiteSpace(group.InstanceKey))
                         {
